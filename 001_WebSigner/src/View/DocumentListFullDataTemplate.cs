@@ -1,0 +1,435 @@
+using System;
+using System.Globalization;
+using WebSigner.Models;
+using FFImageLoading.Forms;
+ 
+using WebSignerResources;
+
+using Xamarin.CommunityToolkit.UI.Views;
+
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace WebSigner.View
+{
+    /// <summary>
+    /// Builds one list row: a header grid with icon, name and details button, and an expander below
+    /// it holding the document's detail panel.
+    /// </summary>
+    public class DocumentListFullDataTemplate : DataTemplate
+    {
+        /// <summary>
+        /// Font sizes are resolved once per process and shared by every row this template creates.
+        /// </summary>
+        static readonly double ItemFontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
+        static readonly double DetailFontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label));
+
+
+        /// <summary>
+        /// Passing the factory method means the list calls MakeView once per realised row, so no
+        /// view instance is shared between rows.
+        /// </summary>
+        public DocumentListFullDataTemplate() : base(MakeView)
+        {
+        }
+
+        public static StackLayout MakeView()
+        {
+            // Top and bottom padding shared by the header cells and the details panel, so the
+            // header and the expanded panel keep the same vertical rhythm.
+            double r = 10;
+            double b = 10;
+            double left = 0;
+            double right = 0;
+            // Side insets are chosen when each row is built. For example, an Android phone gets 16
+            // on both sides and an iOS device in landscape gets 24 on the left and 16 on the
+            // right. Rows that already exist keep the insets they were built with. Other platforms
+            // keep 0.
+            if (Device.RuntimePlatform == Device.iOS)
+            {
+                left = DeviceDisplay.MainDisplayInfo.Orientation == DisplayOrientation.Portrait ? 20 : 24;
+                right = DeviceDisplay.MainDisplayInfo.Orientation == DisplayOrientation.Portrait ? 11 : 16;
+            }
+            else if (Device.RuntimePlatform == Device.Android)
+            {
+                left = Device.Idiom == TargetIdiom.Phone ? 16 : 24;
+                right = Device.Idiom == TargetIdiom.Phone ? 16 : 24;
+            }
+
+            // Three columns (star, auto, star) in a single auto-height row. The name sits in the
+            // auto column between the icon and the button columns.
+            Grid g4 = new Grid { HorizontalOptions = LayoutOptions.FillAndExpand };
+            g4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            g4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
+            g4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            g4.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
+            g4.ColumnSpacing = 10;
+
+            CachedImage cachedImage3 = new CachedImage
+            {
+                BackgroundColor = Color.Transparent,
+                Aspect = Aspect.AspectFit,
+                Margin = new Thickness(left, r, 0, b)
+            };
+
+            // This second icon stays fully transparent. It still takes up the icon's width in the
+            // details grid, so the panel text starts to the right of where the header icon sits.
+            CachedImage cachedImage2 = new CachedImage
+            {
+                BackgroundColor = Color.Transparent,
+                Aspect = Aspect.AspectFit,
+                Margin = new Thickness(left, 0, 0, 0),
+                Opacity = 0
+            };
+
+            Label labelDocName = new Label
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                FontSize = ItemFontSize,
+                FontAttributes = FontAttributes.Bold,
+                LineBreakMode = LineBreakMode.TailTruncation,
+                VerticalTextAlignment = TextAlignment.Center,
+                Margin = new Thickness(0, r, 0, b)
+            };
+            // This theme colour is set first, but the DetailsShowed binding further down targets
+            // the same property and supersedes it while that binding is active.
+            labelDocName.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+
+            // The arrow glyph set here is only the start value. The DetailsShowed binding swaps it
+            // between the down arrow and the up arrow.
+            var detailsButton = new FaButton(null, AppStyles.FaDownArrow, FaButtonTextAlignment.CenterLeft)
+            {
+                ButtonStyle = AppStyles.ButtonInfoDetailsStyle,
+                Margin = new Thickness(0, r, right, b)
+            };
+            detailsButton.SetLabelStyle(AppStyles.FaLabelInfoDetailsStyle, AppStyles.FaLabelInfoDetailsDarkStyle);
+
+
+            //DocBkg
+            var docBkg = new BoxView
+            {
+                Margin = new Thickness(0),
+
+            };
+            // Like the name colour, this theme style is replaced by the DetailsShowed style
+            // binding further down.
+            docBkg.SetOnAppTheme<Style>(VisualElement.StyleProperty, AppStyles.MultiDocListItemBackgroundStyle, AppStyles.MultiDocListItemBackgroundDarkStyle);
+
+            //Detalles
+            Label labelDetalles = new Label
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                FontSize = DetailFontSize,
+                FontAttributes = FontAttributes.Bold,
+                Text = LocalizationResources.DocumentsListDocDetailsLabel,
+                VerticalTextAlignment = TextAlignment.Center
+            };
+
+            labelDetalles.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocTitleTextColor, AppStyles.MultiDocTitleTextDarkColor);
+
+            Label labelId = new Label()
+            {
+                FontSize = DetailFontSize,
+                Margin = new Thickness(0, 0, right / 2, 0)
+            };
+            labelId.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+
+            Label labelName = new Label()
+            {
+                FontSize = DetailFontSize,
+                FontAttributes = FontAttributes.Bold,
+                Text = LocalizationResources.DocumentsListDocNameLabel
+            };
+            labelName.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailCaptionTextColor, AppStyles.MultiDocDetailCaptionTextDarkColor);
+
+            Label labelDocName2 = new Label()
+            {
+                FontSize = DetailFontSize,
+                Margin = new Thickness(0, 0, right, 0)
+            };
+            labelDocName2.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+
+            Label labelPages = new Label()
+            {
+                FontSize = DetailFontSize,
+                FontAttributes = FontAttributes.Bold,
+                Text = LocalizationResources.DocumentsListTotalPagesLabel
+            };
+            labelPages.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailCaptionTextColor, AppStyles.MultiDocDetailCaptionTextDarkColor);
+
+            Label labelPages2 = new Label()
+            {
+                FontSize = DetailFontSize,
+                LineBreakMode = LineBreakMode.TailTruncation
+            };
+            labelPages2.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+
+            Label labelContentType = new Label()
+            {
+                FontSize = DetailFontSize,
+                FontAttributes = FontAttributes.Bold,
+                Text = LocalizationResources.DocumentsListContentTypeLabel
+            };
+            labelContentType.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailCaptionTextColor, AppStyles.MultiDocDetailCaptionTextDarkColor);
+
+            Label labelContentType2 = new Label()
+            {
+                FontSize = DetailFontSize,
+                LineBreakMode = LineBreakMode.TailTruncation
+            };
+            labelContentType2.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+
+            // One key/value pair per entry of AdditionalProperties. Each entry is bound through
+            // its "Label" and "Text" members.
+            DataTemplate propertiesTemplate = new DataTemplate(() =>
+            {
+                Label key = new Label()
+                {
+                    FontSize = DetailFontSize,
+                    FontAttributes = FontAttributes.Bold,
+                };
+                key.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailCaptionTextColor, AppStyles.MultiDocDetailCaptionTextDarkColor);
+
+                Label value = new Label()
+                {
+                    FontSize = DetailFontSize,
+                    LineBreakMode = LineBreakMode.TailTruncation
+                };
+                value.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+
+                key.SetBinding(Label.TextProperty, "Label");
+                value.SetBinding(Label.TextProperty, "Text");
+
+                StackLayout subStack = new StackLayout
+                {
+                    HorizontalOptions = LayoutOptions.Fill,
+                    VerticalOptions = LayoutOptions.Start,
+                };
+                subStack.Children.Add(key);
+                subStack.Children.Add(value);
+                return subStack;
+            });
+
+
+            StackLayout propertiesRootStack = new StackLayout()
+            {
+                HorizontalOptions = LayoutOptions.Fill,
+                VerticalOptions = LayoutOptions.Start,
+            };
+
+            // BindableLayout rebuilds its children from this collection, so an empty collection
+            // leaves the stack with no children.
+            propertiesRootStack.SetBinding(BindableLayout.ItemsSourceProperty, "PortalDocumentInfo.AdditionalProperties");
+            BindableLayout.SetItemTemplate(propertiesRootStack, propertiesTemplate);
+
+
+            // The order of these children is the on-screen order of the detail lines, each caption
+            // followed by its value.
+            StackLayout detailsStack = new StackLayout
+            {
+                HorizontalOptions = LayoutOptions.Fill,
+                VerticalOptions = LayoutOptions.Fill,
+                Orientation = StackOrientation.Vertical,
+                Margin = new Thickness(0, r, 0, b),
+                Spacing = 10,
+                Children =
+                {
+                  labelDetalles, labelId  , labelName, labelDocName2, labelContentType, labelContentType2, labelPages, labelPages2, propertiesRootStack
+
+                }
+            };
+
+            //Row 2
+            Grid g5 = new Grid();
+            g5.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            g5.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
+            g5.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
+            g5.ColumnSpacing = 10;
+            // The panel background follows the theme through SetOnAppTheme, not through a
+            // converter.
+            g5.SetOnAppTheme<Color>(VisualElement.BackgroundColorProperty, AppStyles.MultiDocListDetailBackgroundColor, AppStyles.MultiDocListDetailBackgroundDarkColor);
+            g5.Children.Add(cachedImage2, 0, 0);
+            g5.Children.Add(detailsStack, 1, 0);
+            Expander expander = new Expander()
+            {
+                Content = g5
+            };
+
+            //Bindings
+            labelDocName.SetBinding(Label.TextProperty, "PortalDocumentInfo.DocName");
+            labelId.SetBinding(Label.TextProperty, "PortalDocumentInfo.DocId");
+            labelDocName2.SetBinding(Label.TextProperty, "PortalDocumentInfo.DocName");
+            labelPages2.SetBinding(Label.TextProperty, "DocumentInfo.Pages");
+            // Each caption and its value bind visibility to the same source through the same
+            // converter, so the pair always shows or hides together.
+            labelPages2.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
+            labelPages.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
+            labelContentType2.SetBinding(Label.TextProperty, "DocumentInfo.ContentType");
+            labelContentType2.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
+            labelContentType.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
+
+            // Style, arrow glyph, name colour and expander state all read DetailsShowed, so one
+            // flag drives the whole expanded look of the row.
+            docBkg.SetBinding(VisualElement.StyleProperty, "DetailsShowed", converter: new BoxSelectedStyleConverter());
+            detailsButton.SetBindingForLabel(FaLabel.StyleProperty, "DetailsShowed", converter: new InfoButtonSelectedStyleConverter());
+            detailsButton.SetBindingForLabel(FaLabel.TextProperty, "DetailsShowed", converter: new InfoButtonSelectedTextConverter());
+
+            labelDocName.SetBinding(Label.TextColorProperty, "DetailsShowed", converter: new MinDataSelectedToTextColorConverter());
+            cachedImage3.SetBinding(CachedImage.SourceProperty, "DocumentIconSourceName");
+            cachedImage2.SetBinding(CachedImage.SourceProperty, "DocumentIconSourceName");
+            // Expansion is driven only by the bound flag. This binding is what links the button's
+            // command to the panel opening.
+            expander.SetBinding(Expander.IsExpandedProperty, "DetailsShowed");
+
+
+            detailsButton.SetBinding(TapGestureRecognizer.CommandProperty, "ShowDetailCommand");
+            // "." passes the row's own binding context, so the command knows which document was
+            // tapped.
+            detailsButton.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+
+
+            // Grid draws children in the order they are added, so the background must be added
+            // first to stay beneath the icon, name and button. It spans all three columns.
+            g4.Children.Add(docBkg, 0, 0);
+            Grid.SetColumnSpan(docBkg, 3);
+
+
+            g4.Children.Add(cachedImage3, 0, 0);
+
+            g4.Children.Add(labelDocName, 1, 0);
+            g4.Children.Add(detailsButton.View, 2, 0);
+
+            // Spacing 0 keeps the expanded panel flush against the header grid.
+            StackLayout rootStack = new StackLayout
+            {
+                HorizontalOptions = LayoutOptions.Fill,
+                VerticalOptions = LayoutOptions.Fill,
+                Orientation = StackOrientation.Vertical,
+                Margin = new Thickness(10, 0, 10, 0),
+                Spacing = 0,
+                Children =
+                {
+                  g4, expander
+
+                }
+            };
+
+            return rootStack;
+        }
+    }
+
+
+
+
+
+    /// <summary>
+    /// Picks the name label colour from DetailsShowed. The theme is read only when a conversion
+    /// runs, so the colour reflects the theme in force when the flag last changed. A non-bool value
+    /// gets the unselected colour.
+    /// </summary>
+    public class MinDataSelectedToTextColorConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            OSAppTheme theme = Application.Current.RequestedTheme;
+            if (value is bool)
+            {
+                if ((bool)value)
+                {
+                    return theme == OSAppTheme.Dark ? AppStyles.MultiDocListMainSelectedLabelDarkColor : AppStyles.MultiDocListMainSelectedLabelColor;
+                }
+                return theme == OSAppTheme.Dark ? AppStyles.MultiDocListMainLabelDarkColor : AppStyles.MultiDocListMainLabelColor;
+            }
+            return theme == OSAppTheme.Dark ? AppStyles.MultiDocListMainLabelDarkColor : AppStyles.MultiDocListMainLabelColor;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // Bindings using these converters are one-way, so ConvertBack is never expected to
+            // run.
+            throw new NotImplementedException();
+        }
+    }
+
+
+    /// <summary>
+    /// Returns the row background style for the selected or unselected state, using the dark
+    /// variant when the current theme is dark. Any non-bool value is treated as unselected.
+    /// </summary>
+    public class BoxSelectedStyleConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            OSAppTheme theme = Application.Current.RequestedTheme;
+            if (value is bool)
+            {
+                if ((bool)value)
+                {
+                    return theme == OSAppTheme.Dark ? AppStyles.MultiDocSelectedListItemBackgroundDarkStyle : AppStyles.MultiDocSelectedListItemBackgroundStyle;
+                }
+                return theme == OSAppTheme.Dark ? AppStyles.MultiDocListItemBackgroundDarkStyle : AppStyles.MultiDocListItemBackgroundStyle;
+            }
+            return theme == OSAppTheme.Dark ? AppStyles.MultiDocListItemBackgroundDarkStyle : AppStyles.MultiDocListItemBackgroundStyle;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+
+    /// <summary>
+    /// Returns the details button label style for the current theme. Selected and non-bool values
+    /// are handled as in the converters above.
+    /// </summary>
+    public class InfoButtonSelectedStyleConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            OSAppTheme theme = Application.Current.RequestedTheme;
+            if (value is bool)
+            {
+                if ((bool)value)
+                {
+                    return theme == OSAppTheme.Dark ? AppStyles.FaLabelInfoDetailsSelectedDarkStyle : AppStyles.FaLabelInfoDetailsSelectedStyle;
+                }
+                return theme == OSAppTheme.Dark ? AppStyles.FaLabelInfoDetailsDarkStyle : AppStyles.FaLabelInfoDetailsStyle;
+            }
+            return theme == OSAppTheme.Dark ? AppStyles.FaLabelInfoDetailsDarkStyle : AppStyles.FaLabelInfoDetailsStyle;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    /// <summary>
+    /// The up arrow means the panel is open. A false or non-bool value gives the down arrow, which
+    /// matches the button's initial glyph.
+    /// </summary>
+    public class InfoButtonSelectedTextConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+
+            if (value is bool)
+            {
+                if ((bool)value)
+                {
+                    return AppStyles.FaUpArrow;
+                }
+                return AppStyles.FaDownArrow;
+            }
+            return AppStyles.FaDownArrow;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+}
