@@ -1,0 +1,86 @@
+// Stand-in for the phone's screen and touch input: the console. Lines read from the input go to
+// the oldest open question (a dialog, the camera, a picker) or, when none is open, to the screen's
+// command handler. End of input answers every open question with null (Cancel).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DeviceHost
+{
+    public static class ConsoleScreen
+    {
+        static readonly object Lock = new object();
+        static readonly Queue<TaskCompletionSource<string>> Questions = new Queue<TaskCompletionSource<string>>();
+
+        public static TextWriter Out { get; set; } = Console.Out;
+
+        /// <summary>Handles a line that no question takes (a screen command), on the main loop.</summary>
+        public static Action<string> CommandHandler { get; set; }
+
+        public static bool InputEnded { get; private set; }
+        public static event Action Ended;
+
+        public static void Print(string text)
+        {
+            lock (Lock) Out.WriteLine(text);
+        }
+
+        /// <summary>Shows a question and returns the next line typed, or null at end of input.</summary>
+        public static Task<string> AskAsync(string question)
+        {
+            var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            lock (Lock)
+            {
+                Out.WriteLine("? " + question);
+                if (InputEnded) tcs.SetResult(null);
+                else Questions.Enqueue(tcs);
+            }
+            return tcs.Task;
+        }
+
+        public static bool HasOpenQuestion { get { lock (Lock) return Questions.Count > 0; } }
+
+        /// <summary>Takes one line of input.</summary>
+        public static void Feed(string line)
+        {
+            TaskCompletionSource<string> question = null;
+            lock (Lock)
+            {
+                if (Questions.Count > 0) question = Questions.Dequeue();
+            }
+            if (question != null) question.SetResult(line);
+            else CommandHandler?.Invoke(line);
+        }
+
+        public static void EndInput()
+        {
+            List<TaskCompletionSource<string>> open;
+            lock (Lock)
+            {
+                InputEnded = true;
+                open = new List<TaskCompletionSource<string>>(Questions);
+                Questions.Clear();
+            }
+            foreach (var q in open) q.TrySetResult(null);
+            Ended?.Invoke();
+        }
+
+        /// <summary>Reads the input on a thread of its own and hands each line to the main loop.</summary>
+        public static void StartInput(TextReader reader, MainLoop loop)
+        {
+            lock (Lock) InputEnded = false;
+            new Thread(() =>
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    var l = line;
+                    loop.Post(() => Feed(l));
+                }
+                loop.Post(EndInput);
+            }) { IsBackground = true, Name = "console-input" }.Start();
+        }
+    }
+}
