@@ -1,4 +1,5 @@
 using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Asn1.Mozilla;
 
 namespace WebSigner.CertificateEnroll
 {

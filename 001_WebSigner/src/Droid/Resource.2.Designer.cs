@@ -5,6 +5,9 @@ namespace WebSigner.Droid {
 		
 		public partial class Style {
 			
+			// aapt:style/MyAlertDialogStyle
+			public const int MyAlertDialogStyle = 2131820551;
+			
 			static Style() {
 				Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}

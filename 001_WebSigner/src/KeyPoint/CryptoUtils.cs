@@ -7,6 +7,7 @@ using WebSigner.KeyPoint.Asn1;
 using WebSigner.KeyPoint.Policy;
 
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
 
 namespace WebSigner.KeyPoint
 {

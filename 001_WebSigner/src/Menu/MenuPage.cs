@@ -3,6 +3,8 @@ using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using ScrollView = Xamarin.Forms.ScrollView;
+using iOS = Xamarin.Forms.PlatformConfiguration.iOS;
 
 namespace WebSigner.Menu
 {

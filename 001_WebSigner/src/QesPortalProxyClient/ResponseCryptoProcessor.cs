@@ -304,7 +304,7 @@ PGO+I++MzVpQuGhU+QqZMxEA4Z7CRneC9VkGjCFMhwnN5ag=
             var currentSigner = (SignerInformation)enumerator.Current;
             // The signer certificate must be embedded in the container and is looked up by the
             // SignerID; the first match is used.
-            var certsEnumerator = cmsSignedData.GetCertificates("COLLECTION").GetMatches(currentSigner.SignerID).GetEnumerator();
+            var certsEnumerator = cmsSignedData.GetCertificates().EnumerateMatches(currentSigner.SignerID).GetEnumerator();
             if (certsEnumerator.MoveNext() == false)
             {
                 throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorResponseSignerCertMissing);

@@ -52,9 +52,9 @@ namespace WebSigner.QesPortalProxyClient
                     bool flag = false;
                     // GetExtendedKeyUsage can return null when the extension is absent; the
                     // resulting exception is caught and gives false.
-                    foreach (string item in signerCert.GetExtendedKeyUsage())
+                    foreach (DerObjectIdentifier item in signerCert.GetExtendedKeyUsage())
                     {
-                        if (item == Org.BouncyCastle.Asn1.X509.KeyPurposeID.IdKPOcspSigning.Id)
+                        if (item.Id == Org.BouncyCastle.Asn1.X509.KeyPurposeID.IdKPOcspSigning.Id)
                         {
                             flag = true;
                             break;
@@ -135,7 +135,7 @@ namespace WebSigner.QesPortalProxyClient
             /// </summary>
             private bool CheckCrl(X509Certificate cert)
             {
-                DerGeneralizedTime instance = DerGeneralizedTime.GetInstance(GetExtension(crl, "2.5.29.60"));
+                Asn1GeneralizedTime instance = DerGeneralizedTime.GetInstance(GetExtension(crl, "2.5.29.60"));
                 if (crl.ThisUpdate.ToUniversalTime() > cert.NotAfter.ToUniversalTime() && (instance == null || instance.ToDateTime().ToUniversalTime() > cert.NotAfter.ToUniversalTime()))
                 {
                     return false;
@@ -190,8 +190,8 @@ namespace WebSigner.QesPortalProxyClient
                     DerEnumerated instance = DerEnumerated.GetInstance(GetExtension(revokedCertificate, X509Extensions.ReasonCode.Id));
                     // A listed entry without a reason code is stored as 0 and therefore reported
                     // as INVALID with its revocation date.
-                    certStatus.Status = ((instance != null) ? instance.Value.SignValue : 0);
-                    certStatus.RevocationDate = new DateTimeObject(revokedCertificate.RevocationDate);
+                    certStatus.Status = ((instance != null) ? instance.IntValueExact : 0);
+                    certStatus.RevocationDate = revokedCertificate.RevocationDate;
                 }
 
                 return certStatus;
@@ -322,7 +322,7 @@ namespace WebSigner.QesPortalProxyClient
                     return false;
                 }
 
-                DerGeneralizedTime instance = DerGeneralizedTime.GetInstance(CrlRevocationData.GetExtension(singleResp, OcspObjectIdentifiers.PkixOcspArchiveCutoff.Id));
+                Asn1GeneralizedTime instance = DerGeneralizedTime.GetInstance(CrlRevocationData.GetExtension(singleResp, OcspObjectIdentifiers.PkixOcspArchiveCutoff.Id));
                 CertHash certHash = null;
                 byte[] b = null;
                 // A certificate hash under this OID that fails to parse is ignored rather than

@@ -57,6 +57,14 @@ namespace WebSigner.QesPortalProxyClient
             }
         }
 
+        /// <summary>
+        /// Posts an action whose reply is signed by the portal, with the usual retries.
+        /// </summary>
+        protected Task<string> MakeHttpPostAsync(string url, Dictionary<string, string> paramsDictionary, EncryptionType encryptionType)
+        {
+            return MakeHttpPostAsync(url, paramsDictionary);
+        }
+
         private Task<string> MakeActualHttpPostAsync(string url, Dictionary<string, string> paramsDictionary)
         {
             var tcs = new TaskCompletionSource<string>();

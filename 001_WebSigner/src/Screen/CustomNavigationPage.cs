@@ -9,8 +9,8 @@ namespace WebSigner.Screen
     {
         private CustomNavigationPage(Page page) : base(page)
         {
-            SetOnAppTheme(BarBackgroundColorProperty, AppStyles.BarColor, AppStyles.BarDarkColor);
-            SetOnAppTheme(BarTextColorProperty, AppStyles.BarTextColor, AppStyles.BarDarkTextColor);
+            this.SetOnAppTheme(BarBackgroundColorProperty, AppStyles.BarColor, AppStyles.BarDarkColor);
+            this.SetOnAppTheme(BarTextColorProperty, AppStyles.BarTextColor, AppStyles.BarDarkTextColor);
         }
 
         /// <summary>

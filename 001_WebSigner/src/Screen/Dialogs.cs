@@ -15,6 +15,7 @@ using System.IO;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Resource = WebSigner.Droid.Resource;
 
 namespace WebSigner.Screen
 {
@@ -287,7 +288,7 @@ namespace WebSigner.Screen
                     Children = { colView, btnOk.View }
                 }
             };
-            page.SetOnAppTheme(ContentPage.BackgroundColorProperty, Screen.AppStyles.ListViewBackgroundColor, Screen.AppStyles.ListViewBackgroundDarkColor);
+            page.SetOnAppTheme(ContentPage.BackgroundColorProperty, AppStyles.ListViewBackgroundColor, AppStyles.ListViewBackgroundDarkColor);
             page.Disappearing += (s, e) =>
             {
                 // Runs on every disappearance, including when another page is pushed on top such
@@ -321,10 +322,10 @@ namespace WebSigner.Screen
             var items = new ObservableCollection<FileInfo>(AppUtils.GetLocalPfxFiles());
             try
             {
-                var btnOk = new FaButton(LocalizationResources.BtnOK, null, FaButtonTextAlignment.CenterLeft) { Margin = new Xamarin.Forms.Thickness(Screen.AppStyles.CommonMargin / 2, 0, 0, 0) };
+                var btnOk = new FaButton(LocalizationResources.BtnOK, null, FaButtonTextAlignment.CenterLeft) { Margin = new Xamarin.Forms.Thickness(AppStyles.CommonMargin / 2, 0, 0, 0) };
                 btnOk.SetButtonStyle(AppStyles.ButtonPrimaryStyle, AppStyles.ButtonPrimaryDarkStyle);
                 btnOk.SetLabelStyle(AppStyles.LabelPrimaryButtonStyle, AppStyles.LabelPrimaryButtonDarkStyle);
-                var btnDelete = new FaButton(LocalizationResources.BtnDelete, null, FaButtonTextAlignment.CenterLeft) { Margin = new Xamarin.Forms.Thickness(0, 0, Screen.AppStyles.CommonMargin / 2, 0) };
+                var btnDelete = new FaButton(LocalizationResources.BtnDelete, null, FaButtonTextAlignment.CenterLeft) { Margin = new Xamarin.Forms.Thickness(0, 0, AppStyles.CommonMargin / 2, 0) };
                 btnDelete.SetButtonStyle(AppStyles.ButtonDangerStyle, AppStyles.ButtonDangerDarkStyle);
                 btnDelete.SetLabelStyle(AppStyles.LabelDangerButtonStyle, AppStyles.LabelDangerButtonDarkStyle);
 
@@ -421,7 +422,7 @@ namespace WebSigner.Screen
                     }
                 };
 
-                var stack = new StackLayout { Orientation = StackOrientation.Vertical, VerticalOptions = LayoutOptions.End, Margin = new Xamarin.Forms.Thickness(Screen.AppStyles.CommonMargin), Spacing = Screen.AppStyles.CommonSpacing };
+                var stack = new StackLayout { Orientation = StackOrientation.Vertical, VerticalOptions = LayoutOptions.End, Margin = new Xamarin.Forms.Thickness(AppStyles.CommonMargin), Spacing = AppStyles.CommonSpacing };
                 stack.Children.Add(importButton.View);
                 stack.Children.Add(grid);
                 importButton.Clicked = async (sender, args) =>
@@ -463,7 +464,7 @@ namespace WebSigner.Screen
                         Children = { refreshView, stack }
                     }
                 };
-                page.SetOnAppTheme(ContentPage.BackgroundColorProperty, Screen.AppStyles.ListViewBackgroundColor, Screen.AppStyles.ListViewBackgroundDarkColor);
+                page.SetOnAppTheme(ContentPage.BackgroundColorProperty, AppStyles.ListViewBackgroundColor, AppStyles.ListViewBackgroundDarkColor);
                 page.On<iOS>().SetUseSafeArea(true);
                 App.MasterDetailPage.Detail.Navigation.PushAsync(page);
                 btnOk.IsEnabled = false;
@@ -543,7 +544,7 @@ namespace WebSigner.Screen
         /// <param name="title">title text</param>
         /// <param name="text">message text</param>
         /// <param name="okText">OK button text, "OK" by default</param>
-        public static async Task<Task> ShowAlert(string title, string text, string okText = null)
+        public static async Task<Task> ShowAlert(string title, string text = null, string okText = null)
         {
             if (okText == null)
             {

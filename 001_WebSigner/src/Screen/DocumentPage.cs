@@ -60,7 +60,7 @@ namespace WebSigner.Screen
                 // The loading dialog is hidden only after the client is obtained; the first page
                 // is fetched only when the input parameters are set, otherwise the page stays
                 // empty without an error.
-                _webSignerClient = _appData.GetWebSignerProxyClient();
+                _webSignerClient = (WebSignerClientProtocol2)_appData.GetWebSignerProxyClient();
                 Logger.Debug("ending document initialization");
                 Dialogs.HideLoading(null);
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading.Tasks;
 
-using WebSigner.Controller;
 using WebSigner.Exceptions;
 using WebSigner.IAM;
 using WebSigner.View;

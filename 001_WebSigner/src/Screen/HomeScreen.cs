@@ -7,8 +7,6 @@ using Xamarin.Forms;
 using ZXing;
 using static WebSigner.App;
 using WebSigner.Exceptions;
-using WebSigner.ServiceManager;
-using WebSigner.Shared;
 using NLog;
 
 namespace WebSigner.Screen

@@ -6,7 +6,6 @@ using WebSigner.Exceptions;
 using WebSigner.Menu;
 using WebSigner.QesPortalProxyClient;
 using WebSigner.QesPortalProxyClient.Protocols.Protocol2;
-using WebSigner.QesPortalProxyClient.QES;
 using WebSigner.QesPortalProxyClient.QS;
 using WebSigner.Settings;
 using WebSigner.Stores;
@@ -312,7 +311,7 @@ namespace WebSigner.Screen
                             // the next GetInstance builds a fresh page.
                             FullCleanUp(false);
                             
-                            if (AppData.GetInstance().SigningScenario == SigningScenario.Portal)
+                            if (AppData.GetInstance().SigningScenario == SigningScenario.QesPortal)
                             {
                                 App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(new SuccessPage());
                             }

@@ -1,11 +1,7 @@
 using System;
 using System.Net.Http;
 
-using WebSigner.Controller;
-using WebSigner.Device;
 using WebSigner.Exceptions;
-using WebSigner.Logic;
-using WebSigner.Model;
 using WebSigner.QesPortalProxyClient.Protocols;
 using WebSigner.View;
 using WebSignerResources;

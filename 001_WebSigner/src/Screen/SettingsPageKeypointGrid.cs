@@ -1,7 +1,6 @@
 using System;
 
 using Xamarin.Forms;
-using WebSigner.Holder;
 using WebSigner.View;
 using WebSigner.Settings;
 using WebSigner.Exceptions;

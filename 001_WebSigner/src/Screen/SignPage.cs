@@ -410,7 +410,7 @@ namespace WebSigner.Screen
                 // for the current scenario is then shown.
                 FullCleanUp(false);
 
-                if(AppData.GetInstance().SigningScenario == AppData.SigningScenarioType.SignExternal)
+                if(AppData.GetInstance().SigningScenario == SigningScenario.QesPortal)
                 {
                     App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(new SuccessPage());
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using WebSigner.Exceptions;
 using WebSigner.Interfaces;
-using WebSigner.Logging;
 using WebSigner.Screen;
 using WebSigner.Settings;
 using WebSignerResources;

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using WebSigner.Models;
 using FFImageLoading.Forms;
  
 using WebSignerResources;

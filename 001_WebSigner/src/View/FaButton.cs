@@ -1,5 +1,4 @@
 using System;
-using WebSigner.Helpers;
 using Xamarin.Forms;
 
 namespace WebSigner.View
@@ -140,7 +139,7 @@ namespace WebSigner.View
             _tapRecognizer.SetBinding(bindingProperty, path);
         }
 
-        public void SetBindingForLabel(BindableProperty bindingProperty, string path, BindingMode bindingMode, IValueConverter converter = null)
+        public void SetBindingForLabel(BindableProperty bindingProperty, string path, BindingMode bindingMode = BindingMode.Default, IValueConverter converter = null)
         {
             _label.SetBinding(bindingProperty, path, bindingMode, converter);
             _labelFa.SetBinding(bindingProperty, path, bindingMode, converter);

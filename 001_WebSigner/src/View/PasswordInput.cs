@@ -1,4 +1,3 @@
-using WebSigner.Helpers;
 using Xamarin.Forms;
 
 namespace WebSigner.View

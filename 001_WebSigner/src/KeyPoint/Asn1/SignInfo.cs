@@ -1,4 +1,5 @@
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
 using System;
 
 namespace WebSigner.KeyPoint.Asn1

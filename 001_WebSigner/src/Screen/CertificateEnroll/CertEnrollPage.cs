@@ -10,7 +10,7 @@ using WebSigner.SignalR;
 using Org.BouncyCastle.Crypto;
 using WebSigner.CertificateEnroll;
 using WebSigner.Exceptions;
-using WebSigner.Utils;
+using Org.BouncyCastle.Asn1.Mozilla;
 using Xamarin.Essentials;
 using Xamarin.CommunityToolkit.Extensions;
 

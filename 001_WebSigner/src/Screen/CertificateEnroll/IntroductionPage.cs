@@ -197,8 +197,7 @@ namespace WebSigner.Screen.CertificateEnroll
                 if (await Dialogs.ShowConfirm(LocalizationResources.AccessToCameraTitle,
                                       LocalizationResources.ErrorAccessToCamera,
                                       LocalizationResources.BtnOpenSettings,
-                                      LocalizationResources.BtnCancelDialog,
-                                      addCancel: true))
+                                      LocalizationResources.BtnCancelDialog))
                     await AppUtils.OpenSystemSettings();
             }
         }

@@ -1,0 +1,9 @@
+namespace WebSigner.Settings
+{
+    public enum BiometryStatus
+    {
+        BiometryNotAvailable,
+        BiometryReady,
+        BiometryNotAllowed
+    }
+}
