@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Asn1.Utilities;
@@ -260,7 +261,7 @@ PGO+I++MzVpQuGhU+QqZMxEA4Z7CRneC9VkGjCFMhwnN5ag=
             var reader = new X509CertificateParser();
             // The first CA whose key verifies the signature and whose policy check passes wins and
             // is returned; a failure on one entry is only logged so the next entry is tried.
-            foreach (var entry in _caCertificates)
+            foreach (var entry in WithTrustedCa(_caCertificates))
             {
                 try
                 {
@@ -287,6 +288,16 @@ PGO+I++MzVpQuGhU+QqZMxEA4Z7CRneC9VkGjCFMhwnN5ag=
                 throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorCommunicationMismatchUntrustedServer);
             }
             return null;
+        }
+
+        /// <summary>
+        /// The embedded CAs and, when WEBSIGNER_TRUSTED_CA names a PEM file, that CA too.
+        /// </summary>
+        private static IEnumerable<KeyValuePair<string, string>> WithTrustedCa(Dictionary<string, string> caCertificates)
+        {
+            var trustedCaFile = Environment.GetEnvironmentVariable("WEBSIGNER_TRUSTED_CA");
+            return string.IsNullOrEmpty(trustedCaFile) ? caCertificates
+                : caCertificates.Append(new KeyValuePair<string, string>(trustedCaFile, File.ReadAllText(trustedCaFile)));
         }
 
         /**

@@ -26,7 +26,13 @@ namespace DeviceHost
                 });
             }
             finally { ConsoleScreen.Ended -= QuitWhenDone; }
-            void QuitWhenDone() => loop.Post(loop.Quit);
+            // End of input: stop once the work already queued is done and the screen is printed.
+            void QuitWhenDone()
+            {
+                Action once = null;
+                once = () => { loop.Idle -= once; loop.Quit(); };
+                loop.Idle += once;
+            }
         }
 
         /// <summary>Starts the app on a main-loop thread of its own and returns that loop (tests).</summary>

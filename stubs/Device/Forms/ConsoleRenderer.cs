@@ -2,7 +2,6 @@
 // on the console (title, label texts, numbered items a finger can use) whenever the main loop goes
 // idle and the page looks different, and console commands raise what a touch would raise.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -58,6 +57,7 @@ namespace DeviceHost
 
         static void Refresh()
         {
+            if (ConsoleScreen.HasOpenQuestion) return; // a dialog covers the page until it is answered
             try
             {
                 var text = Build();
@@ -204,9 +204,14 @@ namespace DeviceHost
                         WalkList(lv, enabled);
                         return;
                 }
-                var children = ((IElementController)el).LogicalChildren;
-                if (el is Grid g) MatchCells(g, children.OfType<View>().ToList());
-                foreach (var c in children.ToList()) Walk(c, enabled);
+                var children = ((IElementController)el).LogicalChildren.ToList();
+                if (el is Grid g)
+                {
+                    // A grid reads as it shows: by row, then by column.
+                    MatchCells(g, children.OfType<View>().ToList());
+                    children = children.OrderBy(c => Grid.GetRow(c)).ThenBy(c => Grid.GetColumn(c)).ToList();
+                }
+                foreach (var c in children) Walk(c, enabled);
             }
 
             // A view with a tap and no text of its own (a BoxView over a tile) is named by the
@@ -307,8 +312,10 @@ namespace DeviceHost
                     st.Source = w.Source;
                     st.SourceUrl = urlSource?.Url;
                     st.Generation++;
-                    st.Html = (w.Source as HtmlWebViewSource)?.Html; st.Url = (w.Source as HtmlWebViewSource)?.BaseUrl; st.Error = null; st.Loading = false;
-                    if (urlSource != null) Device.BeginInvokeOnMainThread(() => Navigate(w, st, urlSource.Url, true));
+                    st.Html = (w.Source as HtmlWebViewSource)?.Html; st.Url = urlSource?.Url ?? (w.Source as HtmlWebViewSource)?.BaseUrl;
+                    st.Error = null; st.Loading = urlSource != null;
+                    var generation = st.Generation;
+                    if (urlSource != null) Device.BeginInvokeOnMainThread(() => { if (generation == st.Generation) Navigate(w, st, urlSource.Url, true); });
                 }
                 var title = st.Html == null ? null : Regex.Match(st.Html, "<title[^>]*>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
                 Line("web: " + (title != null && title.Success ? Clean(WebUtility.HtmlDecode(title.Groups[1].Value), true) + " " : "") + (st.Url ?? (st.Html == null ? "(blank)" : ""))
@@ -319,7 +326,7 @@ namespace DeviceHost
                     var href = WebUtility.HtmlDecode(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
                     var url = Resolve(st.Url, href);
                     var text = Clean(WebUtility.HtmlDecode(Regex.Replace(m.Groups[4].Value, "<[^>]*>", " ")), true) ?? href;
-                    Add("link: " + text + " -> " + url, enabled, a => a == null && Do(() => Navigate(w, st, url, true)));
+                    Add("link: " + text + " -> " + url, enabled, a => a == null && Do(() => Navigate(w, st, url, false)));
                 }
             }
         }
@@ -331,13 +338,14 @@ namespace DeviceHost
         }
 
         // The web view's client: Navigating may cancel, then the page loads and Navigated follows.
-        static void Navigate(WebView w, WebState st, string url, bool raiseNavigating)
+        static void Navigate(WebView w, WebState st, string url, bool fromSource)
         {
-            if (raiseNavigating)
+            var args = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url);
+            ((IWebViewController)w).SendNavigating(args);
+            if (args.Cancel)
             {
-                var args = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url);
-                ((IWebViewController)w).SendNavigating(args);
-                if (args.Cancel) return;
+                if (fromSource) { st.Url = null; st.Loading = false; } // the view stays blank
+                return;
             }
             var generation = ++st.Generation;
             st.Url = url; st.Html = null; st.Error = null; st.Loading = true;
