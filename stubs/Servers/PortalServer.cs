@@ -52,10 +52,12 @@ namespace Servers
             var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port));
-            // The enrolment hub (in its own files) adds its services here, e.g. builder.Services.AddSignalR().
+            // The enrolment hub (in its own files) adds its services here: SignalR and its sessions.
+            Enrollment.AddServices(builder.Services, server);
             server._app = builder.Build();
             server._portal.Map(server._app, ServicePath);
-            // ... and maps its endpoint here, e.g. server._app.MapHub<EnrollHub>("/enroll"), issuing with server.Ca.
+            // ... and maps its endpoint here: the hub at /enroll and GET /enroll/new, issuing with server.Ca.
+            Enrollment.Map(server._app, server);
             server._app.StartAsync().GetAwaiter().GetResult();
 
             var address = server._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();

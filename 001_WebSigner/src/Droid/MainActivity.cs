@@ -32,6 +32,7 @@ namespace WebSigner.Droid
             Xamarin.CommunityToolkit.Helpers.XCT.Init();
             DependencyService.Register<IAppUtilsPlatformSpecific, AppUtilsAndroid>();
             DependencyService.Register<IZXingHelper, ZXingHelperAndroid>();
+            DependencyService.Register<Stores.IKeyChain, KeyChainAndroid>();
 
             LoadApplication(new App());
             HandleIntent(Intent);

@@ -125,6 +125,7 @@ namespace DeviceHost
             var r = new Walker { Sb = sb, Items = items };
             foreach (var t in Enumerable.Reverse(chain).SelectMany(p => p.ToolbarItems).Distinct())
                 r.Add("toolbar: " + (Clean(t.Text, true) ?? "(icon)"), t.IsEnabled, a => a == null && Do(((IMenuItemController)t).Activate));
+            if (NavigationPage.GetTitleView(page) is View titleView) r.Walk(titleView, true);
             r.Walk(page, true);
             _items = items;
             return sb.ToString().TrimEnd();
@@ -166,7 +167,7 @@ namespace DeviceHost
                     if (_taps.Add(tap))
                     {
                         var v = (View)el;
-                        var text = OwnText(v) ?? Labels(v, true) ?? (_cellText.TryGetValue(v, out var t) ? t : null) ?? ImageName(v) ?? v.GetType().Name;
+                        var text = OwnText(v) ?? Labels(v, true) ?? (_cellText.TryGetValue(v, out var t) ? t : null) ?? ImageName(v) ?? Glyph(v, tap) ?? v.GetType().Name;
                         Add("tap: " + text, enabled, a => a == null && Do(() => tap.SendTapped(v)));
                     }
                 }
@@ -233,6 +234,14 @@ namespace DeviceHost
                 Grid.GetColumn(a) < Grid.GetColumn(b) + Grid.GetColumnSpan(b) && Grid.GetColumn(b) < Grid.GetColumn(a) + Grid.GetColumnSpan(a);
 
             static string OwnText(View v) => v switch { Label l => Clean(LabelText(l), true), Button b => Clean(b.Text, true), _ => null };
+
+            // An icon-font button: its own glyph, or that of a label beside it with the same tap.
+            static string Glyph(View v, TapGestureRecognizer tap)
+            {
+                var l = v as Label ?? (v.Parent as Layout<View>)?.Children.OfType<Label>().FirstOrDefault(x => x.GestureRecognizers.Contains(tap));
+                var s = l?.Text ?? l?.FormattedText?.ToString();
+                return string.IsNullOrEmpty(s) ? null : "icon " + string.Join(" ", s.Select(c => ((int)c).ToString("x4")));
+            }
 
             static string ImageName(View v) => (v as Image)?.Source is FileImageSource f ? f.File : null;
 

@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using DeviceHost;
+using WebSigner;
+using WebSigner.Droid;
+using WebSigner.Screen;
+using Xamarin.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WebSigner.Tests
+{
+    /// <summary>
+    /// Starts the app as the Launcher does (MainActivity on the device's main loop) in a device
+    /// folder of its own, and drives it through the console screen.
+    /// </summary>
+    public sealed class AppHost : IDisposable
+    {
+        public MainLoop Loop { get; private set; }
+        public string DeviceDir { get; }
+        public StringWriter Output { get; } = new StringWriter();
+
+        public AppHost(string deviceDir = null)
+        {
+            DeviceDir = deviceDir ?? Path.Combine(Path.GetTempPath(), "websigner-test-" + Guid.NewGuid().ToString("N"));
+        }
+
+        public static AppHost Start(string link = null, string deviceDir = null) => new AppHost(deviceDir).Launch(link);
+
+        /// <summary>A new start of the app process on the same device.</summary>
+        public AppHost Launch(string link = null)
+        {
+            // A new process starts with the app's static state empty.
+            typeof(AppData).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            MultiDocsSignPage._instance = null;
+            Loop = AndroidHost.Start(() => new MainActivity(), link, null, TextWriter.Synchronized(Output), DeviceDir);
+            return this;
+        }
+
+        public string Screen => ConsoleRenderer.Render();
+
+        public Page Detail => Loop.Invoke(() => ((NavigationPage)App.MasterDetailPage.Detail).CurrentPage).Result;
+
+        public void Run(string command) => ConsoleRenderer.Run(command);
+
+        /// <summary>Types a line: the answer to the open question, else a screen command.</summary>
+        public void Type(string line) => Loop.Post(() => ConsoleScreen.Feed(line));
+
+        /// <summary>Waits until the condition holds on the main loop.</summary>
+        public void WaitUntil(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!Loop.Invoke(condition).Result)
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out; screen:\n" + Screen + "\noutput:\n" + Output);
+                Thread.Sleep(50);
+            }
+        }
+
+        public void WaitForScreen(string text, int timeoutMs = 10000) =>
+            WaitUntil(() => ConsoleRenderer.Render().Contains(text), timeoutMs);
+
+        public void WaitForOutput(string text, int timeoutMs = 10000) =>
+            WaitUntil(() => Output.ToString().Contains(text), timeoutMs);
+
+        /// <summary>The number of the screen item whose line holds the text.</summary>
+        public string Item(string text)
+        {
+            var line = Screen.Split('\n').First(l => l.StartsWith("[") && l.Contains(text));
+            return line.Substring(1, line.IndexOf(']') - 1);
+        }
+
+        public void Tap(string text) => Run(Item(text));
+
+        public void Dispose()
+        {
+            Loop.Quit();
+        }
+    }
+}
