@@ -7,6 +7,7 @@ using DeviceHost;
 using WebSigner;
 using WebSigner.Droid;
 using WebSigner.Screen;
+using WebSigner.Settings;
 using Xamarin.Forms;
 using Xunit;
 
@@ -34,16 +35,19 @@ namespace WebSigner.Tests
         /// <summary>A new start of the app process on the same device.</summary>
         public AppHost Launch(string link = null)
         {
-            // A new process starts with the app's static state empty.
-            typeof(AppData).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            MultiDocsSignPage._instance = null;
+            // A new process starts with the app's singletons (AppData, the menu, shared pages) empty.
+            foreach (var type in typeof(App).Assembly.GetTypes())
+                foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+                    if (type.IsClass && field.FieldType == type && !field.IsInitOnly && !field.IsLiteral) field.SetValue(null, null);
             Loop = AndroidHost.Start(() => new MainActivity(), link, null, TextWriter.Synchronized(Output), DeviceDir);
             return this;
         }
 
         public string Screen => ConsoleRenderer.Render();
 
-        public Page Detail => Loop.Invoke(() => ((NavigationPage)App.MasterDetailPage.Detail).CurrentPage).Result;
+        public Page Detail => OnLoop(() => ((NavigationPage)App.MasterDetailPage.Detail).CurrentPage);
+
+        T OnLoop<T>(Func<T> func) => Thread.CurrentThread == Loop.Thread ? func() : Loop.Invoke(func).Result;
 
         public void Run(string command) => ConsoleRenderer.Run(command);
 
@@ -54,7 +58,7 @@ namespace WebSigner.Tests
         public void WaitUntil(Func<bool> condition, int timeoutMs = 10000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!Loop.Invoke(condition).Result)
+            while (!OnLoop(condition))
             {
                 Assert.True(DateTime.UtcNow < end, "timed out; screen:\n" + Screen + "\noutput:\n" + Output);
                 Thread.Sleep(50);
@@ -74,7 +78,22 @@ namespace WebSigner.Tests
             return line.Substring(1, line.IndexOf(']') - 1);
         }
 
-        public void Tap(string text) => Run(Item(text));
+        /// <summary>Taps the item with the text once it is on the screen and enabled.</summary>
+        public void Tap(string text)
+        {
+            WaitUntil(() => ConsoleRenderer.Render().Split('\n').Any(l => l.StartsWith("[") && l.Contains(text) && !l.EndsWith("(disabled)")));
+            Run(Item(text));
+        }
+
+        /// <summary>Waits for the next question on the console (a dialog, a picker) and answers it.</summary>
+        public void Answer(string line)
+        {
+            WaitUntil(() => ConsoleScreen.HasOpenQuestion);
+            Type(line);
+            WaitUntil(() => true);
+        }
+
+        public ISettings Settings => AppData.GetInstance().Settings;
 
         public void Dispose()
         {

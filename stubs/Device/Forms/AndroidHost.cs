@@ -47,6 +47,7 @@ namespace DeviceHost
 
         static void Prepare(TextWriter output, string deviceDir)
         {
+            ConsoleScreen.Reset();
             if (deviceDir != null) DeviceFolder.Use(deviceDir);
             else DeviceFolder.Use(DeviceFolder.Root);
             if (output != null) ConsoleScreen.Out = output;

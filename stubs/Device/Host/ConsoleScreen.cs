@@ -54,6 +54,19 @@ namespace DeviceHost
             else CommandHandler?.Invoke(line);
         }
 
+        /// <summary>A new start of the device: no question is open and input is not ended.</summary>
+        public static void Reset()
+        {
+            List<TaskCompletionSource<string>> open;
+            lock (Lock)
+            {
+                InputEnded = false;
+                open = new List<TaskCompletionSource<string>>(Questions);
+                Questions.Clear();
+            }
+            foreach (var q in open) q.TrySetResult(null);
+        }
+
         public static void EndInput()
         {
             List<TaskCompletionSource<string>> open;

@@ -1,0 +1,193 @@
+using System;
+using System.IO;
+using System.Linq;
+using DeviceHost;
+using WebSigner.Screen;
+using WebSigner.Settings;
+using WebSignerResources;
+using Xunit;
+
+namespace WebSigner.Tests
+{
+    public class Pkcs12StoreTests
+    {
+        const string Password = "secret123";
+
+        /// <summary>Settings → signing method PKCS#12 → its settings page.</summary>
+        static void ChoosePkcs12(AppHost app)
+        {
+            app.Run("menu");
+            app.Tap(LocalizationResources.LabelSettings);
+            app.WaitForScreen(LocalizationResources.StorePkcs12);
+            app.Run(app.Item("picker \"" + LocalizationResources.SettingsSignignMethodTitle) + " 2");
+            app.Answer("");
+            app.WaitUntil(() => app.Detail is SettingsPageP12);
+        }
+
+        static void OpenFileList(AppHost app)
+        {
+            app.Tap(LocalizationResources.SettingsPkcs12SelectFile);
+            app.WaitForScreen(LocalizationResources.BtnImport);
+        }
+
+        static string Import(AppHost app, string p12)
+        {
+            OpenFileList(app);
+            app.Tap(LocalizationResources.BtnImport);
+            app.Answer(p12);
+            app.WaitForScreen("item: " + Path.GetFileName(p12));
+            return Path.Combine(DeviceFolder.Files, Path.GetFileName(p12));
+        }
+
+        static void SelectFile(AppHost app, string name)
+        {
+            app.Tap("item: " + name);
+            app.Tap("tap: " + LocalizationResources.BtnOK);
+            app.WaitUntil(() => app.Settings.P12FilePath == Path.Combine(DeviceFolder.Files, name));
+        }
+
+        static AppHost StartWithImportedFile(string commonName = "Jana Testova", DateTime? notAfter = null)
+        {
+            var app = AppHost.Start();
+            var p12 = Path.Combine(app.DeviceDir, "outside", "jana.p12");
+            Certs.MakeP12(p12, Password, commonName, notAfter: notAfter, notBefore: notAfter?.AddYears(-1));
+            ChoosePkcs12(app);
+            Import(app, p12);
+            SelectFile(app, "jana.p12");
+            return app;
+        }
+
+        static void SelectCertificate(AppHost app, string password)
+        {
+            app.Tap(LocalizationResources.SettingsSelectCertificate);
+            app.Answer(password);
+        }
+
+        [Fact]
+        public void ChoosingPkcs12AsksForItsSettingsAndIsStored()
+        {
+            using var app = AppHost.Start();
+            ChoosePkcs12(app);
+            Assert.Equal(CertificateStore.Pkcs12, app.Settings.Store);
+            Assert.Contains(LocalizationResources.ErrorStoreSettingsMissing, app.Output.ToString());
+        }
+
+        [Fact]
+        public void ImportCopiesTheFileAndCancelImportsNothing()
+        {
+            using var app = AppHost.Start();
+            var p12 = Path.Combine(app.DeviceDir, "outside", "jana.p12");
+            Certs.MakeP12(p12, Password, "Jana Testova");
+            ChoosePkcs12(app);
+            var imported = Import(app, p12);
+            Assert.Equal(File.ReadAllBytes(p12), File.ReadAllBytes(imported));
+
+            app.Tap(LocalizationResources.BtnImport);
+            app.Answer("");
+            Assert.Single(Directory.GetFiles(DeviceFolder.Files, "*.p12"));
+        }
+
+        [Fact]
+        public void SelectingAFileKeepsItsHashAndItsOwnLockoutRecord()
+        {
+            using var app = StartWithImportedFile();
+            var path = Path.Combine(DeviceFolder.Files, "jana.p12");
+            Assert.Equal(path, app.Settings.P12FilePath);
+            Assert.Equal(AppUtils.ComputeHashOfFile(path), app.Settings.P12Hash);
+
+            app.Settings.P12FailedAttempts = 2;
+            var other = Path.Combine(app.DeviceDir, "outside", "other.p12");
+            Certs.MakeP12(other, Password, "Other");
+            Import(app, other);
+            SelectFile(app, "other.p12");
+            Assert.Equal(0, app.Settings.P12FailedAttempts);
+            OpenFileList(app);
+            SelectFile(app, "jana.p12");
+            Assert.Equal(2, app.Settings.P12FailedAttempts);
+        }
+
+        [Fact]
+        public void DeletingTheCurrentFileResetsTheStoreSettings()
+        {
+            using var app = StartWithImportedFile();
+            app.Tap(LocalizationResources.SettingsPkcs12SelectFile);
+            app.Tap("item: jana.p12");
+            app.Tap("tap: " + LocalizationResources.BtnDelete);
+            app.Answer("y");
+            app.WaitUntil(() => app.Settings.P12FilePath == null);
+            Assert.False(File.Exists(Path.Combine(DeviceFolder.Files, "jana.p12")));
+            Assert.Null(app.Settings.P12FilePath);
+            Assert.Null(app.Settings.P12Hash);
+            Assert.False(app.Settings.P12UseLastStoredCertificate);
+        }
+
+        [Fact]
+        public void SelectingACertificateStoresItAndShowsItsDetails()
+        {
+            using var app = StartWithImportedFile();
+            SelectCertificate(app, Password);
+            app.WaitForScreen("item: Jana Testova");
+            app.Tap("item: Jana Testova");
+            app.Tap("tap: " + LocalizationResources.CertificateListDialogButton);
+            app.WaitUntil(() => app.Settings.P12CertificateDescription == "Jana Testova");
+            Assert.True(app.Settings.P12UseLastStoredCertificate);
+            var cert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(app.Settings.P12LastUsedCertificate);
+
+            app.Tap(LocalizationResources.CertFormDetail);
+            app.WaitUntil(() => app.Detail is CertificateDetailPage);
+            var details = app.Screen;
+            Assert.Contains(cert.SerialNumber.ToString(16).ToUpperInvariant(), details);
+            Assert.Contains(BitConverter.ToString(System.Security.Cryptography.SHA1.HashData(cert.GetEncoded())).Replace("-", ""),
+                details.Replace(" ", "").Replace(":", "").ToUpperInvariant());
+        }
+
+        [Fact]
+        public void AnExpiredCertificateIsRefused()
+        {
+            using var app = StartWithImportedFile(notAfter: DateTime.UtcNow.AddDays(-1));
+            SelectCertificate(app, Password);
+            app.WaitForScreen("item: Jana Testova");
+            app.Tap("item: Jana Testova");
+            app.Tap("tap: " + LocalizationResources.CertificateListDialogButton);
+            app.Answer("");
+            Assert.Contains(LocalizationResources.CertificateListInvalidMessage, app.Output.ToString());
+            Assert.Null(app.Settings.P12LastUsedCertificate);
+        }
+
+        [Fact]
+        public void AWrongPasswordCountsAFailedAttempt()
+        {
+            using var app = StartWithImportedFile();
+            SelectCertificate(app, "wrong");
+            app.Answer("");
+            Assert.Equal(1, app.Settings.P12FailedAttempts);
+            Assert.Contains(AppUtils.PasswordLockoutMessage(1), app.Output.ToString());
+        }
+
+        [Fact]
+        public void ChangePasswordResavesTheFileAndAWrongCurrentPasswordKeepsIt()
+        {
+            using var app = StartWithImportedFile();
+            var path = app.Settings.P12FilePath;
+            var before = File.ReadAllBytes(path);
+            app.Tap(LocalizationResources.SettingsPkcs12ChangePasswordBtn);
+            app.WaitUntil(() => app.Detail is ChangePasswordPage);
+            var entries = app.Screen.Split('\n').Where(l => l.Contains("password \"")).Select(l => l.Substring(1, l.IndexOf(']') - 1)).ToList();
+            app.Run(entries[0] + " wrong");
+            app.Run(entries[1] + " newsecret1");
+            app.Run(entries[2] + " newsecret1");
+            app.Tap("tap: " + LocalizationResources.BtnSubmit);
+            app.Answer("");
+            Assert.Equal(before, File.ReadAllBytes(path));
+            Assert.Equal(1, app.Settings.P12FailedAttempts);
+
+            app.Run(entries[0] + " " + Password);
+            app.Tap("tap: " + LocalizationResources.BtnSubmit);
+            app.Answer("");
+            app.WaitUntil(() => app.Detail is SettingsPageP12);
+            var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+            using (var stream = File.OpenRead(path)) store.Load(stream, "newsecret1".ToCharArray());
+            Assert.Equal(0, app.Settings.P12FailedAttempts);
+        }
+    }
+}
