@@ -189,5 +189,78 @@ namespace WebSigner.Tests
             using (var stream = File.OpenRead(path)) store.Load(stream, "newsecret1".ToCharArray());
             Assert.Equal(0, app.Settings.P12FailedAttempts);
         }
+   
+        [Fact]
+        public void LockoutBlocksThePasswordForATimeAfterTheFreeAttempts()
+        {
+            var now = DateTime.UtcNow.Ticks;
+            AppUtils.CheckPasswordLockout(2, now);
+            Assert.Throws<Exceptions.PasswordBlockedException>(() => AppUtils.CheckPasswordLockout(3, now));
+            AppUtils.CheckPasswordLockout(3, DateTime.UtcNow.AddMinutes(-2).Ticks);
+            Assert.Throws<Exceptions.PasswordBlockedException>(() => AppUtils.CheckPasswordLockout(4, DateTime.UtcNow.AddMinutes(-1.5).Ticks));
+            Assert.Equal(LocalizationResources.ErrorWrongPassword, AppUtils.PasswordLockoutMessage(2));
+            Assert.Contains(LocalizationResources.ErrorPinBlocked, AppUtils.PasswordLockoutMessage(3));
+        }
+
+        [Fact]
+        public void ABlockedPasswordIsNotAskedFor()
+        {
+            using var app = StartWithImportedFile();
+            app.Settings.P12FailedAttempts = 3;
+            app.Settings.P12LastFailedAttemptInTicks = DateTime.UtcNow.Ticks;
+            app.Tap(LocalizationResources.SettingsSelectCertificate);
+            app.Answer("");
+            Assert.Contains(LocalizationResources.ErrorPinBlocked, app.Output.ToString());
+            Assert.DoesNotContain(LocalizationResources.PasswordDialogLabel, app.Output.ToString());
+        }
+
+        static void TurnOnBiometrics(AppHost app)
+        {
+            app.Tap("switch: off");
+            app.Answer("y");
+            app.Answer(Password);
+            app.Answer("r");
+            app.Answer("");
+            app.WaitUntil(() => app.Settings.P12UseBiometrics);
+        }
+
+        [Fact]
+        public void AFingerUnlocksTheSecuredPassword()
+        {
+            using var app = StartWithImportedFile();
+            DeviceFolder.SetSetting("Biometrics", "Enrolled");
+            app.Run("back");
+            app.Tap(LocalizationResources.SettingsStoreBtn);
+            TurnOnBiometrics(app);
+            Assert.True(app.Settings.P12BiometricsInfos.ContainsKey(app.Settings.P12Hash));
+
+            var before = app.Output.ToString().Length;
+            SelectCertificate(app, "r");
+            app.WaitForScreen("item: Jana Testova");
+            Assert.DoesNotContain(LocalizationResources.PasswordDialogLabel, app.Output.ToString().Substring(before));
+        }
+
+        [Fact]
+        public void ANewFingerInvalidatesTheKeyAndTurnsBiometricsOff()
+        {
+            using var app = StartWithImportedFile();
+            DeviceFolder.SetSetting("Biometrics", "Enrolled");
+            app.Run("back");
+            app.Tap(LocalizationResources.SettingsStoreBtn);
+            TurnOnBiometrics(app);
+            DeviceFolder.SetSetting("BiometricEnrollmentChanged", "true");
+
+            app.Tap(LocalizationResources.SettingsSelectCertificate);
+            app.Answer("");
+            Assert.Contains(LocalizationResources.BiometricsKeyInvalidated, app.Output.ToString());
+            Assert.False(app.Settings.P12UseBiometrics);
+        }
+
+        [Fact]
+        public void WithoutAFingerBiometricsCannotBeTurnedOn()
+        {
+            using var app = StartWithImportedFile();
+            Assert.Contains("switch: off (disabled)", app.Screen);
+        }
     }
 }
