@@ -36,6 +36,12 @@ namespace WebSigner
                 Detail = CustomNavigationPage.GetInstance(new HomeScreen())
             };
             MainPage = MasterDetailPage;
+
+            // What's new is shown once after each update (NewsPage's OK stores the version).
+            if (settings.LastAppVersion != AppVersion)
+            {
+                MasterDetailPage.Detail.Navigation.PushModalAsync(new NewsPage());
+            }
         }
 
         /// <summary>

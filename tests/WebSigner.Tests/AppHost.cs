@@ -40,6 +40,12 @@ namespace WebSigner.Tests
                 foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
                     if (type.IsClass && field.FieldType == type && !field.IsInitOnly && !field.IsLiteral) field.SetValue(null, null);
             Loop = AndroidHost.Start(() => new MainActivity(), link, null, TextWriter.Synchronized(Output), DeviceDir);
+            if (Loop.Invoke(() => App.MasterDetailPage.Detail.Navigation.ModalStack.FirstOrDefault() is NewsPage).Result)
+            {
+                // What's new, shown at the first start.
+                Tap(WebSignerResources.LocalizationResources.BtnOK);
+                WaitUntil(() => App.MasterDetailPage.Detail.Navigation.ModalStack.Count == 0);
+            }
             return this;
         }
 
