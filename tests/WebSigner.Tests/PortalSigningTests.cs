@@ -47,11 +47,11 @@ namespace WebSigner.Tests
         string Link(string operation, string extra = "") => _portal.Server.Find(operation).Link + extra;
 
         /// <summary>A device whose signing store is a PKCS#12 file with a chosen certificate; started with the link.</summary>
-        static AppHost StartSigner(string link)
+        static AppHost StartSigner(string link, bool ec = false)
         {
             var app = AppHost.Start();
             var path = Path.Combine(DeviceFolder.Files, "signer.p12");
-            Certs.MakeP12(path, Password, "Jana Testova");
+            Certs.MakeP12(path, Password, "Jana Testova", ec: ec);
             app.Settings.Store = CertificateStore.Pkcs12;
             app.Settings.P12FilePath = path;
             app.Settings.P12CertificateAlias = "Jana Testova";
@@ -109,9 +109,10 @@ namespace WebSigner.Tests
             app.WaitUntil(() => app.Detail is SuccessPageInternal || app.Detail is SuccessPage);
             Assert.Contains("p2-single: MobileSignInit", _portal.ServerLog.ToString());
             Assert.Contains("p2-single: MobileSignFinished", _portal.ServerLog.ToString());
-            using var browser = StartSigner(Link("p1-contract"));
+            using var browser = StartSigner(Link("p1-contract"), ec: true);
             Sign(browser);
             browser.WaitUntil(() => browser.Detail is SuccessPage);
+            Assert.StartsWith("valid signature by CN=Jana Testova", _portal.Result("p1-contract", "contract"));
         }
 
         [Fact]
