@@ -48,6 +48,8 @@ namespace DeviceHost
         static void Prepare(TextWriter output, string deviceDir)
         {
             ConsoleScreen.Reset();
+            // A new process starts in the system's language, whatever an app set before.
+            System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = null;
             if (deviceDir != null) DeviceFolder.Use(deviceDir);
             else DeviceFolder.Use(DeviceFolder.Root);
             if (output != null) ConsoleScreen.Out = output;

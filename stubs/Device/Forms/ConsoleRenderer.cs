@@ -22,7 +22,7 @@ namespace DeviceHost
         const string Help = "commands: N (tap item N), N text (type into entry N), N k (pick item k of picker N), menu, back, quit";
 
         sealed class Item { public Func<string, bool> Use; public bool Enabled; }
-        sealed class WebState { public WebViewSource Source; public string SourceUrl, Url, Html, Error; public bool Loading; public int Generation; }
+        sealed class WebState { public WebViewSource Source; public string SourceUrl, SourceHtml, Url, Html, Error; public bool Loading; public int Generation; }
 
         static Application _app;
         static MainLoop _loop;
@@ -316,10 +316,12 @@ namespace DeviceHost
             {
                 var st = Webs.GetValue(w, _ => new WebState());
                 var urlSource = w.Source as UrlWebViewSource;
-                if (!ReferenceEquals(st.Source, w.Source) || st.SourceUrl != urlSource?.Url)
+                var htmlSource = w.Source as HtmlWebViewSource;
+                if (!ReferenceEquals(st.Source, w.Source) || st.SourceUrl != urlSource?.Url || st.SourceHtml != htmlSource?.Html)
                 {
                     st.Source = w.Source;
                     st.SourceUrl = urlSource?.Url;
+                    st.SourceHtml = htmlSource?.Html;
                     st.Generation++;
                     st.Html = (w.Source as HtmlWebViewSource)?.Html; st.Url = urlSource?.Url ?? (w.Source as HtmlWebViewSource)?.BaseUrl;
                     st.Error = null; st.Loading = urlSource != null;
@@ -330,6 +332,8 @@ namespace DeviceHost
                 Line("web: " + (title != null && title.Success ? Clean(WebUtility.HtmlDecode(title.Groups[1].Value), true) + " " : "") + (st.Url ?? (st.Html == null ? "(blank)" : ""))
                     + (st.Loading ? " (loading)" : st.Error != null ? " (failed: " + st.Error + ")" : ""));
                 if (st.Html == null || st.Loading) return;
+                // The app's own HTML is shown with its text; a loaded page with its title and links.
+                if (st.Html == st.SourceHtml) Line(Clean(HtmlText(st.Html), false));
                 foreach (Match m in Regex.Matches(st.Html, @"<a\b[^>]*?\bhref\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s>]+))[^>]*>(.*?)</a>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
                 {
                     var href = WebUtility.HtmlDecode(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
@@ -338,6 +342,14 @@ namespace DeviceHost
                     Add("link: " + text + " -> " + url, enabled, a => a == null && Do(() => Navigate(w, st, url, false)));
                 }
             }
+        }
+
+        /// <summary>The text a reader sees on an HTML page: no head, styles or scripts; line breaks kept.</summary>
+        static string HtmlText(string html)
+        {
+            var body = Regex.Replace(html, @"<(head|style|script)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            body = Regex.Replace(body, @"<(br|/p|/li|/h\d|/div|/tr)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            return WebUtility.HtmlDecode(Regex.Replace(body, "<[^>]*>", " "));
         }
 
         static string Resolve(string baseUrl, string href)
