@@ -45,11 +45,12 @@ namespace WebSigner
         }
 
         /// <summary>
-        /// Sets the language of the resources and of the app, and refreshes the menu texts.
+        /// Sets the language of the resources and of the app, and refreshes the menu texts. The app
+        /// speaks English and Slovak: any other code gives English.
         /// </summary>
         public static void SetCulture(string language)
         {
-            var culture = new CultureInfo(language);
+            var culture = new CultureInfo(language == "sk" ? "sk" : LangEn);
             LocalizationResources.Culture = culture;
             CultureInfo.CurrentUICulture = culture;
             CultureInfo.DefaultThreadCurrentUICulture = culture;

@@ -51,7 +51,25 @@ namespace WebSigner
         public string CurrentPortalUrl { get; set; }
         public string InitializationErrorMessage { get; set; }
         public bool OpenKeypointGridSettings { get; set; }
-        public bool DevMode { get; set; }
+
+        private bool _devMode;
+
+        /// <summary>
+        /// Turned on by five taps on the About page's version; set again while on (the next tap),
+        /// it opens the debug log over the About page.
+        /// </summary>
+        public bool DevMode
+        {
+            get => _devMode;
+            set
+            {
+                if (value && _devMode)
+                {
+                    App.MasterDetailPage.Detail.Navigation.PushModalAsync(new DebugPage());
+                }
+                _devMode = value;
+            }
+        }
 
         public bool InputParamsAreSet()
         {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using NLog;
 using NLog.Config;
+using NLog.Layouts;
 using NLog.Targets;
 
 namespace WebSigner
@@ -15,21 +16,19 @@ namespace WebSigner
         private static readonly NLog.Logger _log;
 
         /// <summary>
-        /// Full path of the log file.
+        /// Full path of the log file, in the personal folder as it is at each write.
         /// </summary>
-        public static string LogFilePath { get; }
+        public static string LogFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "websigner.log");
 
         /// <summary>
-        /// Configures NLog on first use, so the personal folder must be set up before the first
-        /// log call. The configuration is NLog's global one, so NLog.Extensions.Logging users
-        /// (SignalR) write to the same file.
+        /// Configures NLog on first use. The configuration is NLog's global one, so
+        /// NLog.Extensions.Logging users (SignalR) write to the same file.
         /// </summary>
         static Logger()
         {
-            LogFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "websigner.log");
             var fileTarget = new FileTarget("websignerFile")
             {
-                FileName = LogFilePath,
+                FileName = Layout.FromMethod(e => LogFilePath),
                 Layout = "${longdate} ${level:uppercase=true} ${message}${onexception:inner= ${exception:format=tostring}}",
                 // Reopened for each write, so a deleted log file is created again.
                 KeepFileOpen = false

@@ -8,7 +8,7 @@ using Xamarin.Forms;
 namespace WebSigner.Screen
 {
     /// <summary>
-    /// Shows the "websigner.log" file in the common application data folder as HTML and allows it
+    /// Shows the Logger's "websigner.log" file (in the personal folder) as HTML and allows it
     /// to be deleted.
     /// </summary>
     public class DebugPage : DefaultContentPage
@@ -40,7 +40,7 @@ namespace WebSigner.Screen
                     // Only an exact file named "websigner.log" in the top folder matches. Rolled
                     // or archived logs are not deleted.
                     foreach (var file in Directory.GetFiles(
-                                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                     Path.GetDirectoryName(Logger.LogFilePath),
                                      "websigner.log", SearchOption.TopDirectoryOnly).ToList())
                         File.Delete(file);
 
@@ -115,7 +115,7 @@ namespace WebSigner.Screen
                 "<html><body style=\"margin: 0; padding: 0; background-color:#EEEEEE;\">";
 
             foreach (var file in Directory.GetFiles(
-                             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                             Path.GetDirectoryName(Logger.LogFilePath),
                              "websigner.log", SearchOption.TopDirectoryOnly).ToList())
             {
                 var logLines = File.ReadAllText(file);
