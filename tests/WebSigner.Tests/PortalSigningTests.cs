@@ -59,8 +59,10 @@ namespace WebSigner.Tests
             return link == null ? app : app.Launch(link);
         }
 
-        static void Sign(AppHost app)
+        /// <summary>Signs once the page has loaded (a document's page, or the list's count).</summary>
+        static void Sign(AppHost app, string loaded = "Page: ")
         {
+            app.WaitForScreen(loaded);
             app.Tap("tap: " + LocalizationResources.SignButton);
             app.Answer(Password);
         }
@@ -105,7 +107,7 @@ namespace WebSigner.Tests
         {
             using var app = StartSigner(Link("p2-single", "&initializeSigningViaMobile=true&returnUrl=%2Fdone"));
             app.WaitUntil(() => app.Detail is MultiDocsSignPage);
-            Sign(app);
+            Sign(app, "(2)");
             app.WaitUntil(() => app.Detail is SuccessPageInternal || app.Detail is SuccessPage);
             Assert.Contains("p2-single: MobileSignInit", _portal.ServerLog.ToString());
             Assert.Contains("p2-single: MobileSignFinished", _portal.ServerLog.ToString());
@@ -165,7 +167,7 @@ namespace WebSigner.Tests
             app.WaitForScreen("Page: 1/2");
             app.Run("back");
             app.WaitUntil(() => app.Detail is MultiDocsSignPage);
-            Sign(app);
+            Sign(app, "(2)");
             app.WaitUntil(() => app.Detail is SuccessPage || app.Detail is SuccessPageInternal);
             Assert.StartsWith("valid signature", _portal.Result("p2-batch", "contract"));
             Assert.StartsWith("valid signature", _portal.Result("p2-batch", "annex"));

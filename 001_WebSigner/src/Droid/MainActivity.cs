@@ -29,7 +29,6 @@ namespace WebSigner.Droid
             base.OnCreate(savedInstanceState);
 
             Forms.Init(this, savedInstanceState);
-            Xamarin.CommunityToolkit.Helpers.XCT.Init();
             DependencyService.Register<IAppUtilsPlatformSpecific, AppUtilsAndroid>();
             DependencyService.Register<IZXingHelper, ZXingHelperAndroid>();
             DependencyService.Register<Stores.IKeyChain, KeyChainAndroid>();
