@@ -35,6 +35,9 @@ namespace WebSigner.Tests
         /// <summary>A new start of the app process on the same device.</summary>
         public AppHost Launch(string link = null)
         {
+            // The last app's late callbacks (a closed connection, say) still land on its stopped
+            // loop, not on this one.
+            Thread.Sleep(250);
             // A new process starts with the app's singletons (AppData, the menu, shared pages) empty.
             foreach (var type in typeof(App).Assembly.GetTypes())
                 foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
