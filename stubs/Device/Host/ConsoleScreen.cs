@@ -25,6 +25,7 @@ namespace DeviceHost
         public static void Print(string text)
         {
             lock (Lock) Out.WriteLine(text);
+            Interlocked.Increment(ref _shown);
         }
 
         /// <summary>Shows a question and returns the next line typed, or null at end of input.</summary>
@@ -34,6 +35,7 @@ namespace DeviceHost
             lock (Lock)
             {
                 Out.WriteLine("? " + question);
+                Interlocked.Increment(ref _shown);
                 if (InputEnded) tcs.SetResult(null);
                 else Questions.Enqueue(tcs);
             }
@@ -80,6 +82,27 @@ namespace DeviceHost
             Ended?.Invoke();
         }
 
+        static long _shown; // lines shown so far
+
+        /// <summary>
+        /// Waits, as a person would, for the answer to a line before typing the next one: until
+        /// a question is open, or the screen has shown something and then stayed still for a
+        /// moment (at most a few seconds).
+        /// </summary>
+        static void Settle(MainLoop loop)
+        {
+            var before = Interlocked.Read(ref _shown);
+            var last = before;
+            var until = DateTime.UtcNow.AddSeconds(3);
+            for (var still = 0; still < 3 && !HasOpenQuestion && loop.IsRunning && DateTime.UtcNow < until;)
+            {
+                Thread.Sleep(100);
+                var now = Interlocked.Read(ref _shown);
+                still = now != before && now == last && loop.Pending == 0 ? still + 1 : 0;
+                last = now;
+            }
+        }
+
         /// <summary>Reads the input on a thread of its own and hands each line to the main loop.</summary>
         public static void StartInput(TextReader reader, MainLoop loop)
         {
@@ -90,7 +113,10 @@ namespace DeviceHost
                 while ((line = reader.ReadLine()) != null)
                 {
                     var l = line;
-                    loop.Post(() => Feed(l));
+                    var fed = new ManualResetEventSlim();
+                    loop.Post(() => { try { Feed(l); } finally { fed.Set(); } });
+                    fed.Wait();
+                    Settle(loop);
                 }
                 loop.Post(EndInput);
             }) { IsBackground = true, Name = "console-input" }.Start();

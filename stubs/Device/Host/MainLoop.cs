@@ -22,6 +22,9 @@ namespace DeviceHost
 
         public bool IsRunning => Thread != null && !_queue.IsAddingCompleted;
 
+        /// <summary>Work posted and not yet run.</summary>
+        public int Pending => _queue.Count;
+
         public void Post(Action action)
         {
             if (!_queue.IsAddingCompleted)
