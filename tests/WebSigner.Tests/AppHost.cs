@@ -23,7 +23,16 @@ namespace WebSigner.Tests
     {
         public MainLoop Loop { get; private set; }
         public string DeviceDir { get; }
-        public StringWriter Output { get; } = new StringWriter();
+        /// <summary>All the console showed, written by the app's threads and read by the test's.</summary>
+        public StringWriter Output { get; } = new SharedWriter();
+
+        sealed class SharedWriter : StringWriter
+        {
+            public override void Write(char value) { lock (this) base.Write(value); }
+            public override void Write(char[] buffer, int index, int count) { lock (this) base.Write(buffer, index, count); }
+            public override void Write(string value) { lock (this) base.Write(value); }
+            public override string ToString() { lock (this) return base.ToString(); }
+        }
 
         public AppHost(string deviceDir = null)
         {
@@ -42,7 +51,7 @@ namespace WebSigner.Tests
             foreach (var type in typeof(App).Assembly.GetTypes())
                 foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
                     if (type.IsClass && field.FieldType == type && !field.IsInitOnly && !field.IsLiteral) field.SetValue(null, null);
-            Loop = AndroidHost.Start(() => new MainActivity(), link, null, TextWriter.Synchronized(Output), DeviceDir);
+            Loop = AndroidHost.Start(() => new MainActivity(), link, null, Output, DeviceDir);
             if (Loop.Invoke(() => App.MasterDetailPage.Detail.Navigation.ModalStack.FirstOrDefault() is NewsPage).Result)
             {
                 // What's new, shown at the first start.
@@ -69,7 +78,7 @@ namespace WebSigner.Tests
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!OnLoop(condition))
             {
-                Assert.True(DateTime.UtcNow < end, "timed out; screen:\n" + Screen + "\noutput:\n" + Output);
+                if (DateTime.UtcNow > end) Assert.Fail("timed out; screen:\n" + Screen + "\noutput:\n" + Output);
                 Thread.Sleep(50);
             }
         }

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using DeviceHost;
 using StbImageSharp;
@@ -78,10 +79,13 @@ namespace ZXing.Net.Mobile.Forms
             // constructor sets IsScanning before it subscribes to OnScanResult).
             var loop = MainLoop.Current;
             if (loop == null || !loop.IsRunning) { Camera(session); return; }
+            // Should the loop not go idle soon (work keeps coming), the camera opens anyway.
+            var opened = 0;
             Action open = null;
-            open = () => { loop.Idle -= open; Camera(session); };
+            open = () => { loop.Idle -= open; if (Interlocked.Exchange(ref opened, 1) == 0) Camera(session); };
             loop.Idle += open;
             loop.Post(() => { });
+            Task.Delay(500).ContinueWith(_ => loop.Post(open));
         }
 
         bool Current(int session) { lock (_lock) return _running && _session == session; }
