@@ -19,9 +19,6 @@ using Microsoft.Extensions.Logging;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.X509;
-using StbImageWriteSharp;
-using ZXing;
-using ZXing.QrCode;
 
 namespace Servers
 {
@@ -105,7 +102,7 @@ namespace Servers
             var session = new EnrollSession { Owner = this };
             session.Payload = $"{{\"v\":1,\"h\":\"{HubUrl}\",\"s\":\"{session.Id}\"}}";
             session.QrPath = Path.GetFullPath(Path.Combine(_server.OutDir, "enroll-" + session.Id + ".png"));
-            WriteQr(session.Payload, session.QrPath);
+            QrPicture.Write(session.Payload, session.QrPath);
             _sessions[session.Id] = session;
             Console.WriteLine($"Enrolment session {session.Id} (QR: {session.QrPath}):{Environment.NewLine}  {session.Payload}");
             return session;
@@ -200,18 +197,5 @@ namespace Servers
         }
 
         private static void Log(EnrollSession session, string text) => Console.WriteLine($"[enroll] {session.Id}: {text}");
-
-        private static void WriteQr(string text, string path)
-        {
-            var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 0, 0);
-            const int scale = 4;
-            int width = matrix.Width * scale, height = matrix.Height * scale;
-            var pixels = new byte[width * height];
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                    pixels[y * width + x] = matrix[x / scale, y / scale] ? (byte)0 : (byte)255;
-            using var stream = File.Create(path);
-            new ImageWriter().WritePng(pixels, width, height, ColorComponents.Grey, stream);
-        }
     }
 }

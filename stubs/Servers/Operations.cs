@@ -93,16 +93,26 @@ namespace Servers
         public void MakeLink(string serviceLink, string outDir)
         {
             Link = $"websigner://sign?protocol={Protocol}&serviceLink={Uri.EscapeDataString(serviceLink)}&operationId={Id}&sigType={SigType}";
-            QrPath = Path.GetFullPath(Path.Combine(outDir, Id + ".png"));
-            var matrix = new QRCodeWriter().encode(Link, BarcodeFormat.QR_CODE, 0, 0);
+            QrPath = QrPicture.Write(Link, Path.GetFullPath(Path.Combine(outDir, Id + ".png")));
+        }
+    }
+
+    /// <summary>A QR code as a PNG picture, for the camera stand-in.</summary>
+    public static class QrPicture
+    {
+        public static string Write(string text, string path)
+        {
+            var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 0, 0);
             const int scale = 4;
             int width = matrix.Width * scale, height = matrix.Height * scale;
             var pixels = new byte[width * height];
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                     pixels[y * width + x] = matrix[x / scale, y / scale] ? (byte)0 : (byte)255;
-            using var stream = File.Create(QrPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using var stream = File.Create(path);
             new ImageWriter().WritePng(pixels, width, height, ColorComponents.Grey, stream);
+            return path;
         }
     }
 }

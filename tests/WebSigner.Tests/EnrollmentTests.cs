@@ -85,7 +85,7 @@ namespace WebSigner.Tests
         public void AnErrorOfTheHubShowsItsTextAndReturnsToTheIntroduction()
         {
             using var server = TestServers.Start();
-            var qr = TestServers.WriteQr($"{{\"v\":1,\"h\":\"{Enrollment.Of(server).HubUrl}\",\"s\":\"{Guid.NewGuid()}\"}}",
+            var qr = QrPicture.Write($"{{\"v\":1,\"h\":\"{Enrollment.Of(server).HubUrl}\",\"s\":\"{Guid.NewGuid()}\"}}",
                 Path.Combine(server.OutDir, "unknown.png"));
             using var app = AppHost.Start();
             Scan(app, qr);
@@ -125,7 +125,7 @@ namespace WebSigner.Tests
         {
             using var server = TestServers.Start();
             var session = Enrollment.OpenSession(server);
-            var v2 = TestServers.WriteQr(session.Payload.Replace("\"v\":1", "\"v\":2"), Path.Combine(server.OutDir, "v2.png"));
+            var v2 = QrPicture.Write(session.Payload.Replace("\"v\":1", "\"v\":2"), Path.Combine(server.OutDir, "v2.png"));
             using var app = AppHost.Start();
             Scan(app, v2);
             Assert.Contains(LocalizationResources.CertEnrollErrorWrongVersion, Alert(app));

@@ -113,24 +113,11 @@ namespace WebSigner.Tests
         public static PortalServer Start()
         {
             var dir = Path.Combine(Path.GetTempPath(), "websigner-portal-" + Guid.NewGuid().ToString("N"));
-            var doc = WriteQr("a one-page document", Path.Combine(dir, "doc.png"));
+            var doc = QrPicture.Write("a one-page document", Path.Combine(dir, "doc.png"));
             var server = PortalServer.Start(0, Path.Combine(dir, "out"), new[] { doc });
             Environment.SetEnvironmentVariable("WEBSIGNER_PORTAL_URL", server.PortalUrl);
             Environment.SetEnvironmentVariable("WEBSIGNER_TRUSTED_CA", server.CaPemPath);
             return server;
-        }
-
-        /// <summary>A QR code picture for the camera.</summary>
-        public static string WriteQr(string text, string path)
-        {
-            var matrix = new ZXing.QrCode.QRCodeWriter().encode(text, ZXing.BarcodeFormat.QR_CODE, 0, 0);
-            var pixels = new byte[16 * matrix.Width * matrix.Height];
-            for (int i = 0; i < pixels.Length; i++)
-                pixels[i] = matrix[i % (4 * matrix.Width) / 4, i / (4 * matrix.Width) / 4] ? (byte)0 : (byte)255;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using var stream = File.Create(path);
-            new StbImageWriteSharp.ImageWriter().WritePng(pixels, 4 * matrix.Width, 4 * matrix.Height, StbImageWriteSharp.ColorComponents.Grey, stream);
-            return path;
         }
 
         /// <summary>Home → Sign with QR code → the camera reads the first operation's QR → Sign (→ the password).

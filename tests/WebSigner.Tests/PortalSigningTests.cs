@@ -76,12 +76,7 @@ namespace WebSigner.Tests
             app.Answer(_portal.Server.Find("p1-contract").QrPath);
             app.WaitUntil(() => app.Detail is SignPage);
 
-            var foreign = Path.Combine(app.DeviceDir, "foreign.png");
-            var matrix = new ZXing.QrCode.QRCodeWriter().encode("https://example.com/", ZXing.BarcodeFormat.QR_CODE, 200, 200);
-            var gray = new byte[200 * 200];
-            for (var y = 0; y < 200; y++) for (var x = 0; x < 200; x++) gray[y * 200 + x] = matrix[x, y] ? (byte)0 : (byte)255;
-            using (var stream = File.Create(foreign))
-                new StbImageWriteSharp.ImageWriter().WritePng(gray, 200, 200, StbImageWriteSharp.ColorComponents.Grey, stream);
+            var foreign = QrPicture.Write("https://example.com/", Path.Combine(app.DeviceDir, "foreign.png"));
             app.Run("menu");
             app.Tap(LocalizationResources.LabelHome);
             app.Tap(LocalizationResources.SignQrBtn);
