@@ -30,7 +30,6 @@ namespace WebSigner
         }
 
         private WebSignerProxyClient _webSignerProxyClient;
-        private string _webSignerProxyClientOperationId;
 
         public ISettings Settings { get; } = new AppSettings();
         public IActualState ActualState { get; } = new ActualState();
@@ -81,8 +80,7 @@ namespace WebSigner
         /// </summary>
         public bool IsWebSignerProxyClientActual()
         {
-            return _webSignerProxyClient != null && _webSignerProxyClientOperationId == OperationId
-                && ActualState.OperationId == OperationId;
+            return _webSignerProxyClient != null && ActualState.OperationId == OperationId;
         }
 
         public WebSignerProxyClient GetWebSignerProxyClient()
@@ -97,7 +95,6 @@ namespace WebSigner
                 {
                     _webSignerProxyClient = new WebSignerClientProtocol1(ServiceLink, OperationId, SigType ?? "cades", ViewMode);
                 }
-                _webSignerProxyClientOperationId = OperationId;
                 ActualState.OperationId = OperationId;
             }
             _webSignerProxyClient.Lang = WebSignerResources.LocalizationResources.Culture?.TwoLetterISOLanguageName ?? App.LangEn;
@@ -176,7 +173,6 @@ namespace WebSigner
         public void Clear()
         {
             _webSignerProxyClient = null;
-            _webSignerProxyClientOperationId = null;
             ActualState.CurrentState = State.None;
             ActualState.OperationId = null;
         }
