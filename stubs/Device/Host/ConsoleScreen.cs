@@ -57,29 +57,25 @@ namespace DeviceHost
         }
 
         /// <summary>A new start of the device: no question is open and input is not ended.</summary>
-        public static void Reset()
-        {
-            List<TaskCompletionSource<string>> open;
-            lock (Lock)
-            {
-                InputEnded = false;
-                open = new List<TaskCompletionSource<string>>(Questions);
-                Questions.Clear();
-            }
-            foreach (var q in open) q.TrySetResult(null);
-        }
+        public static void Reset() => CancelQuestions(false);
 
         public static void EndInput()
         {
+            CancelQuestions(true);
+            Ended?.Invoke();
+        }
+
+        /// <summary>Answers every open question with null (Cancel).</summary>
+        static void CancelQuestions(bool inputEnded)
+        {
             List<TaskCompletionSource<string>> open;
             lock (Lock)
             {
-                InputEnded = true;
+                InputEnded = inputEnded;
                 open = new List<TaskCompletionSource<string>>(Questions);
                 Questions.Clear();
             }
             foreach (var q in open) q.TrySetResult(null);
-            Ended?.Invoke();
         }
 
         static long _shown; // lines shown so far
