@@ -131,13 +131,17 @@ namespace WebSigner
         }
 
         /// <summary>
-        /// Shows the signing page of a link opened in the portal.
+        /// Shows the signing page of a link opened in the portal; without an operation the current
+        /// page stays.
         /// </summary>
         public Task RefreshPage()
         {
-            App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(
-                Protocol == Protocols.Protocol2 ? MultiDocsSignPage.GetInstance(true) : new SignPage());
-            App.MasterDetailPage.IsPresented = false;
+            if (InputParamsAreSet())
+            {
+                App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(
+                    Protocol == Protocols.Protocol2 ? MultiDocsSignPage.GetInstance(true) : new SignPage());
+                App.MasterDetailPage.IsPresented = false;
+            }
             return Task.CompletedTask;
         }
 

@@ -47,6 +47,12 @@ namespace WebSigner.Tests
             OpenKeychainSettings(app);
             Assert.Contains("tap: " + LocalizationResources.SettingsSelectCertificate, app.Screen);
             Assert.DoesNotContain("== ", app.Output.ToString());
+            app.Run("menu");
+            app.Tap(LocalizationResources.LabelHome);
+            app.Run("menu");
+            app.Tap(LocalizationResources.LabelSettings);
+            app.Tap(LocalizationResources.SettingsStoreBtn);
+            app.WaitUntil(() => app.Detail is SettingsPageKeychain);
         }
 
         [Fact]

@@ -70,6 +70,12 @@ namespace WebSigner.Tests
             ChoosePkcs12(app);
             Assert.Equal(CertificateStore.Pkcs12, app.Settings.Store);
             Assert.Contains(LocalizationResources.ErrorStoreSettingsMissing, app.Output.ToString());
+            app.Run("menu");
+            app.Tap(LocalizationResources.LabelHome);
+            app.Run("menu");
+            app.Tap(LocalizationResources.LabelSettings);
+            app.Tap(LocalizationResources.SettingsStoreBtn);
+            app.WaitUntil(() => app.Detail is SettingsPageP12);
         }
 
         [Fact]

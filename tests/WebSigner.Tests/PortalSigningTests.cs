@@ -1,11 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DeviceHost;
 using Servers;
 using WebSigner.Screen;
 using WebSigner.Settings;
 using WebSignerResources;
+using Xamarin.Forms;
 using Xunit;
 
 namespace WebSigner.Tests
@@ -88,13 +90,13 @@ namespace WebSigner.Tests
         [Fact]
         public void ALinkFromAnotherAppIsSignedAndItsReturnUrlOpens()
         {
-            using var app = StartSigner(Link("p1-contract", "&returnUrl=https%3A%2F%2Fshop.example.com%2Fdone"));
+            using var app = StartSigner(Link("p1-contract", "&returnUrl=https%3A%2F%2Fshop.example.com%2Fdone%3Forder%3D42%26status%3Dok"));
             Assert.IsType<SignPage>(app.Detail);
             Sign(app);
             app.WaitUntil(() => app.Detail is SuccessPageInternal);
             Assert.StartsWith("valid signature by CN=Jana Testova", _portal.Result("p1-contract", "contract"));
             app.Tap("tap: " + LocalizationResources.BtnOK);
-            app.WaitUntil(() => File.Exists(DeviceFolder.IntentLog) && File.ReadAllText(DeviceFolder.IntentLog).Contains("https://shop.example.com/done"));
+            app.WaitUntil(() => File.Exists(DeviceFolder.IntentLog) && File.ReadAllText(DeviceFolder.IntentLog).Contains("https://shop.example.com/done?order=42&status=ok"));
         }
 
         [Fact]
@@ -134,6 +136,21 @@ namespace WebSigner.Tests
             app.Tap("tap: " + LocalizationResources.BtnOK);
             app.WaitUntil(() => app.Detail is PortalPage);
             app.WaitForScreen("link: Sign p1-contract");
+        }
+
+        [Fact]
+        public void ASigningLinkInThePortalWithoutItsOperationEndsOnHome()
+        {
+            using var app = StartSigner(null);
+            app.Tap(LocalizationResources.ZepLinkButtonLabel);
+            app.WaitForScreen("link: Sign p1-contract");
+            var view = (WebView)typeof(PortalPage).GetField("_view", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Detail);
+            var link = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, null, "websigner://sign?protocol=1&operationId=x1");
+            app.WaitUntil(() => { ((IWebViewController)view).SendNavigating(link); return true; });
+            app.WaitForOutput(LocalizationResources.ErrorInitialization);
+            app.Answer("");
+            Assert.IsType<HomeScreen>(app.Detail);
+            Assert.DoesNotContain(LocalizationResources.LoadingInitializingApp, app.Output.ToString());
         }
 
         [Fact]

@@ -56,7 +56,7 @@ namespace WebSigner.Droid
             var appData = AppData.GetInstance();
             try
             {
-                AppUtils.ParseApplicationLink(Uri.UnescapeDataString(intent.DataString), SigningScenario.QesPortal);
+                AppUtils.ParseApplicationLink(intent.DataString, SigningScenario.QesPortal);
                 if (!string.IsNullOrEmpty(appData.ReturnUrl))
                 {
                     appData.SigningScenario = SigningScenario.ExternalApp;

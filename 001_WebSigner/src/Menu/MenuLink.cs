@@ -89,9 +89,20 @@ namespace WebSigner.Menu
             _linkText.Text = text;
         }
 
+        /// <summary>
+        /// The store settings pages are shared and belong to the detail that is being replaced, so
+        /// the next GetInstance must build new ones.
+        /// </summary>
+        static void ClearStorePages()
+        {
+            SettingsPageP12.ClearInstance();
+            SettingsPageKeychain.ClearInstance();
+        }
+
         void HomeAction(object o, EventArgs e)
         {
             Logger.Info("Showing Home screen via menu");
+            ClearStorePages();
             App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(new HomeScreen());
             App.MasterDetailPage.IsPresented = false;
         }
@@ -99,6 +110,7 @@ namespace WebSigner.Menu
         void SettingsAction(object o, EventArgs e)
         {
             Logger.Info("Showing Settings screen via menu");
+            ClearStorePages();
             App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(new SettingsPageMain());
             App.MasterDetailPage.IsPresented = false;
         }
@@ -118,6 +130,7 @@ namespace WebSigner.Menu
         void HelpAction(object o, EventArgs e)
         {
             Logger.Info("Showing Help screen via menu");
+            ClearStorePages();
             App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(new ContactsPage());
             App.MasterDetailPage.IsPresented = false;
         }
@@ -125,6 +138,7 @@ namespace WebSigner.Menu
         void DocumentsAction(object o, EventArgs e)
         {
             Logger.Info("Showing Documents screen via menu");
+            ClearStorePages();
             // The page comes from AppData rather than being constructed here.
             App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(AppData.GetInstance().ShowMainPage());
             App.MasterDetailPage.IsPresented = false;
