@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using System.Windows.Input;
 using WebSigner.QesPortalProxyClient.Protocols.Protocol2;
@@ -11,13 +9,10 @@ namespace WebSigner
     /// A document of the current operation with its page cache. Saved as JSON by ActualState, so
     /// the cached pages (temp file paths) and the selection survive a restart.
     /// </summary>
-    public class CurrentDocument : INotifyPropertyChanged
+    public class CurrentDocument : SelectableItem
     {
         private DocInfo _documentInfo;
-        private bool _selected;
         private bool _detailsShowed;
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public CurrentDocument()
         {
@@ -64,19 +59,6 @@ namespace WebSigner
         [JsonIgnore]
         public int MaxPages { get; private set; }
 
-        public bool Selected
-        {
-            get => _selected;
-            set
-            {
-                if (_selected != value)
-                {
-                    _selected = value;
-                    OnPropertyChanged();
-                }
-            }
-        }
-
         /// <summary>
         /// Whether the detail panel of the list row is open.
         /// </summary>
@@ -120,11 +102,6 @@ namespace WebSigner
                 }
                 return $"doc_icon_{icon.ToString().ToLowerInvariant()}.png";
             }
-        }
-
-        private void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }
