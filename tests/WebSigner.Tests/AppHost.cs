@@ -103,6 +103,14 @@ namespace WebSigner.Tests
             Run(Item(text));
         }
 
+        /// <summary>Opens the side menu and taps the entry; the menu closes.</summary>
+        public void OpenFromMenu(string entry)
+        {
+            Run("menu");
+            Tap(entry);
+            WaitUntil(() => !App.MasterDetailPage.IsPresented);
+        }
+
         /// <summary>Waits for the next question on the console (a dialog, a picker) and answers it.</summary>
         public void Answer(string line)
         {

@@ -22,8 +22,7 @@ namespace WebSigner.Tests
         /// <summary>Settings → signing method "System certificate store" → signing method settings.</summary>
         static void OpenKeychainSettings(AppHost app)
         {
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelSettings);
+            app.OpenFromMenu(LocalizationResources.LabelSettings);
             app.WaitForScreen(LocalizationResources.StoreKeychain);
             app.Run(app.Item("picker \"" + LocalizationResources.SettingsSignignMethodTitle) + " 3");
             app.WaitUntil(() => app.Settings.Store == CertificateStore.Keychain);
@@ -47,10 +46,8 @@ namespace WebSigner.Tests
             OpenKeychainSettings(app);
             Assert.Contains("tap: " + LocalizationResources.SettingsSelectCertificate, app.Screen);
             Assert.DoesNotContain("== ", app.Output.ToString());
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelHome);
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelSettings);
+            app.OpenFromMenu(LocalizationResources.LabelHome);
+            app.OpenFromMenu(LocalizationResources.LabelSettings);
             app.Tap(LocalizationResources.SettingsStoreBtn);
             app.WaitUntil(() => app.Detail is SettingsPageKeychain);
         }

@@ -16,8 +16,7 @@ namespace WebSigner.Tests
         /// <summary>Settings → signing method PKCS#12 → its settings page.</summary>
         static void ChoosePkcs12(AppHost app)
         {
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelSettings);
+            app.OpenFromMenu(LocalizationResources.LabelSettings);
             app.WaitForScreen(LocalizationResources.StorePkcs12);
             app.Run(app.Item("picker \"" + LocalizationResources.SettingsSignignMethodTitle) + " 2");
             app.Answer("");
@@ -70,10 +69,8 @@ namespace WebSigner.Tests
             ChoosePkcs12(app);
             Assert.Equal(CertificateStore.Pkcs12, app.Settings.Store);
             Assert.Contains(LocalizationResources.ErrorStoreSettingsMissing, app.Output.ToString());
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelHome);
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelSettings);
+            app.OpenFromMenu(LocalizationResources.LabelHome);
+            app.OpenFromMenu(LocalizationResources.LabelSettings);
             app.Tap(LocalizationResources.SettingsStoreBtn);
             app.WaitUntil(() => app.Detail is SettingsPageP12);
         }

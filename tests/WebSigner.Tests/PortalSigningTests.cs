@@ -79,8 +79,7 @@ namespace WebSigner.Tests
             app.WaitUntil(() => app.Detail is SignPage);
 
             var foreign = QrPicture.Write("https://example.com/", Path.Combine(app.DeviceDir, "foreign.png"));
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelHome);
+            app.OpenFromMenu(LocalizationResources.LabelHome);
             app.Tap(LocalizationResources.SignQrBtn);
             app.Answer(foreign);
             app.Answer("");
@@ -192,11 +191,9 @@ namespace WebSigner.Tests
             app.WaitForScreen("Page: 1/2");
             app.Tap("icon f078");
             app.WaitForScreen("Page: 2/2");
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelHome);
+            app.OpenFromMenu(LocalizationResources.LabelHome);
             app.WaitUntil(() => app.Detail is HomeScreen);
-            app.Run("menu");
-            app.Tap(LocalizationResources.DocumentTitle);
+            app.OpenFromMenu(LocalizationResources.DocumentTitle);
             app.WaitUntil(() => app.Detail is SignPage);
             app.WaitForScreen("Page: 2/2");
         }

@@ -18,13 +18,6 @@ namespace WebSigner.Tests
     {
         static string Sk(string name) => LocalizationResources.ResourceManager.GetString(name, new CultureInfo("sk"));
 
-        static void Open(AppHost app, string menuEntry)
-        {
-            app.Run("menu");
-            app.Tap(menuEntry);
-            app.WaitUntil(() => !App.MasterDetailPage.IsPresented);
-        }
-
         static void Pick(AppHost app, string picker, int choice) =>
             app.Run(app.Item("picker \"" + picker) + " " + choice);
 
@@ -57,7 +50,7 @@ namespace WebSigner.Tests
         /// <summary>Taps the About page's version the number of times.</summary>
         static void TapVersion(AppHost app, int times)
         {
-            Open(app, LocalizationResources.LabelAbout);
+            app.OpenFromMenu(LocalizationResources.LabelAbout);
             for (var i = 0; i < times; i++) app.Tap(string.Format(LocalizationResources.AboutVersionLabel, App.AppVersion));
         }
 
@@ -65,7 +58,7 @@ namespace WebSigner.Tests
         public void SlovakIsAppliedToThePagesAndTheMenuAndKeptAfterARestart()
         {
             using var app = AppHost.Start();
-            Open(app, LocalizationResources.LabelSettings);
+            app.OpenFromMenu(LocalizationResources.LabelSettings);
             Pick(app, LocalizationResources.SettingsLanguage, 2);
             app.Answer("y");
             app.WaitForScreen(Sk(nameof(LocalizationResources.HelpGuide)));
@@ -84,7 +77,7 @@ namespace WebSigner.Tests
             Assert.Equal("sk", OpenLink(app, "sk"));
             Assert.Contains("== " + Sk(nameof(LocalizationResources.ErrorDialogTitle)) + " ==", app.Output.ToString());
 
-            Open(app, LocalizationResources.LabelSettings);
+            app.OpenFromMenu(LocalizationResources.LabelSettings);
             app.Tap("switch: on");
             app.WaitUntil(() => !app.Settings.UsePortalLanguage);
             var before = app.Output.ToString().Length;
@@ -96,7 +89,7 @@ namespace WebSigner.Tests
         public void DarkThemeColoursThePagesAndIsKeptAfterARestart()
         {
             using var app = AppHost.Start();
-            Open(app, LocalizationResources.LabelSettings);
+            app.OpenFromMenu(LocalizationResources.LabelSettings);
             Pick(app, LocalizationResources.SettingsTheme, 3);
             app.WaitUntil(() => Application.Current.RequestedTheme == OSAppTheme.Dark);
             Assert.Equal(OSAppTheme.Dark, app.Settings.Theme);
@@ -112,7 +105,7 @@ namespace WebSigner.Tests
         public void AQuestionOpensAMailToSupportWithTheDevice()
         {
             using var app = AppHost.Start();
-            Open(app, LocalizationResources.LabelHelp);
+            app.OpenFromMenu(LocalizationResources.LabelHelp);
             app.Tap(LocalizationResources.HelpSendQuestionBt);
             app.WaitForOutput("opened: mailto:" + LocalizationResources.HelpSupportEmailAddr);
             var mail = File.ReadAllText(DeviceFolder.IntentLog);
@@ -125,7 +118,7 @@ namespace WebSigner.Tests
         public void AnErrorReportAttachesTheLog()
         {
             using var app = AppHost.Start();
-            Open(app, LocalizationResources.LabelHelp);
+            app.OpenFromMenu(LocalizationResources.LabelHelp);
             app.Tap(LocalizationResources.HelpSendReportBt);
             app.Answer("y");
             app.Answer("y");
@@ -139,7 +132,7 @@ namespace WebSigner.Tests
         public void TheWebPageAndTheStorePageOpen()
         {
             using var app = AppHost.Start();
-            Open(app, LocalizationResources.LabelHelp);
+            app.OpenFromMenu(LocalizationResources.LabelHelp);
             app.Tap(LocalizationResources.HelpVisitWebPageBt);
             app.WaitForOutput("opened: " + new Uri(LocalizationResources.AboutValrotraLink));
             app.Tap(LocalizationResources.HelpRateUsBt);
@@ -191,7 +184,7 @@ namespace WebSigner.Tests
         {
             using var app = AppHost.Start();
             DeviceFolder.SetSetting("HasEmailApp", "false");
-            Open(app, LocalizationResources.LabelHelp);
+            app.OpenFromMenu(LocalizationResources.LabelHelp);
             app.Tap(LocalizationResources.HelpSendQuestionBt);
             app.WaitForOutput(LocalizationResources.HelpUnableToSendMail);
             Assert.False(File.Exists(DeviceFolder.IntentLog));

@@ -31,16 +31,13 @@ namespace WebSigner.Tests
         public void MenuEntriesOpenTheirPages()
         {
             using var app = AppHost.Start();
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelSettings);
+            app.OpenFromMenu(LocalizationResources.LabelSettings);
             app.WaitUntil(() => App.MasterDetailPage.Detail is Xamarin.Forms.NavigationPage n && n.CurrentPage is SettingsPageMain);
 
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelHelp);
+            app.OpenFromMenu(LocalizationResources.LabelHelp);
             app.WaitUntil(() => ((Xamarin.Forms.NavigationPage)App.MasterDetailPage.Detail).CurrentPage is ContactsPage);
 
-            app.Run("menu");
-            app.Tap(LocalizationResources.LabelAbout);
+            app.OpenFromMenu(LocalizationResources.LabelAbout);
             app.WaitUntil(() => App.MasterDetailPage.Detail.Navigation.ModalStack.Count == 1);
             app.Tap(LocalizationResources.BtnOK);
             app.WaitUntil(() => App.MasterDetailPage.Detail.Navigation.ModalStack.Count == 0);
