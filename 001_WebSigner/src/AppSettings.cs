@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Text.Json;
 using Xamarin.Forms;
 
 using Android.Content;
 using Android.App;
+using Javax.Crypto;
+using Javax.Crypto.Spec;
 
 using WebSigner.Settings;
 
@@ -322,7 +325,17 @@ namespace WebSigner
             {
                 try
                 {
-                    return _preferences.GetString("gcPassword", null);
+                    // Stored as the GCM IV and the encrypted text, in base64.
+                    var stored = _preferences.GetString("gcPassword", null);
+                    if (stored == null)
+                    {
+                        return null;
+                    }
+                    var data = Convert.FromBase64String(stored);
+                    var cryptoManager = new Droid.CryptoManager();
+                    var cipher = cryptoManager.GetCipher();
+                    cipher.Init(CipherMode.DecryptMode, cryptoManager.GetSecretKey("gcPassword"), new GCMParameterSpec(128, data[..12]));
+                    return Encoding.UTF8.GetString(cipher.DoFinal(data[12..]));
                 }
                 catch
                 {
@@ -333,7 +346,17 @@ namespace WebSigner
             {
                 using (var valueEditor = _preferences.Edit())
                 {
-                    valueEditor.PutString("gcPassword", value);
+                    String stored = null;
+                    if (value != null)
+                    {
+                        // Encrypted with a keystore key that needs no user authentication.
+                        var cryptoManager = new Droid.CryptoManager();
+                        var cipher = cryptoManager.GetCipher();
+                        cipher.Init(CipherMode.EncryptMode, cryptoManager.GetSecretKey("gcPassword") ?? cryptoManager.GetNewSecretKey("gcPassword", false));
+                        var encrypted = cipher.DoFinal(Encoding.UTF8.GetBytes(value));
+                        stored = Convert.ToBase64String(cipher.GetIV().Concat(encrypted).ToArray());
+                    }
+                    valueEditor.PutString("gcPassword", stored);
                     valueEditor.Apply();
                 }
             }

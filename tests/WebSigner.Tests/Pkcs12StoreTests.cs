@@ -110,6 +110,18 @@ namespace WebSigner.Tests
         }
 
         [Fact]
+        public void LeavingTheFileListWithoutAChoiceKeepsTheFileAndItsCertificate()
+        {
+            using var app = StartWithImportedFile();
+            app.Settings.P12CertificateAlias = "Jana Testova";
+            OpenFileList(app);
+            app.Run("back");
+            app.WaitForOutput(LocalizationResources.ErrorNoFilePathFound);
+            Assert.Equal(Path.Combine(DeviceFolder.Files, "jana.p12"), app.Settings.P12FilePath);
+            Assert.Equal("Jana Testova", app.Settings.P12CertificateAlias);
+        }
+
+        [Fact]
         public void DeletingTheCurrentFileResetsTheStoreSettings()
         {
             using var app = StartWithImportedFile();

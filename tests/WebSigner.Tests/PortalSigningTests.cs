@@ -150,6 +150,7 @@ namespace WebSigner.Tests
             app.Answer("");
             Assert.IsType<HomeScreen>(app.Detail);
             Assert.DoesNotContain(LocalizationResources.LoadingInitializingApp, app.Output.ToString());
+            Assert.NotEqual(State.Initialized, AppData.GetInstance().ActualState.CurrentState);
         }
 
         [Fact]
@@ -210,6 +211,23 @@ namespace WebSigner.Tests
             var message = typeof(LocalizationResources).GetProperty(error).GetValue(null).ToString();
             app.WaitForOutput(message.Split('{')[0]);
             _portal.Server.Inject(fault, action, 0);
+        }
+
+        [Fact]
+        public void ADocumentWhoseInfoIsRefusedEndsTheOperationOnHome()
+        {
+            using var app = StartSigner(Link("p2-batch"));
+            app.WaitForScreen("(2)");
+            Exception crash = null;
+            app.Loop.Unhandled += e => crash = e;
+            _portal.Server.Inject(Fault.WrongSession, "GetDocumentInfo", 5);
+            app.Tap("item: annex");
+            app.WaitForOutput(LocalizationResources.ErrorCommunicationMismatchSession);
+            app.Answer("");
+            app.WaitUntil(() => app.Detail is HomeScreen);
+            _portal.Server.Inject(Fault.WrongSession, "GetDocumentInfo", 0);
+            app.WaitUntil(() => true);
+            Assert.Null(crash);
         }
 
         [Fact]

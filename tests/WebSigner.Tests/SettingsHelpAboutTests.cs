@@ -199,5 +199,14 @@ namespace WebSigner.Tests
             Assert.Empty(app.Loop.Invoke(() => App.MasterDetailPage.Detail.Navigation.ModalStack).Result);
             Assert.DoesNotContain(LocalizationResources.NewsTitle, app.Output.ToString().Substring(before));
         }
+
+        [Fact]
+        public void TheRemoteSigningPasswordIsSavedEncrypted()
+        {
+            using var app = AppHost.Start();
+            app.Settings.gcPassword = "grid-secret";
+            Assert.DoesNotContain(Directory.EnumerateFiles(app.DeviceDir, "*", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("grid-secret"));
+            Assert.Equal("grid-secret", new AppSettings().gcPassword);
+        }
     }
 }

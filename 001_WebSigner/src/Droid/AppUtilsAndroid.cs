@@ -68,7 +68,7 @@ namespace WebSigner.Droid
                 if (result != null)
                 {
                     // FileMode.Create truncates an existing file with the same name.
-                    using (var outFile = new System.IO.FileStream(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) + "/" + result.FileName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                    using (var outFile = new System.IO.FileStream(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) + "/" + System.IO.Path.GetFileName(result.FileName), System.IO.FileMode.Create, System.IO.FileAccess.Write))
                     using (var inputStream = await result.OpenReadAsync())
                     {
                         await inputStream.CopyToAsync(outFile);

@@ -6,8 +6,8 @@ namespace WebSigner.Droid
 {
     /// <summary>
     /// AES keys in the Android keystore that protect the certificate passwords saved for biometric
-    /// unlock. A key can only be used after the user authenticated with a strong biometric, and it is
-    /// invalidated for good when a new biometric is enrolled.
+    /// unlock. Such a key can only be used after the user authenticated with a strong biometric, and
+    /// it is invalidated for good when a new biometric is enrolled.
     /// </summary>
     public class CryptoManager
     {
@@ -30,17 +30,18 @@ namespace WebSigner.Droid
         }
 
         /// <summary>
-        /// Generates a new key under the name, replacing any key stored under it before.
+        /// Generates a new key under the name, replacing any key stored under it before. A key that
+        /// needs no user authentication is not bound to the biometrics either.
         /// </summary>
-        public ISecretKey GetNewSecretKey(string keyName)
+        public ISecretKey GetNewSecretKey(string keyName, bool userAuthenticationRequired = true)
         {
             var keyGenerator = KeyGenerator.GetInstance(KeyProperties.KeyAlgorithmAes, KeyStoreName);
             var spec = new KeyGenParameterSpec.Builder(keyName, KeyStorePurpose.Encrypt | KeyStorePurpose.Decrypt)
                 .SetBlockModes(KeyProperties.BlockModeGcm)
                 .SetEncryptionPaddings(KeyProperties.EncryptionPaddingNone)
                 .SetKeySize(KeySize)
-                .SetUserAuthenticationRequired(true)
-                .SetInvalidatedByBiometricEnrollment(true)
+                .SetUserAuthenticationRequired(userAuthenticationRequired)
+                .SetInvalidatedByBiometricEnrollment(userAuthenticationRequired)
                 .Build();
             keyGenerator.Init(spec);
             return keyGenerator.GenerateKey();

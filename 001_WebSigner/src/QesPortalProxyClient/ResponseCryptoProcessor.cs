@@ -271,6 +271,9 @@ PGO+I++MzVpQuGhU+QqZMxEA4Z7CRneC9VkGjCFMhwnN5ag=
                     // Verify throws when the signature does not match this CA key, which moves on
                     // to the next dictionary entry rather than failing outright.
                     signerCert.Verify(issuerCert.GetPublicKey());
+                    // An expired (or not yet valid) signer or CA throws here as well.
+                    signerCert.CheckValidity();
+                    issuerCert.CheckValidity();
                     //test that cert has the disig OID 
                     VerifyCustomPolicy(signerCert, CUSTOM_POLICY_OID);
                     isValid = true;

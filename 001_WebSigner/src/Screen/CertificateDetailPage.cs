@@ -159,11 +159,11 @@ namespace WebSigner.Screen
             thumbprint.SetOnAppTheme(Label.TextColorProperty, AppStyles.CommonTextColor,
                 AppStyles.CommonDarkTextColor);
 
-            // The thumbprint is hashed from the bytes as passed in, not from a re-encoding of the
-            // parsed certificate.
+            // The thumbprint is hashed from the DER encoding of the parsed certificate, so a PEM
+            // certificate shows the same one.
             var thumbprintValue = new Label
             {
-                Text = GetThumbprint(certificate),
+                Text = GetThumbprint(x509Cert.GetEncoded()),
                 FontSize = commonTextSize
             };
 

@@ -292,10 +292,9 @@ namespace WebSigner.Screen
             page.Disappearing += (s, e) =>
             {
                 // Runs on every disappearance, including when another page is pushed on top such
-                // as an alert page; a second call would throw because the task is already
-                // cancelled.
+                // as an alert page; a second call leaves the task as it is.
                 if(!itemSelected)
-                    tcs.SetCanceled();
+                    tcs.TrySetCanceled();
             };
 
             page.On<iOS>().SetUseSafeArea(true);
@@ -314,9 +313,9 @@ namespace WebSigner.Screen
         public static Task<string> FileListDialogAsync()
         {
             Logger.Info("Entered file list dialog");
-            // Unlike the certificate list, leaving this page without choosing never completes the
-            // task.
+            // Leaving this page without choosing completes the task with null.
             TaskCompletionSource<string> tcs = new TaskCompletionSource<string>();
+            var fileSelected = false;
 
             // Observable so refresh, import and delete update the list in place.
             var items = new ObservableCollection<FileInfo>(AppUtils.GetLocalPfxFiles());
@@ -382,6 +381,7 @@ namespace WebSigner.Screen
                     // non-null.
                     var result = (FileInfo)colView.SelectedItem;
                     Logger.Info("File " + result.FileName + " was selected");
+                    fileSelected = true;
                     await App.MasterDetailPage.Detail.Navigation.PopAsync();
                     // TrySetResult tolerates the task already being completed.
                     tcs.TrySetResult(result.FilePath);
@@ -465,6 +465,11 @@ namespace WebSigner.Screen
                     }
                 };
                 page.SetOnAppTheme(ContentPage.BackgroundColorProperty, AppStyles.ListViewBackgroundColor, AppStyles.ListViewBackgroundDarkColor);
+                page.Disappearing += (s, e) =>
+                {
+                    if (!fileSelected)
+                        tcs.TrySetResult(null);
+                };
                 page.On<iOS>().SetUseSafeArea(true);
                 App.MasterDetailPage.Detail.Navigation.PushAsync(page);
                 btnOk.IsEnabled = false;

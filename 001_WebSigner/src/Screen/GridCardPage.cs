@@ -107,10 +107,9 @@ namespace WebSigner.Screen {
                 Logger.Debug($"Values:\n");
                 gcch.Entries = new List<string>();
                 for (int i = 0; i < gcch.Coordinates.Count; i++) {
-                    Logger.Debug($"{_entries[i].Text}\n");
-                    // Entry.ToString() is stored here, not the typed text; the text itself is read
-                    // later in GetValuesFromUser.
-                    gcch.Entries.Add(_entries[i].ToString());
+                    // The codes are secret, so only their length is logged.
+                    Logger.Debug($"{_entries[i].Text?.Length}\n");
+                    gcch.Entries.Add(_entries[i].Text);
                 }
 
                 // Validate returns -1 only when every entry has exactly the required length.

@@ -528,6 +528,7 @@ namespace WebSigner.Screen
                     // screen.
                     FullCleanUp(true);
                     BackToHomeScreen();
+                    return;
                 }
                 finally
                 {

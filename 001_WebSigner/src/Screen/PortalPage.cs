@@ -89,8 +89,8 @@ namespace WebSigner.Screen {
         // Any URL containing "download" in any letter case is handed to the system browser and
         // cancelled here, so the embedded view never loads it.
         if (e.Url.ToLower().Contains("download")) {
-          await Xamarin.Essentials.Browser.OpenAsync(new Uri(e.Url));
           e.Cancel = true;
+          await Xamarin.Essentials.Browser.OpenAsync(new Uri(e.Url));
         }
         else if (e.Url.StartsWith(App.AppSchemeApplication)) {
           // App-scheme links are cancelled first so the web view never tries to load the custom
@@ -104,6 +104,7 @@ namespace WebSigner.Screen {
             _appData.FullClear(true);
             _appData.InitializationErrorMessage = ee.Message;
             App.GoToMainScreen();
+            return;
           }
           _appData.ActualState.CurrentState = State.Initialized;
           if (_appData.ViewMode) {

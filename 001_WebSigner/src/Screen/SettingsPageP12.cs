@@ -252,6 +252,7 @@ namespace WebSigner.Screen {
 
             if ((filepath == null) || (!File.Exists(filepath))) {
                 var dialogTask = Dialogs.ShowAlert(WebSignerResources.LocalizationResources.ErrorDialogTitle, WebSignerResources.LocalizationResources.ErrorNoFilePathFound);
+                return;
             }
 
             var appData = AppData.GetInstance();

@@ -68,7 +68,7 @@ namespace WebSigner.QesPortalProxyClient.QesPortalMobileSign
 
 									// The return URL is unescaped only when signing is finished;
 									// otherwise it is returned as received.
-									if (retVal.IsFinished)
+									if (retVal?.IsFinished == true)
 									{
 										retVal.ReturnUrl = Uri.UnescapeDataString(retVal.ReturnUrl);
 									}

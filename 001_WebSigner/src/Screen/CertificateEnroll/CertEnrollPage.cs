@@ -683,9 +683,17 @@ namespace WebSigner.Screen.CertificateEnroll
             catch (Exception ex)
             {
                 Logger.Error("Checking issued certificate error", ex);
-                await _signalRClient.PushCertificatePaired(false);
                 // Other failures tell the server the pairing failed and show the message, but
-                // leave the page on the confirmation view.
+                // leave the page on the confirmation view. When the failure was the connection
+                // itself, that push fails too and only the message is shown.
+                try
+                {
+                    await _signalRClient.PushCertificatePaired(false);
+                }
+                catch (Exception pushEx)
+                {
+                    Logger.Error("Pairing failure could not be sent", pushEx);
+                }
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, ex.Message);

@@ -75,9 +75,19 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol1
                 using var extractedData = decryptionProcessor.ExtractedData;
                 var getDocInfoResponse = GetDocumentInfoResponse.Deserialize(extractedData);
 
-                // This call establishes the trust state: the server certificate, session and main
-                // proving data are taken from this response and never checked against earlier
-                // values.
+                // The nonce is checked before any state is stored, so a mismatch records nothing.
+                if (nonce != getDocInfoResponse.Nonce)
+                {
+                    throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorCommunicationMismatchNonce);
+                }
+                // An initialized client checks this response against its trust state; otherwise this
+                // call establishes it: the server certificate, session and main proving data are
+                // taken from this response.
+                if (_initialized)
+                {
+                    CommonSecurityChecks(decryptionProcessor.Signer, getDocInfoResponse.SessionId, getDocInfoResponse.ProvingData, nonce, getDocInfoResponse.Nonce);
+                    return getDocInfoResponse.DocInfo;
+                }
                 _serverCertificate = decryptionProcessor.Signer; 
                 _portalSecurityState.ServerCertificate = _serverCertificate;               
                 _sessionId = getDocInfoResponse.SessionId;
@@ -87,17 +97,11 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol1
                 _mainProvingData = getDocInfoResponse.ProvingData[0];
                 _portalSecurityState.MainProvingData = _mainProvingData;
 
-                // Set before ProcessProvingData so later calls skip re-initialization even if the
-                // checks below throw.
+                // Set before ProcessProvingData, so later calls check against this state even if
+                // the check below throws.
                 _initialized = true;
 
                 ProcessProvingData(getDocInfoResponse.ProvingData);
-                // The nonce is checked after the state is stored, so a mismatch still leaves this
-                // session recorded.
-                if (nonce != getDocInfoResponse.Nonce)
-                {
-                    throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorCommunicationMismatchNonce);
-                }
 
                 return getDocInfoResponse.DocInfo;
             }
@@ -293,8 +297,8 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol1
         }
 
         /// <summary>
-        /// Order matters: certificate, then session, then documents, then nonce, so the most basic
-        /// mismatch is reported first.
+        /// Order matters: certificate, then session, then nonce, then documents, so the most basic
+        /// mismatch is reported first and a reply with the wrong nonce stores no documents.
         /// </summary>
         private void CommonSecurityChecks(X509Certificate responseSigner, string responseSessionId, ProvingData[] responseProvingData, string requestNonce, string responseNonce)
         {
@@ -314,11 +318,11 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol1
             {
                 throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorCommunicationMismatchSession);
             }
-            ProcessProvingData(responseProvingData);
             if (requestNonce != responseNonce)
             {
                 throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorCommunicationMismatchNonce);
             }
+            ProcessProvingData(responseProvingData);
 
         }
 

@@ -105,6 +105,15 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
                     throw new WebSignerException("Unable to get proving data!");
                 }
 
+                // The signer, session and nonce are checked before the data is stored; the new
+                // entries are accepted as additional documents.
+                CommonSecurityChecks(response.Signer,
+                    voidResposne.SessionId,
+                    voidResposne.ProvingData,
+                    nonce,
+                    voidResposne.Nonce,
+                    true);
+
                 Logger.Debug("set up proving data for all documents");
                 // Ids already present are skipped rather than overwritten, so repeated calls
                 // cannot replace established data.
@@ -119,16 +128,6 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
                         }
                     });
                 }
-
-                // Unlike the other methods, this stores the data before the signer, session and
-                // nonce checks run. Those checks then compare the reply against the entries it
-                // just added.
-                CommonSecurityChecks(response.Signer,
-                    voidResposne.SessionId,
-                    voidResposne.ProvingData,
-                    nonce,
-                    voidResposne.Nonce,
-                    false);
             }
             finally
             {
@@ -420,7 +419,7 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
 
         /// <summary>
         /// Checks run in this order: a certificate has been verified, the signer matches byte for
-        /// byte, the session matches, the proving data is consistent, and the nonce matches. The
+        /// byte, the session matches, the nonce matches, and the proving data is consistent. The
         /// first failure throws.
         /// </summary>
         private void CommonSecurityChecks(X509Certificate responseSigner, string responseSessionId, ProvingData[] responseProvingData,
@@ -442,15 +441,13 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
             {
                 throw new WebSignerException(LocalizationResources.ErrorCommunicationMismatchSession);
             }
-            // Runs before the nonce check, so a reply with the wrong nonce can still add entries
-            // when additional documents are accepted.
-            ProcessProvingData(responseProvingData, acceptAdditionalDocuments);
-
             if (requestNonce != responseNonce)
             {
                 throw new WebSignerException(LocalizationResources.ErrorCommunicationMismatchNonce);
 
             }
+            // Runs after the nonce check, so a reply with the wrong nonce adds no entries.
+            ProcessProvingData(responseProvingData, acceptAdditionalDocuments);
         }
 
     }
