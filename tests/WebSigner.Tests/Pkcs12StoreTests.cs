@@ -193,6 +193,7 @@ namespace WebSigner.Tests
             app.Run(entries[2] + " newsecret1");
             app.Tap("tap: " + LocalizationResources.BtnSubmit);
             app.Answer("");
+            app.WaitUntil(() => !File.Exists(path + ".tmp"));
             Assert.Equal(before, File.ReadAllBytes(path));
             Assert.Equal(1, app.Settings.P12FailedAttempts);
 

@@ -170,6 +170,20 @@ namespace WebSigner.Tests
         }
 
         [Fact]
+        public void APageThatCannotBeLoadedIsReported()
+        {
+            using var app = StartSigner(Link("p1-annex"));
+            app.WaitForScreen("Page: 1/2");
+            Exception crash = null;
+            app.Loop.Unhandled += e => crash = e;
+            _portal.Server.Inject(Fault.WrongPage, "GetDocumentPage", 1);
+            app.Tap("icon f078");
+            app.WaitForOutput(string.Format(LocalizationResources.ErrorCommunicationMismatchPage, 3, 2));
+            app.Answer("");
+            Assert.Null(crash);
+        }
+
+        [Fact]
         public void AMultiDocumentOperationListsOpensAndSignsEachDocument()
         {
             using var app = StartSigner(Link("p2-batch"));
@@ -223,6 +237,9 @@ namespace WebSigner.Tests
             _portal.Server.Inject(Fault.WrongSession, "GetDocumentInfo", 5);
             app.Tap("item: annex");
             app.WaitForOutput(LocalizationResources.ErrorCommunicationMismatchSession);
+            // The operation ends once the alert is closed.
+            app.WaitUntil(() => ConsoleScreen.HasOpenQuestion);
+            Assert.IsType<MultiDocsSignPage>(app.Detail);
             app.Answer("");
             app.WaitUntil(() => app.Detail is HomeScreen);
             _portal.Server.Inject(Fault.WrongSession, "GetDocumentInfo", 0);

@@ -195,14 +195,14 @@ namespace WebSigner.Screen
 
             HideLoading();
             var status = await UserDialogs.Instance.PromptAsync(promptConfig);
-            // Empty input gives null after a warning; non-numeric text gives null silently. The
-            // number is not checked against maxPages or against being positive, so callers must
-            // clamp it.
+            // Empty input gives null after a warning naming the page range; non-numeric text gives
+            // null silently. The number is not checked against maxPages or against being positive,
+            // so callers must clamp it.
             if (string.IsNullOrEmpty(status.Text) || !status.Ok)
             {
                 if (status.Ok)
                 {
-                    await ShowAlert(LocalizationResources.ErrorDialogTitle, LocalizationResources.WarningEmptymZepPin);
+                    await ShowAlert(LocalizationResources.ErrorDialogTitle, string.Format(LocalizationResources.GoToPageDialogTitle, maxPages));
                 }
                 return null;
             }
@@ -522,6 +522,11 @@ namespace WebSigner.Screen
                     // async void: callers do not wait for this delay, so a dialog opened right
                     // after HideLoading can appear while the indicator is still up.
                     await Task.Delay((int) (MIN_SHOW_TIME - wait));
+                    // A loading shown again during the delay stays up.
+                    if (_showed)
+                    {
+                        return;
+                    }
                 }
             }
             // Runs even when nothing was recorded as shown, so calling this with no indicator
@@ -549,7 +554,7 @@ namespace WebSigner.Screen
         /// <param name="title">title text</param>
         /// <param name="text">message text</param>
         /// <param name="okText">OK button text, "OK" by default</param>
-        public static async Task<Task> ShowAlert(string title, string text = null, string okText = null)
+        public static async Task ShowAlert(string title, string text = null, string okText = null)
         {
             if (okText == null)
             {
@@ -582,9 +587,8 @@ namespace WebSigner.Screen
                 alertConf.Title = title;
             }
 
-            // Returns the alert task wrapped in another task; awaiting once waits only for the
-            // alert to be shown, not for it to close.
-            return UserDialogs.Instance.AlertAsync(alertConf);
+            // Awaiting the returned task waits until the alert is closed.
+            await UserDialogs.Instance.AlertAsync(alertConf);
         }
 
         /// <summary>

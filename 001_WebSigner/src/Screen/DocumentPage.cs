@@ -19,12 +19,11 @@ namespace WebSigner.Screen
     {
         private CustomWebView _view;
         /// <summary>
-        /// These controls are static, so all DocumentPage instances share one set, and each new
-        /// page replaces the controls the previous one used.
+        /// Each DocumentPage has its own pager controls.
         /// </summary>
-        private static Label _labelPages;
-        private static Frame _borderNextPage;
-        private static Frame _borderPrevPage;
+        private Label _labelPages;
+        private Frame _borderNextPage;
+        private Frame _borderPrevPage;
         private Label _prevPageLabelBtn;
         private Label _nextPageLabelBtn;
         private int CurrentPage { get; set; }
@@ -345,7 +344,14 @@ namespace WebSigner.Screen
             if (_nextPageLabelBtn.Opacity != 0 &&
                 (CurrentPage < _currentDocument.MaxPages - 1))
             {
-                await GetPage(CurrentPage + 1);
+                try
+                {
+                    await GetPage(CurrentPage + 1);
+                }
+                catch (Exception e)
+                {
+                    await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, e.Message);
+                }
             }
         }
 
@@ -353,7 +359,14 @@ namespace WebSigner.Screen
         {
             if (_prevPageLabelBtn.Opacity != 0 && CurrentPage > 0)
             {
-                await GetPage(CurrentPage - 1);
+                try
+                {
+                    await GetPage(CurrentPage - 1);
+                }
+                catch (Exception e)
+                {
+                    await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, e.Message);
+                }
             }
         }
 
@@ -365,7 +378,14 @@ namespace WebSigner.Screen
 
             if (pageNumber.HasValue && pageNumber.Value > 0 && pageNumber.Value <= _currentDocument.MaxPages)
             {
-                await GetPage(pageNumber.Value - 1);
+                try
+                {
+                    await GetPage(pageNumber.Value - 1);
+                }
+                catch (Exception ex)
+                {
+                    await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, ex.Message);
+                }
             }
         }
 

@@ -24,11 +24,10 @@ namespace WebSigner.Screen
     {
         private CustomWebView _view;
         /// <summary>
-        /// These fields are static, so every SignPage shares them. Each new instance replaces them
-        /// in InitializeViews, and older instances then update the newest page's controls.
+        /// Each SignPage has its own pager controls, set in InitializeViews.
         /// </summary>
-        private static Label _labelPages;
-        private static Frame _borderNextPage, _borderPrevPage;
+        private Label _labelPages;
+        private Frame _borderNextPage, _borderPrevPage;
         private Label _prevPageLabelBtn, _nextPageLabelBtn;
         private FaButton _signToolbarBtn;
 
@@ -202,7 +201,14 @@ namespace WebSigner.Screen
             //Number of pages in the document
             if (CurrentPage < _currentDocument.MaxPages - 1)
             {
-                await GetPage(CurrentPage + 1);
+                try
+                {
+                    await GetPage(CurrentPage + 1);
+                }
+                catch (Exception e)
+                {
+                    await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, e.Message);
+                }
             }
         }
 
@@ -210,7 +216,14 @@ namespace WebSigner.Screen
         {
             if (CurrentPage > 0)
             {
-                await GetPage(CurrentPage - 1);
+                try
+                {
+                    await GetPage(CurrentPage - 1);
+                }
+                catch (Exception e)
+                {
+                    await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, e.Message);
+                }
             }
         }
 
@@ -220,7 +233,16 @@ namespace WebSigner.Screen
             // 1..MaxPages and then converted to the zero-based index, so entering 3 loads index 2.
             int? page = await Dialogs.GotToPageDialogAsync(_currentDocument.MaxPages, CurrentPage + 1);
             if (page != null && page > 0 && page <= _currentDocument.MaxPages)
-                await GetPage((int)page - 1);
+            {
+                try
+                {
+                    await GetPage((int)page - 1);
+                }
+                catch (Exception ex)
+                {
+                    await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, ex.Message);
+                }
+            }
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace WebSigner.SignalR
         /// </summary>
         public QrCode(string value)
         {
-            var bytes = JsonDocument.Parse(value);
+            using var bytes = JsonDocument.Parse(value);
 
             Version = bytes.RootElement.GetProperty("v").GetInt16();
             Hub = bytes.RootElement.GetProperty("h").GetString();

@@ -48,6 +48,12 @@ namespace WebSigner.QesPortalProxyClient.QS
                     base64Decoder.CopyTo(decodedOutputStream);
                 }
             }
+            catch
+            {
+                // A page that could not be decoded does not reach the caller, so its file goes too.
+                System.IO.File.Delete(page.DataFilePath);
+                throw;
+            }
             finally
             {
                 // The intermediate base64 file is always removed, even when decoding fails; the
