@@ -195,14 +195,14 @@ namespace WebSigner.Screen
 
             HideLoading();
             var status = await UserDialogs.Instance.PromptAsync(promptConfig);
-            // Empty input gives null after a warning naming the page range; non-numeric text gives
-            // null silently. The number is not checked against maxPages or against being positive,
-            // so callers must clamp it.
+            // Empty input gives null after a warning; non-numeric text gives null silently. The
+            // number is not checked against maxPages or against being positive, so callers must
+            // clamp it.
             if (string.IsNullOrEmpty(status.Text) || !status.Ok)
             {
                 if (status.Ok)
                 {
-                    await ShowAlert(LocalizationResources.ErrorDialogTitle, string.Format(LocalizationResources.GoToPageDialogTitle, maxPages));
+                    await ShowAlert(LocalizationResources.ErrorDialogTitle, LocalizationResources.WarningEmptymZepPin);
                 }
                 return null;
             }
