@@ -105,28 +105,18 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
                     throw new WebSignerException("Unable to get proving data!");
                 }
 
-                // The signer, session and nonce are checked before the data is stored; the new
-                // entries are accepted as additional documents.
-                CommonSecurityChecks(response.Signer,
-                    voidResposne.SessionId,
-                    voidResposne.ProvingData,
-                    nonce,
-                    voidResposne.Nonce,
-                    true);
-
                 Logger.Debug("set up proving data for all documents");
-                // Ids already present are skipped rather than overwritten, so repeated calls
-                // cannot replace established data.
+                // The signer, session and nonce are checked before anything is stored. New ids are
+                // then added, and ids already present must match, so repeated calls cannot replace
+                // established data.
                 lock (_sync)
                 {
-                    voidResposne.ProvingData.ToList().ForEach(p =>
-                    {
-                        Logger.Debug("proving data key from response: " + p.DocId);
-                        if (!_mainProvingData.ContainsKey(p.DocId))
-                        {
-                            _mainProvingData.Add(p.DocId, p);
-                        }
-                    });
+                    CommonSecurityChecks(response.Signer,
+                        voidResposne.SessionId,
+                        voidResposne.ProvingData,
+                        nonce,
+                        voidResposne.Nonce,
+                        true);
                 }
             }
             finally
@@ -405,8 +395,7 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
                 else if (acceptAdditionalDocuments)
                 {
                     Logger.Debug("accept additional proving data key from response: " + provingData[i].DocId);
-                    // This adds to the shared map without taking _sync, unlike
-                    // GetProvingDataAsync.
+                    // Only GetProvingDataAsync holds _sync while this adds to the shared map.
                     _mainProvingData.Add(provingData[i].DocId, provingData[i]);
                 }
                 else
