@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using StbImageWriteSharp;
 using ZXing;
 using ZXing.QrCode;
+using ZXing.QrCode.Internal;
 
 namespace Servers
 {
@@ -100,15 +101,24 @@ namespace Servers
     /// <summary>A QR code as a PNG picture, for the camera stand-in.</summary>
     public static class QrPicture
     {
+        /// <summary>ZXing's detector misses a few codes of a level; the first level whose picture it reads back is written.</summary>
         public static string Write(string text, string path)
         {
-            var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 0, 0);
             const int scale = 4;
-            int width = matrix.Width * scale, height = matrix.Height * scale;
-            var pixels = new byte[width * height];
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                    pixels[y * width + x] = matrix[x / scale, y / scale] ? (byte)0 : (byte)255;
+            int width = 0, height = 0;
+            byte[] pixels = null;
+            foreach (var level in new[] { ErrorCorrectionLevel.L, ErrorCorrectionLevel.M, ErrorCorrectionLevel.Q, ErrorCorrectionLevel.H })
+            {
+                var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 0, 0,
+                    new Dictionary<EncodeHintType, object> { { EncodeHintType.ERROR_CORRECTION, level } });
+                width = matrix.Width * scale; height = matrix.Height * scale;
+                pixels = new byte[width * height];
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width; x++)
+                        pixels[y * width + x] = matrix[x / scale, y / scale] ? (byte)0 : (byte)255;
+                var reader = new BarcodeReaderGeneric { Options = { PossibleFormats = new[] { BarcodeFormat.QR_CODE }, TryHarder = true } };
+                if (reader.Decode(new RGBLuminanceSource(pixels, width, height, RGBLuminanceSource.BitmapFormat.Gray8))?.Text == text) break;
+            }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using var stream = File.Create(path);
             new ImageWriter().WritePng(pixels, width, height, ColorComponents.Grey, stream);
