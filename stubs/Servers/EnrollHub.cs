@@ -1,4 +1,4 @@
-// Stand-in for the certificate-enrolment hub (SERVERS.md §2): the SignalR hub the phone calls at the
+// Stand-in for the certificate-enrolment hub: the SignalR hub the phone calls at the
 // URL its QR code carries. Errors reach the phone as HubException("<code>"); the work is in Enrollment.cs.
 using System;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-// Stand-in for the certificate-enrolment hub (SERVERS.md §2): its enrolment sessions with their QR
+// Stand-in for the certificate-enrolment hub: its enrolment sessions with their QR
 // codes, the web user who confirms a request, and the certificates it issues with the portal's test CA.
 // Tests: Enrollment.OpenSession(server) gives a session (Payload, QrPath, MismatchCertificate, Completion).
 using System;

@@ -56,7 +56,7 @@ namespace Servers
         public int Protocol { get; set; }
         public string SigType { get; set; }
         public List<Document> Documents { get; set; }
-        /// <summary>The signing link (PLAN.md format), without a returnUrl.</summary>
+        /// <summary>The signing link (websigner://sign?...), without a returnUrl.</summary>
         public string Link { get; set; }
         /// <summary>The PNG of the link's QR code in the out folder.</summary>
         public string QrPath { get; set; }

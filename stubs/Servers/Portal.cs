@@ -1,6 +1,6 @@
-// Stand-in for the QES portal: the WebSigner proxy (SERVERS.md §1.2-§1.9). POST {serviceLink}
+// Stand-in for the QES portal: the WebSigner proxy. POST {serviceLink}
 // answers every Protocol 1 and 2 action in the XML envelope, signed replies as CMS SignedData;
-// GET {serviceLink}/MobileSignInit and /MobileSignFinished as §1.6; GET / is the portal page.
+// GET {serviceLink}/MobileSignInit and /MobileSignFinished for the mobile signing type; GET / is the portal page.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
