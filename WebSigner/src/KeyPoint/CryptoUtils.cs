@@ -326,11 +326,9 @@ namespace WebSigner.KeyPoint
 
             // With PKCS#1 v1.5, data may be at most the modulus size minus 11 bytes, for example
             // 245 bytes for a 2048-bit key. Longer input throws CryptographicException.
-            byte[] result = keyPointRsaCsp.Encrypt(data, keyPointPolicies.EncryptionPolicy.RsaPolicy.UseOAEP.IsTrue);
+            encryptedData = keyPointRsaCsp.Encrypt(data, keyPointPolicies.EncryptionPolicy.RsaPolicy.UseOAEP.IsTrue);
             // 1.2.840.113549.1.1.1 is rsaEncryption, which takes NULL parameters.
-            AlgorithmIdentifier algId = new(new DerObjectIdentifier("1.2.840.113549.1.1.1"), DerNull.Instance);
-            encryptedData = result;
-            encryptionAlgId = algId;
+            encryptionAlgId = new(new DerObjectIdentifier("1.2.840.113549.1.1.1"), DerNull.Instance);
         }
     }
 }

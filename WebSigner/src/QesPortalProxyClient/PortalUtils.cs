@@ -70,8 +70,7 @@ namespace WebSigner.QesPortalProxyClient
                 throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorPem2DerConvertFailed);
             }
             // Line breaks inside the PEM body are stripped before decoding.
-            byte[] buffer = System.Convert.FromBase64String(RemoveWhiteSpaceChars(matches[0].Groups[1].Value));
-            return buffer;
+            return System.Convert.FromBase64String(RemoveWhiteSpaceChars(matches[0].Groups[1].Value));
         }
 
         /// <summary>

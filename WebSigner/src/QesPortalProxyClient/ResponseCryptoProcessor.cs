@@ -315,7 +315,7 @@ PGO+I++MzVpQuGhU+QqZMxEA4Z7CRneC9VkGjCFMhwnN5ag=
             {
                 throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorResponseSignerDataMissing);
             }
-            var currentSigner = (SignerInformation)enumerator.Current;
+            var currentSigner = enumerator.Current;
             // The signer certificate must be embedded in the container and is looked up by the
             // SignerID; the first match is used.
             var certsEnumerator = cmsSignedData.GetCertificates().EnumerateMatches(currentSigner.SignerID).GetEnumerator();
@@ -324,7 +324,7 @@ PGO+I++MzVpQuGhU+QqZMxEA4Z7CRneC9VkGjCFMhwnN5ag=
                 throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorResponseSignerCertMissing);
             }
 
-            X509Certificate signerCert = (X509Certificate)certsEnumerator.Current;
+            X509Certificate signerCert = certsEnumerator.Current;
 
             // Checks the signature over the signed content with the embedded certificate's key.
             // This proves integrity only; trust in that certificate is established afterwards by

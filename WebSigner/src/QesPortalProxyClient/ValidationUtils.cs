@@ -49,30 +49,30 @@ namespace WebSigner.QesPortalProxyClient
                     // The responder must be issued directly by the same CA, so delegated
                     // responders under another issuer are rejected.
                     signerCert.Verify(ca.GetPublicKey());
-                    bool flag = false;
+                    bool hasOcspSigningUsage = false;
                     // GetExtendedKeyUsage can return null when the extension is absent; the
                     // resulting exception is caught and gives false.
                     foreach (DerObjectIdentifier item in signerCert.GetExtendedKeyUsage())
                     {
                         if (item.Id == Org.BouncyCastle.Asn1.X509.KeyPurposeID.IdKPOcspSigning.Id)
                         {
-                            flag = true;
+                            hasOcspSigningUsage = true;
                             break;
                         }
                     }
 
-                    bool flag2 = revocationData.VerifyIntegrity(signerCert);
+                    bool integrityVerified = revocationData.VerifyIntegrity(signerCert);
                     DateTime? thisUpdate = revocationData.GetThisUpdate(cert);
                     DateTime? nextUpdate = revocationData.GetNextUpdate(cert);
                     // Data counts as fresh when it has at least one update time and, if nextUpdate
                     // exists, utcNow has not passed it. With no nextUpdate only thisUpdate is
                     // needed.
-                    bool flag3 = (thisUpdate.HasValue || nextUpdate.HasValue) && (!nextUpdate.HasValue || utcNow <= nextUpdate.Value);
+                    bool isFresh = (thisUpdate.HasValue || nextUpdate.HasValue) && (!nextUpdate.HasValue || utcNow <= nextUpdate.Value);
                     RevocationStatusType? certStatus = revocationData.GetCertStatus(cert, out DateTime? revocationDate);
                     // A revoked certificate still passes before its revocation date, e.g. revoked
                     // at 12:00 and checked at 11:00. A null status (cert not covered, or reasons
                     // 7/8) fails.
-                    result &= flag2 && flag && flag3 && certStatus.HasValue && (certStatus == RevocationStatusType.VALID || (RevocationStatusType.INVALID == certStatus && utcNow < revocationDate!.Value));
+                    result &= integrityVerified && hasOcspSigningUsage && isFresh && certStatus.HasValue && (certStatus == RevocationStatusType.VALID || (RevocationStatusType.INVALID == certStatus && utcNow < revocationDate!.Value));
                 }
                 else
                 {
@@ -83,15 +83,15 @@ namespace WebSigner.QesPortalProxyClient
                         return false;
                     }
 
-                    CrlRevocationData revocationData2 = new CrlRevocationData(new X509CrlParser().ReadCrl(crl));
+                    CrlRevocationData revocationData = new CrlRevocationData(new X509CrlParser().ReadCrl(crl));
                     // VerifyIntegrity throws rather than returning false on a bad signature; the
                     // outer catch maps that to false.
-                    bool flag4 = revocationData2.VerifyIntegrity(ca);
-                    DateTime? thisUpdate2 = revocationData2.GetThisUpdate(cert);
-                    DateTime? nextUpdate2 = revocationData2.GetNextUpdate(cert);
-                    bool flag5 = (thisUpdate2.HasValue || nextUpdate2.HasValue) && (!nextUpdate2.HasValue || utcNow <= nextUpdate2.Value);
-                    RevocationStatusType? certStatus2 = revocationData2.GetCertStatus(cert, out DateTime? revocationDate2);
-                    result &= flag4 && flag5 && certStatus2.HasValue && (certStatus2 == RevocationStatusType.VALID || (RevocationStatusType.INVALID == certStatus2 && utcNow < revocationDate2!.Value));
+                    bool integrityVerified = revocationData.VerifyIntegrity(ca);
+                    DateTime? thisUpdate = revocationData.GetThisUpdate(cert);
+                    DateTime? nextUpdate = revocationData.GetNextUpdate(cert);
+                    bool isFresh = (thisUpdate.HasValue || nextUpdate.HasValue) && (!nextUpdate.HasValue || utcNow <= nextUpdate.Value);
+                    RevocationStatusType? certStatus = revocationData.GetCertStatus(cert, out DateTime? revocationDate);
+                    result &= integrityVerified && isFresh && certStatus.HasValue && (certStatus == RevocationStatusType.VALID || (RevocationStatusType.INVALID == certStatus && utcNow < revocationDate!.Value));
                 }
 
                 return result;
@@ -135,8 +135,8 @@ namespace WebSigner.QesPortalProxyClient
             /// </summary>
             private bool CheckCrl(X509Certificate cert)
             {
-                Asn1GeneralizedTime instance = DerGeneralizedTime.GetInstance(GetExtension(crl, "2.5.29.60"));
-                if (crl.ThisUpdate.ToUniversalTime() > cert.NotAfter.ToUniversalTime() && (instance == null || instance.ToDateTime().ToUniversalTime() > cert.NotAfter.ToUniversalTime()))
+                Asn1GeneralizedTime expiredCertsOnCrl = DerGeneralizedTime.GetInstance(GetExtension(crl, "2.5.29.60"));
+                if (crl.ThisUpdate.ToUniversalTime() > cert.NotAfter.ToUniversalTime() && (expiredCertsOnCrl == null || expiredCertsOnCrl.ToDateTime().ToUniversalTime() > cert.NotAfter.ToUniversalTime()))
                 {
                     return false;
                 }
@@ -153,15 +153,15 @@ namespace WebSigner.QesPortalProxyClient
                 }
 
                 Org.BouncyCastle.Pkix.CertStatus certStatusFromCrl = GetCertStatusFromCrl(cert, crl);
-                // Status codes here are the ones GetCertStatusFromCrl sets: 11 for not listed,
-                // otherwise the entry's reason code (0 when absent). 12 is never produced by that
-                // method.
-                if (12 == certStatusFromCrl.Status)
+                // Status codes here are the ones GetCertStatusFromCrl sets: Unrevoked for not listed,
+                // otherwise the entry's reason code (0 when absent). Undetermined is never produced by
+                // that method.
+                if (Org.BouncyCastle.Pkix.CertStatus.Undetermined == certStatusFromCrl.Status)
                 {
                     return RevocationStatusType.UNKNOWN;
                 }
 
-                if (11 == certStatusFromCrl.Status)
+                if (Org.BouncyCastle.Pkix.CertStatus.Unrevoked == certStatusFromCrl.Status)
                 {
                     return RevocationStatusType.VALID;
                 }
@@ -183,14 +183,14 @@ namespace WebSigner.QesPortalProxyClient
                 X509CrlEntry revokedCertificate = crl.GetRevokedCertificate(cert.SerialNumber);
                 if (revokedCertificate == null)
                 {
-                    certStatus.Status = 11;
+                    certStatus.Status = Org.BouncyCastle.Pkix.CertStatus.Unrevoked;
                 }
                 else
                 {
-                    DerEnumerated instance = DerEnumerated.GetInstance(GetExtension(revokedCertificate, X509Extensions.ReasonCode.Id));
+                    DerEnumerated reasonCode = DerEnumerated.GetInstance(GetExtension(revokedCertificate, X509Extensions.ReasonCode.Id));
                     // A listed entry without a reason code is stored as 0 and therefore reported
                     // as INVALID with its revocation date.
-                    certStatus.Status = ((instance != null) ? instance.IntValueExact : 0);
+                    certStatus.Status = ((reasonCode != null) ? reasonCode.IntValueExact : 0);
                     certStatus.RevocationDate = revokedCertificate.RevocationDate;
                 }
 
@@ -322,9 +322,9 @@ namespace WebSigner.QesPortalProxyClient
                     return false;
                 }
 
-                Asn1GeneralizedTime instance = DerGeneralizedTime.GetInstance(CrlRevocationData.GetExtension(singleResp, OcspObjectIdentifiers.PkixOcspArchiveCutoff.Id));
+                Asn1GeneralizedTime archiveCutoff = DerGeneralizedTime.GetInstance(CrlRevocationData.GetExtension(singleResp, OcspObjectIdentifiers.PkixOcspArchiveCutoff.Id));
                 CertHash certHash = null;
-                byte[] b = null;
+                byte[] certDigest = null;
                 // A certificate hash under this OID that fails to parse is ignored rather than
                 // failing the check.
                 Asn1Object extension = CrlRevocationData.GetExtension(singleResp, "1.3.36.8.3.13");
@@ -342,11 +342,11 @@ namespace WebSigner.QesPortalProxyClient
                     if (certHash != null)
                     {
                         // Hashes the certificate given to the constructor, not the cert argument.
-                        b = DigestUtilities.CalculateDigest(certHash.HashAlgorithm.Algorithm.Id, certificate.GetEncoded());
+                        certDigest = DigestUtilities.CalculateDigest(certHash.HashAlgorithm.Algorithm.Id, certificate.GetEncoded());
                     }
                 }
 
-                if (!(singleResp.ThisUpdate.ToUniversalTime() <= certificate.NotAfter.ToUniversalTime() || (instance != null && instance.ToDateTime().ToUniversalTime() <= certificate.NotAfter.ToUniversalTime()) || (certHash != null && Arrays.AreEqual(certHash.CertificateHash, b))))
+                if (!(singleResp.ThisUpdate.ToUniversalTime() <= certificate.NotAfter.ToUniversalTime() || (archiveCutoff != null && archiveCutoff.ToDateTime().ToUniversalTime() <= certificate.NotAfter.ToUniversalTime()) || (certHash != null && Arrays.AreEqual(certHash.CertificateHash, certDigest))))
                 {
                     return false;
                 }
@@ -402,8 +402,8 @@ namespace WebSigner.QesPortalProxyClient
                 {
                     CertID certID = singleResp.GetCertID().ToAsn1Object();
                     SubjectPublicKeyInfo subjectPublicKeyInfo = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(issuer.GetPublicKey());
-                    CertID certID2 = new CertID(certID.HashAlgorithm, new DerOctetString(DigestUtilities.CalculateDigest(certID.HashAlgorithm.Algorithm.Id, issuer.SubjectDN.GetEncoded())), new DerOctetString(DigestUtilities.CalculateDigest(certID.HashAlgorithm.Algorithm.Id, subjectPublicKeyInfo.PublicKeyData.GetBytes())), new DerInteger(cert.SerialNumber));
-                    if (certID2.Equals(certID))
+                    CertID expectedCertID = new CertID(certID.HashAlgorithm, new DerOctetString(DigestUtilities.CalculateDigest(certID.HashAlgorithm.Algorithm.Id, issuer.SubjectDN.GetEncoded())), new DerOctetString(DigestUtilities.CalculateDigest(certID.HashAlgorithm.Algorithm.Id, subjectPublicKeyInfo.PublicKeyData.GetBytes())), new DerInteger(cert.SerialNumber));
+                    if (expectedCertID.Equals(certID))
                     {
                         return singleResp;
                     }

@@ -18,11 +18,11 @@ namespace WebSigner.SignalR
         /// </summary>
         public QrCode(string value)
         {
-            using var bytes = JsonDocument.Parse(value);
+            using var json = JsonDocument.Parse(value);
 
-            Version = bytes.RootElement.GetProperty("v").GetInt16();
-            Hub = bytes.RootElement.GetProperty("h").GetString();
-            EnrollSessionId = bytes.RootElement.GetProperty("s").GetGuid();
+            Version = json.RootElement.GetProperty("v").GetInt16();
+            Hub = json.RootElement.GetProperty("h").GetString();
+            EnrollSessionId = json.RootElement.GetProperty("s").GetGuid();
 
         }
     }

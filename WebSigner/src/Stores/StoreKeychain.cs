@@ -22,9 +22,7 @@ namespace WebSigner.Stores
             Dialogs.ShowLoading(LocalizationResources.LoadingCertStoreReading);
 
             var client = DependencyService.Get<IKeyChain>();
-            var selectedCert = await client.GetCertificate();
-
-            return selectedCert;
+            return await client.GetCertificate();
         }
 
         public void IsStoreSupported()
@@ -77,8 +75,8 @@ namespace WebSigner.Stores
                 // method.
                 Dialogs.ShowLoading(LocalizationResources.LoadingCertStoreReading);
 
-                var client2 = DependencyService.Get<IKeyChain>();
-                selectedCert = await client2.GetCertificate();
+                var client = DependencyService.Get<IKeyChain>();
+                selectedCert = await client.GetCertificate();
             }
 
             // A null result from the picker counts as the user cancelling.
@@ -103,9 +101,7 @@ namespace WebSigner.Stores
             Logger.Info("Entered SignHash");
 
             var client = DependencyService.Get<IKeyChain>();
-            var signature = await client.SignHash(hashToSign, hashOid, certificateInfo);
-
-            return signature;
+            return await client.SignHash(hashToSign, hashOid, certificateInfo);
         }
     }
 }

@@ -104,11 +104,11 @@ namespace WebSigner.Stores
                 CertificateInfo certificate = null;
 
                 // last used certificate
-                string lastUsedCertificate = appData.Settings.P12CertificateAlias;
-                Logger.Info($"Last used certificate = {lastUsedCertificate}");
+                string lastCertificateAlias = appData.Settings.P12CertificateAlias;
+                Logger.Info($"Last used certificate = {lastCertificateAlias}");
 
                 // pick last used
-                if (appData.Settings.P12UseLastStoredCertificate && !string.IsNullOrEmpty(lastUsedCertificate))
+                if (appData.Settings.P12UseLastStoredCertificate && !string.IsNullOrEmpty(lastCertificateAlias))
                 {
                     Logger.Info("Looking for last used certificate");
 
@@ -117,8 +117,7 @@ namespace WebSigner.Stores
                     try
                     {
                         var alias = _store.Aliases
-                            .Cast<string>()
-                            .FirstOrDefault(a => a == lastUsedCertificate);
+                            .FirstOrDefault(a => a == lastCertificateAlias);
 
                         // An alias that is no longer in the file throws, is shown as an alert, and
                         // then falls back to the full list.
@@ -169,7 +168,6 @@ namespace WebSigner.Stores
                     var certificateList = new List<CertificateInfo>();
                     // Only aliases with a private key are listed, because SignHash needs the key.
                     _store.Aliases
-                        .Cast<string>()
                         .Where(a => _store.IsKeyEntry(a))
                         .ToList()
                         .ForEach(alias =>
@@ -320,10 +318,10 @@ namespace WebSigner.Stores
 
                 // check lockout
                 var appData = AppData.GetInstance();
-                var policy = appData.Settings;
+                var appSettings = appData.Settings;
                 // The lockout counters come from the app settings, but the path and biometric
                 // choice come from the settings passed in.
-                AppUtils.CheckPasswordLockout(policy.P12FailedAttempts, policy.P12LastFailedAttemptInTicks);
+                AppUtils.CheckPasswordLockout(appSettings.P12FailedAttempts, appSettings.P12LastFailedAttemptInTicks);
 
                 var storeFile = new FileStream(settings.P12FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
@@ -365,15 +363,14 @@ namespace WebSigner.Stores
                 storeFile = null;
 
                 // reset lockout
-                policy.P12FailedAttempts = 0;
-                policy.P12LastFailedAttemptInTicks = 0;
+                appSettings.P12FailedAttempts = 0;
+                appSettings.P12LastFailedAttemptInTicks = 0;
 
                 CertificateInfo certificate = null;
 
                 // get the actual list of certificates
                 var certificateList = new List<CertificateInfo>();
                 store.Aliases
-                    .Cast<string>()
                     .Where(alias => store.IsKeyEntry(alias))
                     .ToList()
                     .ForEach(alias =>

@@ -41,9 +41,9 @@ namespace WebSigner.QesPortalProxyClient.QS
             var oneLineBase64NonWrappedFilePath = AppUtils.CreateTempFile(xmlNode.Value).Result;
             try
             {
-                using (FileStream base64NonWrappedMemoryStream = new FileStream(oneLineBase64NonWrappedFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (FileStream base64FileStream = new FileStream(oneLineBase64NonWrappedFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (FileStream decodedOutputStream = new System.IO.FileStream(page.DataFilePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
-                using (var base64Decoder = new BASE64DecoderStream(base64NonWrappedMemoryStream))
+                using (var base64Decoder = new BASE64DecoderStream(base64FileStream))
                 {
                     base64Decoder.CopyTo(decodedOutputStream);
                 }

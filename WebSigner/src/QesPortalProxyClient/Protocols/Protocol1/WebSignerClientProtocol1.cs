@@ -196,7 +196,7 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol1
                 using var fstream = new FileStream(tempPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 var decryptionProcessor = new ResponseCryptoProcessor(fstream);
                 using var extractedData = decryptionProcessor.ExtractedData;
-                var getSignInitResponse = SignInitResponse.Deserialize(extractedData);
+                var signInitResponse = SignInitResponse.Deserialize(extractedData);
 
                 // Same lazy initialization as for page requests; if it runs here, this response's
                 // signer is trusted without an earlier reference.
@@ -210,9 +210,9 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol1
                     Logger.Info("SignInit initialized");
                 }
 
-                CommonSecurityChecks(decryptionProcessor.Signer, getSignInitResponse.SessionId, getSignInitResponse.ProvingData, nonce, getSignInitResponse.Nonce);
+                CommonSecurityChecks(decryptionProcessor.Signer, signInitResponse.SessionId, signInitResponse.ProvingData, nonce, signInitResponse.Nonce);
 
-                return getSignInitResponse;
+                return signInitResponse;
             }
             finally
             {
@@ -245,11 +245,11 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol1
                 using var fstream = new FileStream(tempPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 var decryptionProcessor = new ResponseCryptoProcessor(fstream);
                 using var extractedData = decryptionProcessor.ExtractedData;
-                var getSignFinishResponse = SignFinishResponse.Deserialize(extractedData);
+                var signFinishResponse = SignFinishResponse.Deserialize(extractedData);
 
                 // No initialization step here, so a call before any other request fails the null
                 // certificate check.
-                CommonSecurityChecks(decryptionProcessor.Signer, getSignFinishResponse.SessionId, getSignFinishResponse.ProvingData, nonce, getSignFinishResponse.Nonce);
+                CommonSecurityChecks(decryptionProcessor.Signer, signFinishResponse.SessionId, signFinishResponse.ProvingData, nonce, signFinishResponse.Nonce);
 
             }
             finally

@@ -79,8 +79,8 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
                     var docIds = new[] { doc.PortalDocumentInfo.DocId };
                     int numOfDocs = documentsList.Count;
                     Logger.Info($"Sign init {i}/{numOfDocs}");
-                    var dtSignResp = await webSignerClient.SignInitAsync(certificateInfo.Certificate.Raw, docIds);
-                    var outputParams = dtSignResp.SignInitOutput;
+                    var signInitResponse = await webSignerClient.SignInitAsync(certificateInfo.Certificate.Raw, docIds);
+                    var outputParams = signInitResponse.SignInitOutput;
                     var dataToSignDecoded = PortalUtils.HexString2Bytes(outputParams.DataToSign);
                     var digestAlgorithmOID = outputParams.SignatureAlgorithmOID;
 
@@ -112,8 +112,8 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
 
             Logger.Info($"Sign init");
             Dialogs.ShowLoading(LocalizationResources.LoadingSignInit);
-            var dtSignResp = await webSignerClient.SignInitAsync(certificateInfo.Certificate.Raw, docIds);
-            var outputParams = dtSignResp.SignInitOutput;
+            var signInitResponse = await webSignerClient.SignInitAsync(certificateInfo.Certificate.Raw, docIds);
+            var outputParams = signInitResponse.SignInitOutput;
             var dataToSignDecoded = PortalUtils.HexString2Bytes(outputParams.DataToSign);
             var digestAlgorithmOID = outputParams.SignatureAlgorithmOID;
 

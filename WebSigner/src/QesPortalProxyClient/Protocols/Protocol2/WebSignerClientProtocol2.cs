@@ -95,11 +95,11 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
                 using Stream stream = new FileStream(tempDataFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 ResponseCryptoProcessor response = new ResponseCryptoProcessor(stream);
                 using Stream responseData = response.ExtractedData;
-                VoidResponse voidResposne = VoidResponse.Deserialize(responseData);
+                VoidResponse voidResponse = VoidResponse.Deserialize(responseData);
 
                 // An empty list is treated as failure. Otherwise nothing would be seeded, and
                 // later replies would be rejected as mismatches.
-                if (voidResposne.ProvingData == null || voidResposne.ProvingData.Length == 0)
+                if (voidResponse.ProvingData == null || voidResponse.ProvingData.Length == 0)
                 {
                     Logger.Debug("Unable to get proving data!");
                     throw new WebSignerException("Unable to get proving data!");
@@ -112,10 +112,10 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
                 lock (_sync)
                 {
                     CommonSecurityChecks(response.Signer,
-                        voidResposne.SessionId,
-                        voidResposne.ProvingData,
+                        voidResponse.SessionId,
+                        voidResponse.ProvingData,
                         nonce,
-                        voidResposne.Nonce,
+                        voidResponse.Nonce,
                         true);
                 }
             }
@@ -269,22 +269,22 @@ namespace WebSigner.QesPortalProxyClient.Protocols.Protocol2
                 using Stream stream = new FileStream(tempDataFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 ResponseCryptoProcessor response = new ResponseCryptoProcessor(stream);
                 using Stream responseData = response.ExtractedData;
-                GetDocumentPageResponse getDocumentInfoResponse = GetDocumentPageResponse.Deserialize(responseData);
+                GetDocumentPageResponse getDocumentPageResponse = GetDocumentPageResponse.Deserialize(responseData);
 
                 CommonSecurityChecks(response.Signer,
-                    getDocumentInfoResponse.SessionId,
-                    getDocumentInfoResponse.ProvingData,
+                    getDocumentPageResponse.SessionId,
+                    getDocumentPageResponse.ProvingData,
                     nonce,
-                    getDocumentInfoResponse.Nonce,
+                    getDocumentPageResponse.Nonce,
                     false);
 
                 // Runs after the common checks, so a correctly signed reply for a different page
                 // is still rejected.
-                if (page != getDocumentInfoResponse.Page.PageNumber)
+                if (page != getDocumentPageResponse.Page.PageNumber)
                 {
-                    throw new WebSignerException(string.Format(LocalizationResources.ErrorCommunicationMismatchPage, getDocumentInfoResponse.Page.PageNumber, page));
+                    throw new WebSignerException(string.Format(LocalizationResources.ErrorCommunicationMismatchPage, getDocumentPageResponse.Page.PageNumber, page));
                 }
-                return getDocumentInfoResponse.Page;
+                return getDocumentPageResponse.Page;
             }
             finally
             {
