@@ -118,10 +118,10 @@ namespace WebSigner.Screen
                              Path.GetDirectoryName(Logger.LogFilePath),
                              "websigner.log", SearchOption.TopDirectoryOnly).ToList())
             {
-                var logLines = File.ReadAllText(file);
+                var logText = File.ReadAllText(file);
 
                 // Text is inserted as-is. Only newlines are turned into line breaks.
-                source.Html = source.Html + logLines.Replace(Environment.NewLine, "<br />");
+                source.Html = source.Html + logText.Replace(Environment.NewLine, "<br />");
             }
 
             source.Html = source.Html + "</body></html>";

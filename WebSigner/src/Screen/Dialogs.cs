@@ -261,7 +261,7 @@ namespace WebSigner.Screen
                 }
                 else
                 {
-                    await ShowAlert(LocalizationResources.CertificateListInvalidMessage, null);
+                    await ShowAlert(LocalizationResources.CertificateListInvalidMessage);
                     // An invalid certificate keeps the page open so another can be picked.
                     btnOk.IsEnabled = true;
                 }
@@ -512,16 +512,16 @@ namespace WebSigner.Screen
                 Logger.Debug("Hide loading");
                 // Elapsed milliseconds since ShowLoading; e.g. shown at 1000 ms and hidden at 1120
                 // ms gives 120, so the hide is delayed by a further 180 ms.
-                var wait = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond) - _showTime;
+                var elapsedMs = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond) - _showTime;
                 // The flag is cleared before awaiting, so a second HideLoading during the delay
                 // skips the wait and hides at once.
                 _showed = false;
-                if (wait < MIN_SHOW_TIME)
+                if (elapsedMs < MIN_SHOW_TIME)
                 {
                     Logger.Debug("Delaying Hide loading");
                     // async void: callers do not wait for this delay, so a dialog opened right
                     // after HideLoading can appear while the indicator is still up.
-                    await Task.Delay((int) (MIN_SHOW_TIME - wait));
+                    await Task.Delay((int) (MIN_SHOW_TIME - elapsedMs));
                     // A loading shown again during the delay stays up.
                     if (_showed)
                     {

@@ -61,7 +61,7 @@ namespace WebSigner.Screen
                 // empty without an error.
                 _webSignerClient = (WebSignerClientProtocol2)_appData.GetWebSignerProxyClient();
                 Logger.Debug("ending document initialization");
-                Dialogs.HideLoading(null);
+                Dialogs.HideLoading();
 
 
                 if (_appData.InputParamsAreSet())
@@ -73,7 +73,7 @@ namespace WebSigner.Screen
             {
                 Logger.Error(e.Message, e);
                 errorMessage = e.Message;
-                Dialogs.HideLoading(null);
+                Dialogs.HideLoading();
             }
 
 
@@ -86,7 +86,7 @@ namespace WebSigner.Screen
                     errorMessage = LocalizationResources.NotValidDocument;
                 }
 
-                await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, errorMessage, null);
+                await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, errorMessage);
                 // After any initialization error the document state is dropped and the user is
                 // sent home, so this page is never left half-initialized.
                 FullCleanUp();
@@ -119,7 +119,7 @@ namespace WebSigner.Screen
                 {
                     SetSignButtonEnabled(false);
 
-                    IStore tmpSign = null;
+                    IStore store = null;
 
                     var settings = _appData.Settings;
 
@@ -127,26 +127,26 @@ namespace WebSigner.Screen
                     {
                         case CertificateStore.Pkcs12:
                             Logger.Info("Signing via Pkcs12 store");
-                            tmpSign = new StorePkcs12();
+                            store = new StorePkcs12();
                             break;
                         case CertificateStore.KeyPointWithGridCard:
                             Logger.Info("Signing via KeyPointWithGridCard store");
-                            tmpSign = new StoreGridCard();
+                            store = new StoreGridCard();
                             break;
                         case CertificateStore.Keychain:
                             Logger.Info("Signing via internal devices KeyStore");
-                            tmpSign = new StoreKeychain();
+                            store = new StoreKeychain();
                             break;
                         case CertificateStore.None:
                             Logger.Info("No store selected for signing");
                             throw new MissingSettingsException();
                     }
 
-                    // tmpSign stays null only for a Store value outside the listed cases; then
+                    // store stays null only for a Store value outside the listed cases; then
                     // nothing is signed and no error is shown.
-                    if (tmpSign != null)
+                    if (store != null)
                     {
-                        tmpSign.CheckSettings(_appData.Settings);
+                        store.CheckSettings(_appData.Settings);
 
                         // The biometry hint is offered only for PKCS#12 without biometrics, and
                         // only until the user declines it once, after which
@@ -188,7 +188,7 @@ namespace WebSigner.Screen
                         // error resumes from the documents already signed rather than starting
                         // over.
                         multiDocsPage.SignedDocumentsCount =
-                            await SignAction.PerformSignAction(tmpSign, _webSignerClient, documentsList,
+                            await SignAction.PerformSignAction(store, _webSignerClient, documentsList,
                                 multiDocsPage.SignedDocumentsCount);
 
                         // The portal is notified and the success screen shown only once every
@@ -268,24 +268,24 @@ namespace WebSigner.Screen
                 if (returnToSettings == 1)
                 {
                     SetSignButtonEnabled(true);
-                    await Dialogs.ShowAlert(LocalizationResources.ErrorSettingMissing, null, null);
+                    await Dialogs.ShowAlert(LocalizationResources.ErrorSettingMissing);
                     App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(new SettingsPageMain());
                     return;
                 }
             }
             finally
             {
-                Dialogs.HideLoading(null);
+                Dialogs.HideLoading();
                 SetSignButtonEnabled(true);
             }
 
             // Warnings and errors are shown only after the finally block, so the loading dialog is
             // already hidden when they appear.
             if (!string.IsNullOrEmpty(showWarning))
-                await Dialogs.ShowAlert(showWarning, null, null);
+                await Dialogs.ShowAlert(showWarning);
 
             if (!string.IsNullOrEmpty(showError))
-                await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, showError, null);
+                await Dialogs.ShowAlert(LocalizationResources.ErrorDialogTitle, showError);
         }
 
         private void SetSignButtonEnabled(bool enabled)
@@ -462,7 +462,7 @@ namespace WebSigner.Screen
                 // This runs on success and on failure alike, so the pager state always matches
                 // CurrentPage and the loading dialog never stays open.
                 PagerButtonsVisibility();
-                Dialogs.HideLoading(null);
+                Dialogs.HideLoading();
             }
         }
 

@@ -62,26 +62,26 @@ namespace WebSigner.Screen {
 
             // set values for entries
             for (int i = 0; i < gcch.Coordinates.Count; i++) {
-                Entry _entry = new Entry
+                Entry entry = new Entry
                 {
                     Margin = new Thickness(10, 0, 10, 0),
                     VerticalOptions = LayoutOptions.Center,
                     Placeholder = gcch.Coordinates[i].ToUpper()
                 };
-                if(Xamarin.Forms.Device.RuntimePlatform == "iOS") {
-                    _entry.SetOnAppTheme<Style>(VisualElement.StyleProperty, AppStyles.EditBoxStyleWithBackground, AppStyles.EditBoxDarkStyleWithBackground);
+                if(Xamarin.Forms.Device.RuntimePlatform == Device.iOS) {
+                    entry.SetOnAppTheme<Style>(VisualElement.StyleProperty, AppStyles.EditBoxStyleWithBackground, AppStyles.EditBoxDarkStyleWithBackground);
                 }
                 else {
-                    _entry.SetOnAppTheme<Style>(VisualElement.StyleProperty, AppStyles.EditBoxStyle, AppStyles.EditBoxDarkStyle);
+                    entry.SetOnAppTheme<Style>(VisualElement.StyleProperty, AppStyles.EditBoxStyle, AppStyles.EditBoxDarkStyle);
                 }
-                _entry.Text = string.Empty;
-                _entry.TextChanged += OnTextChanged;
-                _entries.Add(_entry);
+                entry.Text = string.Empty;
+                entry.TextChanged += OnTextChanged;
+                _entries.Add(entry);
             }
 
             // set values for labels
             for (int i = 0; i < gcch.Coordinates.Count; i++) {
-                Label _temp = new Label
+                Label coordLabel = new Label
                 {
                     Text = gcch.Coordinates[i].ToUpper() + ":",
                     FontAttributes = FontAttributes.Bold,
@@ -91,9 +91,9 @@ namespace WebSigner.Screen {
                     HorizontalTextAlignment = TextAlignment.End
                 };
 
-                _temp.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
+                coordLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
 
-                coordLabels.Add(_temp);
+                coordLabels.Add(coordLabel);
             }
 
             FaButton btn = new FaButton(LocalizationResources.BtnValidateGrid, null, FaButtonTextAlignment.CenterLeft, null)
@@ -167,10 +167,10 @@ namespace WebSigner.Screen {
       GridCardPage gcp = new GridCardPage(tcs, challenge); 
       if (await ShowGridWindowAndWait(gcp)) {
         for (int i = 0; i < challenge.Coordinates.Count; i++) {
-          GridValue tmp = new GridValue();
-          tmp.Coordinate = challenge.Coordinates[i];
-          tmp.Value = gcp._entries[i].Text.ToString();
-          result.Add(tmp);
+          GridValue gridValue = new GridValue();
+          gridValue.Coordinate = challenge.Coordinates[i];
+          gridValue.Value = gcp._entries[i].Text.ToString();
+          result.Add(gridValue);
         }
       }
       // user closed grid card without entering data

@@ -111,8 +111,7 @@ namespace WebSigner.Screen
                                     // SignPage.
                                     if (AppData.GetInstance().Protocol == Protocols.Protocol2)
                                     {           
-                                        var multiDocsSignPagePrompt = MultiDocsSignPage.GetInstance(true);
-                                        App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(multiDocsSignPagePrompt);                             
+                                        App.MasterDetailPage.Detail = CustomNavigationPage.GetInstance(MultiDocsSignPage.GetInstance(true));                             
                                     }
                                     else
                                     {
@@ -135,7 +134,7 @@ namespace WebSigner.Screen
                             await Dialogs.ShowAlert(WebSignerResources.LocalizationResources.ErrorDialogTitle, ex.Message);
                         }
                         finally {
-                            Dialogs.HideLoading(null);
+                            Dialogs.HideLoading();
                         }                        
                     });
                 };
@@ -337,7 +336,7 @@ namespace WebSigner.Screen
                     _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3, GridUnitType.Star) });
                     // The tile label row is proportional on Android and sized to its text on other
                     // platforms.
-                    _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, Device.RuntimePlatform == "Android"
+                    _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, Device.RuntimePlatform == Device.Android
                         ? GridUnitType.Star : GridUnitType.Auto) });
                     _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, GridUnitType.Star) });
                     // Columns are 1:4:4:4:1 stars. The three tiles sit in the middle columns with
@@ -445,7 +444,7 @@ namespace WebSigner.Screen
                     _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(4, GridUnitType.Star) });
                     // On Android the label row takes 2 of 13 star parts. On other platforms it
                     // sizes to its text.
-                    _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, Device.RuntimePlatform == "Android"
+                    _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, Device.RuntimePlatform == Device.Android
                         ? GridUnitType.Star : GridUnitType.Auto) });
                     _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3, GridUnitType.Star) });
                     _mainLayout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -534,7 +533,7 @@ namespace WebSigner.Screen
                     // Landscape phone rows are help text 3, icons 4, labels, and bottom gap 1.
                     _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3, GridUnitType.Star) });
                     _mainLayout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(4, GridUnitType.Star) });
-                    if (Device.RuntimePlatform == "Android")
+                    if (Device.RuntimePlatform == Device.Android)
                     {
                         // On Android the label row gets a fixed height of three times the
                         // platform's medium Label font size. For example, a medium size of 18

@@ -147,7 +147,7 @@ namespace WebSigner.Screen
 
                 Logger.Debug("ending initialization");
 
-                Dialogs.HideLoading(null);
+                Dialogs.HideLoading();
                 // The state is set to Initialized only after every remote call above has
                 // succeeded. Any failure goes to the catch instead.
                 _appData.ActualState.CurrentState = State.Initialized;
@@ -170,7 +170,7 @@ namespace WebSigner.Screen
             {
                 Logger.Error(e.Message, e);
                 errorMessage = e.Message;
-                Dialogs.HideLoading(null);
+                Dialogs.HideLoading();
             }
             if (!string.IsNullOrEmpty(errorMessage))
             {
@@ -218,7 +218,7 @@ namespace WebSigner.Screen
 
         private async void SignButtonOnClicked(object sender, EventArgs eventArgs)
         {
-            Boolean error = false;
+            Boolean returnToSettings = false;
             Logger.Info("Entered SignButtonOnClicked");
             string showError = string.Empty;
             string showWarning = string.Empty;
@@ -325,7 +325,7 @@ namespace WebSigner.Screen
                 }
                 catch (MissingSettingsException)
                 {
-                    error = true;
+                    returnToSettings = true;
                 }
                 catch (Exception e)
                 {
@@ -365,7 +365,7 @@ namespace WebSigner.Screen
 
                 // A missing setting sends the user to the main settings page. Returning here skips
                 // the warning and error alerts below, but the finally block still runs.
-                if (error)
+                if (returnToSettings)
                 {
                     SetSignButtonEnabled(true);
                     await Dialogs.ShowAlert(LocalizationResources.ErrorSettingMissing);
@@ -375,7 +375,7 @@ namespace WebSigner.Screen
             }
             finally
             {
-                Dialogs.HideLoading(null);
+                Dialogs.HideLoading();
                 SetSignButtonEnabled(true);
             }
 
@@ -532,7 +532,7 @@ namespace WebSigner.Screen
                 }
                 finally
                 {
-                    Dialogs.HideLoading(null);
+                    Dialogs.HideLoading();
                 }
             }
 

@@ -202,7 +202,7 @@ namespace WebSigner.Screen
                 // The version is stored before the page closes, so the notes count as seen even if
                 // closing fails.
                 AppData.GetInstance().Settings.LastAppVersion = App.AppVersion;
-                await (App.MasterDetailPage.Detail.Navigation).PopModalAsync();
+                await App.MasterDetailPage.Detail.Navigation.PopModalAsync();
             };
 
             _grid = new Grid(){

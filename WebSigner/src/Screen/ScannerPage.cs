@@ -58,17 +58,17 @@ namespace WebSigner.Screen
         }
 
         /// <summary>
-        /// Set once a result has been delivered, despite the name; it does not track whether the
+        /// Set once a result has been delivered; it does not track whether the
         /// camera is running.
         /// </summary>
-        bool IsScanning = false;
+        bool _resultDelivered = false;
 
         private void OnScanResultHandler(ZXing.Result result)
         {
             // Only the first result is passed on; later callbacks return here. The flag is never
             // reset, so the page delivers at most one result over its lifetime, even after it
             // reappears.
-            if (IsScanning)
+            if (_resultDelivered)
                 return;
 
             Logger.Info("On scan result triggered");
@@ -77,7 +77,7 @@ namespace WebSigner.Screen
             // further results while the caller reacts.
             _zxing.IsAnalyzing = false;
 
-            IsScanning = true;
+            _resultDelivered = true;
 
             OnScanResult?.Invoke(result);
         }

@@ -98,17 +98,17 @@ namespace WebSigner.Screen
             {
                 warnMessage = LocalizationResources.ErrorSettingMissing;
             }
-            catch (CanceledByUserException m1)
+            catch (CanceledByUserException ex)
             {
                 // An empty message suppresses the error alert below, so a user cancel is only
                 // logged, never shown.
                 errorMessage = string.Empty;
-                Logger.Error(m1.Message, m1);
+                Logger.Error(ex.Message, ex);
             }
-            catch (Exception m1)
+            catch (Exception ex)
             {
-                errorMessage = m1.Message;
-                Logger.Error(errorMessage, m1);
+                errorMessage = ex.Message;
+                Logger.Error(errorMessage, ex);
             }
             finally
             {

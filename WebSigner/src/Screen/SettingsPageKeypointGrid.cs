@@ -39,7 +39,7 @@ namespace WebSigner.Screen
             }
             if (reloadSettings)
             {
-                _instance.LoadSettings(new AppSettings() as ISettings);
+                _instance.LoadSettings(new AppSettings());
             }
             return _instance;
         }
@@ -101,19 +101,19 @@ namespace WebSigner.Screen
                                 // show exactly what was persisted.
                                 AppUtils.ParseSettingsLink(scanned_result);
 
-                                var ss = new AppSettings() as ISettings;
+                                var settings = new AppSettings();
 
                                 // Setting Text here raises TextChanged, and because _firstLoad is
                                 // false by this point, the debounced autosave also runs for these
                                 // values.
                                 _gcUsername.Placeholder = "";
-                                _gcUsername.Text = ss.gcUserName;
+                                _gcUsername.Text = settings.gcUserName;
 
                                 _gcIamUrl.Placeholder = "";
-                                _gcIamUrl.Text = ss.gcIAMUrl;
+                                _gcIamUrl.Text = settings.gcIAMUrl;
 
                                 _gcKeyPointUrl.Placeholder = "";
-                                _gcKeyPointUrl.Text = ss.gcKeyPointUrl;
+                                _gcKeyPointUrl.Text = settings.gcKeyPointUrl;
 
                                 // The password field gets focus, which suggests the scanned link
                                 // does not fill the password field.
@@ -125,10 +125,10 @@ namespace WebSigner.Screen
                                 throw new WebSignerException(WebSignerResources.LocalizationResources.ErrorBadQrCode);
                             }
                         }
-                        catch (Exception ee)
+                        catch (Exception ex)
                         {
-                            Logger.Error("QR Scan signature data Error: " + ee.Message, ee);
-                            await Dialogs.ShowAlert(WebSignerResources.LocalizationResources.ErrorDialogTitle, ee.Message);
+                            Logger.Error("QR Scan signature data Error: " + ex.Message, ex);
+                            await Dialogs.ShowAlert(WebSignerResources.LocalizationResources.ErrorDialogTitle, ex.Message);
                         }
                         finally
                         {
@@ -184,16 +184,16 @@ namespace WebSigner.Screen
         async void SaveSettings(object sender, EventArgs e)
         {
             Logger.Info("Entered SaveSettings");
-            var ss = new AppSettings() as ISettings;
+            var settings = new AppSettings();
             String errorMessage = null;
 
             try
             {
-                ss.gcUserName = _gcUsername.Text;
-                ss.gcPassword = _gcPassword.Text;
-                ss.gcKeyPointUrl = _gcKeyPointUrl.Text;
-                ss.gcIAMUrl = _gcIamUrl.Text;
-                ss.gcUseLastStoredCertificate = _switcher.IsToggled;
+                settings.gcUserName = _gcUsername.Text;
+                settings.gcPassword = _gcPassword.Text;
+                settings.gcKeyPointUrl = _gcKeyPointUrl.Text;
+                settings.gcIAMUrl = _gcIamUrl.Text;
+                settings.gcUseLastStoredCertificate = _switcher.IsToggled;
             }
             catch (Exception ex)
             {
@@ -237,11 +237,11 @@ namespace WebSigner.Screen
                 settings.gcIAMUrl = _gcIamUrl.Text;
 
 
-                IStore st = new StoreGridCard();
+                IStore store = new StoreGridCard();
                 // CheckSettings raises MissingSettingsException when values are incomplete. That
                 // case is shown as a warning rather than as an error.
-                st.CheckSettings(settings);
-                info = await st.ChooseCertificate(settings);
+                store.CheckSettings(settings);
+                info = await store.ChooseCertificate(settings);
 
                 // A null result leaves the certificate settings unchanged, but the fields are
                 // still reloaded below.
@@ -408,7 +408,7 @@ namespace WebSigner.Screen
                 Text = WebSignerResources.LocalizationResources.SettingsHelpLabel,
                 Margin = new Thickness(mLeft, mTop, mRight, mBottom / 2)
             };
-            settingsGroupLabel.SetOnAppTheme<Color>(Label.TextColorProperty, (Color)AppStyles.SettingsGroupColor, (Color)AppStyles.SettingsGroupDarkColor);
+            settingsGroupLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.SettingsGroupColor, AppStyles.SettingsGroupDarkColor);
 
 
             Label userNameLabel = new Label
@@ -418,7 +418,7 @@ namespace WebSigner.Screen
                 FontSize = commonTextSize,
                 HorizontalOptions = LayoutOptions.Start
             };
-            userNameLabel.SetOnAppTheme<Color>(Label.TextColorProperty, (Color)AppStyles.CommonTextColor, (Color)AppStyles.CommonDarkTextColor);
+            userNameLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
 
             Label passwordLabel = new Label
             {
@@ -427,7 +427,7 @@ namespace WebSigner.Screen
                 FontSize = commonTextSize,
                 HorizontalOptions = LayoutOptions.Start
             };
-            passwordLabel.SetOnAppTheme<Color>(Label.TextColorProperty, (Color)AppStyles.CommonTextColor, (Color)AppStyles.CommonDarkTextColor);
+            passwordLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
 
             Label kpUrlLabel = new Label
             {
@@ -436,7 +436,7 @@ namespace WebSigner.Screen
                 FontSize = commonTextSize,
                 HorizontalOptions = LayoutOptions.Start
             };
-            kpUrlLabel.SetOnAppTheme<Color>(Label.TextColorProperty, (Color)AppStyles.CommonTextColor, (Color)AppStyles.CommonDarkTextColor);
+            kpUrlLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
 
             Label iamUrlLabel = new Label
             {
@@ -445,7 +445,7 @@ namespace WebSigner.Screen
                 FontSize = commonTextSize,
                 HorizontalOptions = LayoutOptions.Start
             };
-            iamUrlLabel.SetOnAppTheme<Color>(Label.TextColorProperty, (Color)AppStyles.CommonTextColor, (Color)AppStyles.CommonDarkTextColor);
+            iamUrlLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
 
             _gcUsername = new Entry
             {
@@ -456,11 +456,11 @@ namespace WebSigner.Screen
             };
             if (Device.RuntimePlatform == Device.iOS)
             {
-                _gcUsername.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyleWithBackground, (Style)AppStyles.EditBoxDarkStyleWithBackground);
+                _gcUsername.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyleWithBackground, AppStyles.EditBoxDarkStyleWithBackground);
             }
             else
             {
-                _gcUsername.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyle, (Style)AppStyles.EditBoxDarkStyle);
+                _gcUsername.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyle, AppStyles.EditBoxDarkStyle);
             }
             // CheckCertBrowseButton is attached before Entry_textChanged, so the chooser button
             // state updates on every change, including the initial load that the autosave ignores.
@@ -474,11 +474,11 @@ namespace WebSigner.Screen
             };
             if (Device.RuntimePlatform == Device.iOS)
             {
-                _gcPassword.PasswordEntry.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyleWithBackground, (Style)AppStyles.EditBoxDarkStyleWithBackground);
+                _gcPassword.PasswordEntry.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyleWithBackground, AppStyles.EditBoxDarkStyleWithBackground);
             }
             else
             {
-                _gcPassword.PasswordEntry.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyle, (Style)AppStyles.EditBoxDarkStyle);
+                _gcPassword.PasswordEntry.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyle, AppStyles.EditBoxDarkStyle);
             }
             _gcPassword.View.Margin = mainControlsMargin;
             _gcPassword.PasswordEntry.TextChanged += CheckCertBrowseButton;
@@ -493,11 +493,11 @@ namespace WebSigner.Screen
             };
             if (Device.RuntimePlatform == Device.iOS)
             {
-                _gcKeyPointUrl.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyleWithBackground, (Style)AppStyles.EditBoxDarkStyleWithBackground);
+                _gcKeyPointUrl.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyleWithBackground, AppStyles.EditBoxDarkStyleWithBackground);
             }
             else
             {
-                _gcKeyPointUrl.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyle, (Style)AppStyles.EditBoxDarkStyle);
+                _gcKeyPointUrl.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyle, AppStyles.EditBoxDarkStyle);
             }
             _gcKeyPointUrl.TextChanged += CheckCertBrowseButton;
             _gcKeyPointUrl.TextChanged += Entry_textChanged;
@@ -511,11 +511,11 @@ namespace WebSigner.Screen
             };
             if (Device.RuntimePlatform == Device.iOS)
             {
-                _gcIamUrl.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyleWithBackground, (Style)AppStyles.EditBoxDarkStyleWithBackground);
+                _gcIamUrl.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyleWithBackground, AppStyles.EditBoxDarkStyleWithBackground);
             }
             else
             {
-                _gcIamUrl.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyle, (Style)AppStyles.EditBoxDarkStyle);
+                _gcIamUrl.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyle, AppStyles.EditBoxDarkStyle);
             }
             _gcIamUrl.TextChanged += CheckCertBrowseButton;
             _gcIamUrl.TextChanged += Entry_textChanged;
@@ -524,8 +524,8 @@ namespace WebSigner.Screen
             {
                 Margin = mainControlsMargin
             };
-            btnScan.SetButtonStyle((Style)AppStyles.ButtonPrimaryStyle, (Style)AppStyles.ButtonPrimaryDarkStyle);
-            btnScan.SetLabelStyle((Style)AppStyles.LabelPrimaryButtonStyle, (Style)AppStyles.LabelPrimaryButtonDarkStyle);
+            btnScan.SetButtonStyle(AppStyles.ButtonPrimaryStyle, AppStyles.ButtonPrimaryDarkStyle);
+            btnScan.SetLabelStyle(AppStyles.LabelPrimaryButtonStyle, AppStyles.LabelPrimaryButtonDarkStyle);
 
             btnScan.Clicked = QrButtonClicked;
 
@@ -551,7 +551,7 @@ namespace WebSigner.Screen
                 FontAttributes = FontAttributes.Bold,
                 HorizontalOptions = LayoutOptions.Start
             };
-            certGroupLabel.SetOnAppTheme<Color>(Label.TextColorProperty, (Color)AppStyles.SettingsGroupColor, (Color)AppStyles.SettingsGroupDarkColor);
+            certGroupLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.SettingsGroupColor, AppStyles.SettingsGroupDarkColor);
 
             Label certDescriptionLabel = new Label
             {
@@ -560,7 +560,7 @@ namespace WebSigner.Screen
                 FontSize = commonTextSize,
                 HorizontalOptions = LayoutOptions.Start
             };
-            certDescriptionLabel.SetOnAppTheme<Color>(Label.TextColorProperty, (Color)AppStyles.CommonTextColor, (Color)AppStyles.CommonDarkTextColor);
+            certDescriptionLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
 
             Label storedCertLabel = new Label
             {
@@ -569,7 +569,7 @@ namespace WebSigner.Screen
                 FontSize = commonTextSize,
                 VerticalOptions = LayoutOptions.Center
             };
-            storedCertLabel.SetOnAppTheme<Color>(Label.TextColorProperty, (Color)AppStyles.CommonTextColor, (Color)AppStyles.CommonDarkTextColor);
+            storedCertLabel.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
 
             _certDescription = new Entry
             {
@@ -581,19 +581,19 @@ namespace WebSigner.Screen
             };
             if (Device.RuntimePlatform == Device.iOS)
             {
-                _certDescription.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyleWithBackground, (Style)AppStyles.EditBoxDarkStyleWithBackground);
+                _certDescription.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyleWithBackground, AppStyles.EditBoxDarkStyleWithBackground);
             }
             else
             {
-                _certDescription.SetOnAppTheme<Style>(Entry.StyleProperty, (Style)AppStyles.EditBoxStyle, (Style)AppStyles.EditBoxDarkStyle);
+                _certDescription.SetOnAppTheme<Style>(Entry.StyleProperty, AppStyles.EditBoxStyle, AppStyles.EditBoxDarkStyle);
             }
 
             _btnCertDetail = new FaButton(WebSignerResources.LocalizationResources.CertFormDetail)
             {
                 Margin = new Thickness(mLeft / 2, 0, mRight, 0)
             };
-            _btnCertDetail.SetButtonStyle((Style)AppStyles.ButtonSecondaryStyle, (Style)AppStyles.ButtonSecondaryDarkStyle);
-            _btnCertDetail.SetLabelStyle((Style)AppStyles.LabelSecondaryButtonStyle, (Style)AppStyles.LabelSecondaryButtonDarkStyle);
+            _btnCertDetail.SetButtonStyle(AppStyles.ButtonSecondaryStyle, AppStyles.ButtonSecondaryDarkStyle);
+            _btnCertDetail.SetLabelStyle(AppStyles.LabelSecondaryButtonStyle, AppStyles.LabelSecondaryButtonDarkStyle);
 
             _btnCertDetail.Clicked = ShowCertDetailClicked;
 
@@ -601,8 +601,8 @@ namespace WebSigner.Screen
             {
                 Margin = new Thickness(mLeft, 0, mRight / 2, 0)
             };
-            _btnCertChooser.SetButtonStyle((Style)AppStyles.ButtonPrimaryStyle, (Style)AppStyles.ButtonPrimaryDarkStyle);
-            _btnCertChooser.SetLabelStyle((Style)AppStyles.LabelPrimaryButtonStyle, (Style)AppStyles.LabelPrimaryButtonDarkStyle);
+            _btnCertChooser.SetButtonStyle(AppStyles.ButtonPrimaryStyle, AppStyles.ButtonPrimaryDarkStyle);
+            _btnCertChooser.SetLabelStyle(AppStyles.LabelPrimaryButtonStyle, AppStyles.LabelPrimaryButtonDarkStyle);
             _btnCertChooser.Clicked = PickSigningCertificate;
 
             // Column widths 2*:1*:1* give the chooser button half the row and the detail button,
@@ -645,7 +645,7 @@ namespace WebSigner.Screen
             certParams.Children.Add(_switcher, 2, 4);
 
 
-            ScrollView sc1 = new ScrollView
+            ScrollView scrollView = new ScrollView
             {
                 HorizontalOptions = LayoutOptions.Fill,
                 VerticalOptions = LayoutOptions.FillAndExpand,
@@ -665,7 +665,7 @@ namespace WebSigner.Screen
                 Spacing = 0,
                 Children =
                 {
-                    sc1
+                    scrollView
                 }
             };
         }
@@ -685,7 +685,7 @@ namespace WebSigner.Screen
             Logger.Info("Entered ShowCertDetailClicked");
             // The certificate is read from storage, not from a field, so the details always match
             // the last chosen or saved certificate. When none is stored, nothing opens.
-            var cert = (new AppSettings() as ISettings).gcLastUsedCertificate;
+            var cert = new AppSettings().gcLastUsedCertificate;
             if (cert != null)
             {
                 await App.MasterDetailPage.Detail.Navigation.PushAsync(

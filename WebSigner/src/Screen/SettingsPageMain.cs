@@ -182,8 +182,7 @@ namespace WebSigner.Screen
                 // IndexOf returns -1 when the friendly name is not among the items, for example
                 // Keychain on a device that does not offer it. Index -1 leaves the picker with no
                 // selection.
-                var idx = _pickerStore.Items.IndexOf(certificateStore.ToFriendlyName());
-                _pickerStore.SelectedIndex = idx;
+                _pickerStore.SelectedIndex = _pickerStore.Items.IndexOf(certificateStore.ToFriendlyName());
             }
 
             _btnStoreSettings.IsEnabled = certificateStore != CertificateStore.None;
@@ -438,14 +437,14 @@ namespace WebSigner.Screen
             hStackLeftGrid.Children.Add(_pickerStore, 0, 0);
             hStackLeftGrid.Children.Add(arrowSettingsStore, 0, 0);
 
-            var arrowSettings = new Label { Margin = new Thickness(0, 4, rightMargin + 10, 0), Text = AppStyles.FaDownArrow, HorizontalOptions = LayoutOptions.End, VerticalOptions = LayoutOptions.Center };
-            arrowSettings.SetOnAppTheme(VisualElement.StyleProperty, AppStyles.LabelArrowStyle, AppStyles.LabelArrowDarkStyle);
+            var languageArrow = new Label { Margin = new Thickness(0, 4, rightMargin + 10, 0), Text = AppStyles.FaDownArrow, HorizontalOptions = LayoutOptions.End, VerticalOptions = LayoutOptions.Center };
+            languageArrow.SetOnAppTheme(VisualElement.StyleProperty, AppStyles.LabelArrowStyle, AppStyles.LabelArrowDarkStyle);
 
             var languageTapGestureRecognizer = new TapGestureRecognizer();
             languageTapGestureRecognizer.Tapped += async (sender, e) => {
                 await AppUtils.FocusTask(_pickerLanguage);
             };
-            arrowSettings.GestureRecognizers.Add(languageTapGestureRecognizer);
+            languageArrow.GestureRecognizers.Add(languageTapGestureRecognizer);
 
             // Row 0 holds the picker spanning both columns. Row 1 splits 3:1 between the
             // portal-language label and its switch.
@@ -458,20 +457,20 @@ namespace WebSigner.Screen
 
             hStackLanguageGrid.Children.Add(_pickerLanguage, 0, 0);
             Grid.SetColumnSpan(_pickerLanguage, 2);
-            hStackLanguageGrid.Children.Add(arrowSettings, 0, 0);
-            Grid.SetColumnSpan(arrowSettings, 2);
+            hStackLanguageGrid.Children.Add(languageArrow, 0, 0);
+            Grid.SetColumnSpan(languageArrow, 2);
 
             hStackLanguageGrid.Children.Add(langLabel, 0, 1);
             hStackLanguageGrid.Children.Add(_portalLangSwitcher, 1, 1);
 
-            var hStackThemeListTitle = new Label { Margin = new Thickness(0, 4, rightMargin + 10, 0), Text = AppStyles.FaDownArrow, HorizontalOptions = LayoutOptions.End, VerticalOptions = LayoutOptions.Center };
-            hStackThemeListTitle.SetOnAppTheme(VisualElement.StyleProperty, AppStyles.LabelArrowStyle, AppStyles.LabelArrowDarkStyle);
+            var themeArrow = new Label { Margin = new Thickness(0, 4, rightMargin + 10, 0), Text = AppStyles.FaDownArrow, HorizontalOptions = LayoutOptions.End, VerticalOptions = LayoutOptions.Center };
+            themeArrow.SetOnAppTheme(VisualElement.StyleProperty, AppStyles.LabelArrowStyle, AppStyles.LabelArrowDarkStyle);
 
             var themeTapGestureRecognizer = new TapGestureRecognizer();
             themeTapGestureRecognizer.Tapped += async (sender, e) => {
                 await AppUtils.FocusTask(_pickerTheme);
             };
-            hStackThemeListTitle.GestureRecognizers.Add(themeTapGestureRecognizer);
+            themeArrow.GestureRecognizers.Add(themeTapGestureRecognizer);
 
             var hStackThemeListGrid = new Grid { ColumnSpacing = 0, RowSpacing = 0 };
             hStackThemeListGrid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
@@ -479,7 +478,7 @@ namespace WebSigner.Screen
 
 
             hStackThemeListGrid.Children.Add(_pickerTheme, 0, 0);
-            hStackThemeListGrid.Children.Add(hStackThemeListTitle, 0, 0);
+            hStackThemeListGrid.Children.Add(themeArrow, 0, 0);
 
             // Starts disabled. LoadSettings and SaveSettings enable it only when a store other
             // than None is selected.
@@ -490,7 +489,7 @@ namespace WebSigner.Screen
             };
             _btnStoreSettings.SetButtonStyle(AppStyles.ButtonPrimaryStyle, AppStyles.ButtonPrimaryDarkStyle);
             _btnStoreSettings.SetLabelStyle(AppStyles.LabelPrimaryButtonStyle, AppStyles.LabelPrimaryButtonDarkStyle);
-            _btnStoreSettings.Clicked = new EventHandler(async (sender, args) =>
+            _btnStoreSettings.Clicked = async (sender, args) =>
             {
                 var store = GetSelectedStore();
                 // Only Pkcs12 and Keychain open a page here. Any other value does nothing.
@@ -505,7 +504,7 @@ namespace WebSigner.Screen
                         await App.MasterDetailPage.Detail.Navigation.PushAsync( SettingsPageKeychain.GetInstance(true));
                         break;
                 };
-            });
+            };
 
             _languageStack = new StackLayout() { Spacing = AppStyles.CommonSettingsSpacing, Children = { hStackLanguageLeftTitle, hStackLanguageGrid, hStackThemeLeftTitle, hStackThemeListGrid } };
 

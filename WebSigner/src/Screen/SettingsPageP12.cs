@@ -138,21 +138,21 @@ namespace WebSigner.Screen {
             catch (MissingSettingsException) {
                 warnMessage = LocalizationResources.ErrorSettingMissing;
             }
-            catch (CanceledByUserException e1) {
+            catch (CanceledByUserException ex) {
                 // An empty message means the user cancelled. It is logged, but the IsNullOrEmpty
                 // check below shows no dialog.
                 errorMessage = string.Empty;
-                Logger.Error(e1.Message, e1);
+                Logger.Error(ex.Message, ex);
             }
-            catch (WrongPinException e2) {
-                Logger.Error(e2.Message, e2);
+            catch (WrongPinException ex) {
+                Logger.Error(ex.Message, ex);
                 appData.Settings.P12FailedAttempts++;
                 appData.Settings.P12LastFailedAttemptInTicks = DateTime.UtcNow.Ticks;
                 warnMessage = AppUtils.PasswordLockoutMessage(appData.Settings.P12FailedAttempts);
             }
-            catch (Exception e1) {
-                errorMessage = e1.Message;
-                Logger.Error(errorMessage, e1);
+            catch (Exception ex) {
+                errorMessage = ex.Message;
+                Logger.Error(errorMessage, ex);
             }
             finally {
                 appData.ActualState.CurrentState = previousState;
@@ -251,7 +251,7 @@ namespace WebSigner.Screen {
             Logger.Info("Entered file pick handle: filepath = " + filepath);
 
             if ((filepath == null) || (!File.Exists(filepath))) {
-                var dialogTask = Dialogs.ShowAlert(WebSignerResources.LocalizationResources.ErrorDialogTitle, WebSignerResources.LocalizationResources.ErrorNoFilePathFound);
+                _ = Dialogs.ShowAlert(WebSignerResources.LocalizationResources.ErrorDialogTitle, WebSignerResources.LocalizationResources.ErrorNoFilePathFound);
                 return;
             }
 
@@ -516,7 +516,7 @@ namespace WebSigner.Screen {
             Grid.SetColumnSpan(labelUseStoredCertificate, 2);
             grid.Children.Add(_switcher, 2, 4);
 
-            ScrollView myScrollView = new ScrollView {
+            ScrollView scrollView = new ScrollView {
                 HorizontalOptions = LayoutOptions.Fill,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 Content = new StackLayout() {
@@ -530,7 +530,7 @@ namespace WebSigner.Screen {
             Content = new StackLayout() {
                 Spacing = 0,
                 Children = {
-                    myScrollView
+                    scrollView
                 }
             };
         }
@@ -541,7 +541,7 @@ namespace WebSigner.Screen {
         /// </summary>
         private async void ShowCertDetailClicked(Object sender, EventArgs e) {
             Logger.Info("Entered ShowCertDetailClicked");
-            var certData = ((ISettings)new AppSettings()).P12LastUsedCertificate;
+            var certData = new AppSettings().P12LastUsedCertificate;
             if (certData != null) {
                 await App.MasterDetailPage.Detail.Navigation.PushAsync(new CertificateDetailPage(certData));
             }

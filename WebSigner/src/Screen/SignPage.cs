@@ -410,8 +410,8 @@ namespace WebSigner.Screen
 
                 Logger.Info("Sign init");
                 Dialogs.ShowLoading(LocalizationResources.LoadingSignInit);
-                var signInitRaw = await webSignerClient.SignInitAsync(certificateInfo.Certificate.Raw, _appData.Signed);
-                var signInitOutput = signInitRaw.SignInitOutput;
+                var signInitResponse = await webSignerClient.SignInitAsync(certificateInfo.Certificate.Raw, _appData.Signed);
+                var signInitOutput = signInitResponse.SignInitOutput;
                 // DataToSign arrives as a hex string. It is converted to bytes before the store
                 // signs it with the algorithm given by the OID.
                 var hashedEnvelope = PortalUtils.HexString2Bytes(signInitOutput.DataToSign);
@@ -537,7 +537,7 @@ namespace WebSigner.Screen
 
             var labelToolbarTitle = new Label
             {
-                HorizontalOptions = Device.RuntimePlatform == "Android" ? LayoutOptions.Start : LayoutOptions.CenterAndExpand,
+                HorizontalOptions = Device.RuntimePlatform == Device.Android ? LayoutOptions.Start : LayoutOptions.CenterAndExpand,
                 HorizontalTextAlignment = TextAlignment.Start,
                 VerticalTextAlignment = TextAlignment.Center,
                 Text = LocalizationResources.DocumentTitle + " 1/1",
@@ -552,7 +552,7 @@ namespace WebSigner.Screen
             // _signToolbarBtn stays null, which SetSignButtonEnabled allows for.
             if (_appData.ViewMode)
             {
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                 {
                     labelToolbarTitle.TranslationX = -30;
                 }
@@ -656,12 +656,12 @@ namespace WebSigner.Screen
             _stackSign.Children.Add(_view, 0, 0);
             Grid.SetColumnSpan(_view, 3);
 
-            double bcr = AppStyles.CommonMargin;
-            _labelPages.Margin = new Thickness(bcr, 10, 5, 0);
-            _nextPageLabelBtn.Margin = new Thickness(20, 10, bcr + 15, 0);
+            double margin = AppStyles.CommonMargin;
+            _labelPages.Margin = new Thickness(margin, 10, 5, 0);
+            _nextPageLabelBtn.Margin = new Thickness(20, 10, margin + 15, 0);
             _prevPageLabelBtn.Margin = new Thickness(20, 10, 20, 0);
             _borderPrevPage.Margin = new Thickness(5, 10, 5, 0);
-            _borderNextPage.Margin = new Thickness(5, 10, bcr, 0);
+            _borderNextPage.Margin = new Thickness(5, 10, margin, 0);
 
             _stackSign.Children.Add(_labelPages, 0, 1);
             // Each frame is added before its chevron label in the same cell, so the label is drawn

@@ -37,8 +37,8 @@ namespace WebSigner.View
         {
             // Top and bottom padding shared by the header cells and the details panel, so the
             // header and the expanded panel keep the same vertical rhythm.
-            double r = 10;
-            double b = 10;
+            double top = 10;
+            double bottom = 10;
             double left = 0;
             double right = 0;
             // Side insets are chosen when each row is built. For example, an Android phone gets 16
@@ -58,23 +58,23 @@ namespace WebSigner.View
 
             // Three columns (star, auto, star) in a single auto-height row. The name sits in the
             // auto column between the icon and the button columns.
-            Grid g4 = new Grid { HorizontalOptions = LayoutOptions.FillAndExpand };
-            g4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            g4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
-            g4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            g4.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
-            g4.ColumnSpacing = 10;
+            Grid headerGrid = new Grid { HorizontalOptions = LayoutOptions.FillAndExpand };
+            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
+            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            headerGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
+            headerGrid.ColumnSpacing = 10;
 
-            CachedImage cachedImage3 = new CachedImage
+            CachedImage docIcon = new CachedImage
             {
                 BackgroundColor = Color.Transparent,
                 Aspect = Aspect.AspectFit,
-                Margin = new Thickness(left, r, 0, b)
+                Margin = new Thickness(left, top, 0, bottom)
             };
 
             // This second icon stays fully transparent. It still takes up the icon's width in the
             // details grid, so the panel text starts to the right of where the header icon sits.
-            CachedImage cachedImage2 = new CachedImage
+            CachedImage detailsIconSpacer = new CachedImage
             {
                 BackgroundColor = Color.Transparent,
                 Aspect = Aspect.AspectFit,
@@ -89,7 +89,7 @@ namespace WebSigner.View
                 FontAttributes = FontAttributes.Bold,
                 LineBreakMode = LineBreakMode.TailTruncation,
                 VerticalTextAlignment = TextAlignment.Center,
-                Margin = new Thickness(0, r, 0, b)
+                Margin = new Thickness(0, top, 0, bottom)
             };
             // This theme colour is set first, but the DetailsShowed binding further down targets
             // the same property and supersedes it while that binding is active.
@@ -100,7 +100,7 @@ namespace WebSigner.View
             var detailsButton = new FaButton(null, AppStyles.FaDownArrow, FaButtonTextAlignment.CenterLeft)
             {
                 ButtonStyle = AppStyles.ButtonInfoDetailsStyle,
-                Margin = new Thickness(0, r, right, b)
+                Margin = new Thickness(0, top, right, bottom)
             };
             detailsButton.SetLabelStyle(AppStyles.FaLabelInfoDetailsStyle, AppStyles.FaLabelInfoDetailsDarkStyle);
 
@@ -115,8 +115,8 @@ namespace WebSigner.View
             // binding further down.
             docBkg.SetOnAppTheme<Style>(VisualElement.StyleProperty, AppStyles.MultiDocListItemBackgroundStyle, AppStyles.MultiDocListItemBackgroundDarkStyle);
 
-            //Detalles
-            Label labelDetalles = new Label
+            //Details
+            Label labelDetails = new Label
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 FontSize = DetailFontSize,
@@ -125,7 +125,7 @@ namespace WebSigner.View
                 VerticalTextAlignment = TextAlignment.Center
             };
 
-            labelDetalles.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocTitleTextColor, AppStyles.MultiDocTitleTextDarkColor);
+            labelDetails.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocTitleTextColor, AppStyles.MultiDocTitleTextDarkColor);
 
             Label labelId = new Label()
             {
@@ -142,12 +142,12 @@ namespace WebSigner.View
             };
             labelName.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailCaptionTextColor, AppStyles.MultiDocDetailCaptionTextDarkColor);
 
-            Label labelDocName2 = new Label()
+            Label labelDocNameValue = new Label()
             {
                 FontSize = DetailFontSize,
                 Margin = new Thickness(0, 0, right, 0)
             };
-            labelDocName2.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+            labelDocNameValue.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
 
             Label labelPages = new Label()
             {
@@ -157,12 +157,12 @@ namespace WebSigner.View
             };
             labelPages.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailCaptionTextColor, AppStyles.MultiDocDetailCaptionTextDarkColor);
 
-            Label labelPages2 = new Label()
+            Label labelPagesValue = new Label()
             {
                 FontSize = DetailFontSize,
                 LineBreakMode = LineBreakMode.TailTruncation
             };
-            labelPages2.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+            labelPagesValue.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
 
             Label labelContentType = new Label()
             {
@@ -172,12 +172,12 @@ namespace WebSigner.View
             };
             labelContentType.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailCaptionTextColor, AppStyles.MultiDocDetailCaptionTextDarkColor);
 
-            Label labelContentType2 = new Label()
+            Label labelContentTypeValue = new Label()
             {
                 FontSize = DetailFontSize,
                 LineBreakMode = LineBreakMode.TailTruncation
             };
-            labelContentType2.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
+            labelContentTypeValue.SetOnAppTheme<Color>(Label.TextColorProperty, AppStyles.MultiDocDetailValueTextColor, AppStyles.MultiDocDetailValueTextDarkColor);
 
             // One key/value pair per entry of AdditionalProperties. Each entry is bound through
             // its "Label" and "Text" members.
@@ -230,42 +230,42 @@ namespace WebSigner.View
                 HorizontalOptions = LayoutOptions.Fill,
                 VerticalOptions = LayoutOptions.Fill,
                 Orientation = StackOrientation.Vertical,
-                Margin = new Thickness(0, r, 0, b),
+                Margin = new Thickness(0, top, 0, bottom),
                 Spacing = 10,
                 Children =
                 {
-                  labelDetalles, labelId  , labelName, labelDocName2, labelContentType, labelContentType2, labelPages, labelPages2, propertiesRootStack
+                  labelDetails, labelId  , labelName, labelDocNameValue, labelContentType, labelContentTypeValue, labelPages, labelPagesValue, propertiesRootStack
 
                 }
             };
 
             //Row 2
-            Grid g5 = new Grid();
-            g5.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            g5.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
-            g5.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
-            g5.ColumnSpacing = 10;
+            Grid detailsGrid = new Grid();
+            detailsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            detailsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
+            detailsGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
+            detailsGrid.ColumnSpacing = 10;
             // The panel background follows the theme through SetOnAppTheme, not through a
             // converter.
-            g5.SetOnAppTheme<Color>(VisualElement.BackgroundColorProperty, AppStyles.MultiDocListDetailBackgroundColor, AppStyles.MultiDocListDetailBackgroundDarkColor);
-            g5.Children.Add(cachedImage2, 0, 0);
-            g5.Children.Add(detailsStack, 1, 0);
+            detailsGrid.SetOnAppTheme<Color>(VisualElement.BackgroundColorProperty, AppStyles.MultiDocListDetailBackgroundColor, AppStyles.MultiDocListDetailBackgroundDarkColor);
+            detailsGrid.Children.Add(detailsIconSpacer, 0, 0);
+            detailsGrid.Children.Add(detailsStack, 1, 0);
             Expander expander = new Expander()
             {
-                Content = g5
+                Content = detailsGrid
             };
 
             //Bindings
             labelDocName.SetBinding(Label.TextProperty, "PortalDocumentInfo.DocName");
             labelId.SetBinding(Label.TextProperty, "PortalDocumentInfo.DocId");
-            labelDocName2.SetBinding(Label.TextProperty, "PortalDocumentInfo.DocName");
-            labelPages2.SetBinding(Label.TextProperty, "DocumentInfo.Pages");
+            labelDocNameValue.SetBinding(Label.TextProperty, "PortalDocumentInfo.DocName");
+            labelPagesValue.SetBinding(Label.TextProperty, "DocumentInfo.Pages");
             // Each caption and its value bind visibility to the same source through the same
             // converter, so the pair always shows or hides together.
-            labelPages2.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
+            labelPagesValue.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
             labelPages.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
-            labelContentType2.SetBinding(Label.TextProperty, "DocumentInfo.ContentType");
-            labelContentType2.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
+            labelContentTypeValue.SetBinding(Label.TextProperty, "DocumentInfo.ContentType");
+            labelContentTypeValue.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
             labelContentType.SetBinding(Label.IsVisibleProperty, "DocumentInfo", converter: new EmptyValueConverter());
 
             // Style, arrow glyph, name colour and expander state all read DetailsShowed, so one
@@ -275,8 +275,8 @@ namespace WebSigner.View
             detailsButton.SetBindingForLabel(FaLabel.TextProperty, "DetailsShowed", converter: new InfoButtonSelectedTextConverter());
 
             labelDocName.SetBinding(Label.TextColorProperty, "DetailsShowed", converter: new MinDataSelectedToTextColorConverter());
-            cachedImage3.SetBinding(CachedImage.SourceProperty, "DocumentIconSourceName");
-            cachedImage2.SetBinding(CachedImage.SourceProperty, "DocumentIconSourceName");
+            docIcon.SetBinding(CachedImage.SourceProperty, "DocumentIconSourceName");
+            detailsIconSpacer.SetBinding(CachedImage.SourceProperty, "DocumentIconSourceName");
             // Expansion is driven only by the bound flag. This binding is what links the button's
             // command to the panel opening.
             expander.SetBinding(Expander.IsExpandedProperty, "DetailsShowed");
@@ -290,14 +290,14 @@ namespace WebSigner.View
 
             // Grid draws children in the order they are added, so the background must be added
             // first to stay beneath the icon, name and button. It spans all three columns.
-            g4.Children.Add(docBkg, 0, 0);
+            headerGrid.Children.Add(docBkg, 0, 0);
             Grid.SetColumnSpan(docBkg, 3);
 
 
-            g4.Children.Add(cachedImage3, 0, 0);
+            headerGrid.Children.Add(docIcon, 0, 0);
 
-            g4.Children.Add(labelDocName, 1, 0);
-            g4.Children.Add(detailsButton.View, 2, 0);
+            headerGrid.Children.Add(labelDocName, 1, 0);
+            headerGrid.Children.Add(detailsButton.View, 2, 0);
 
             // Spacing 0 keeps the expanded panel flush against the header grid.
             StackLayout rootStack = new StackLayout
@@ -309,7 +309,7 @@ namespace WebSigner.View
                 Spacing = 0,
                 Children =
                 {
-                  g4, expander
+                  headerGrid, expander
 
                 }
             };

@@ -180,7 +180,7 @@ namespace WebSigner.View
             if (alignment == FaButtonTextAlignment.CenterLeft || alignment == FaButtonTextAlignment.CenterRight)
             {
                 _label.HorizontalTextAlignment = TextAlignment.Center;
-                FormattedString _formattedString = new FormattedString();
+                FormattedString formattedString = new FormattedString();
 
                 // The icon span goes first, plus a space in the icon font when there is text to
                 // separate.
@@ -191,11 +191,11 @@ namespace WebSigner.View
                         Text = faUnicode ?? "",
                         FontFamily = AppStyles.FontAwesome
                     }; 
-                    _formattedString.Spans.Add(_faSpan);
+                    formattedString.Spans.Add(_faSpan);
 
                     if (!String.IsNullOrEmpty(text))
                     {
-                        _formattedString.Spans.Add(new Span
+                        formattedString.Spans.Add(new Span
                         {
                             Text = " ",
                             FontFamily = AppStyles.FontAwesome
@@ -203,7 +203,7 @@ namespace WebSigner.View
                     }
                 }
 
-                _formattedString.Spans.Add(new Span
+                formattedString.Spans.Add(new Span
                 {
                     Text = text
                 });
@@ -216,10 +216,10 @@ namespace WebSigner.View
                         Text = " " + faUnicode,
                         FontFamily = AppStyles.FontAwesome
                     }; 
-                    _formattedString.Spans.Add(_faSpan);
+                    formattedString.Spans.Add(_faSpan);
                 }
 
-                _label.FormattedText = _formattedString;
+                _label.FormattedText = formattedString;
             }
             else 
             {

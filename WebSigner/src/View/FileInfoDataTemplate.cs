@@ -17,7 +17,7 @@ namespace WebSigner.View
         {
             // Star weights set the icon share of the row width: on a phone 1:5 gives the icon one
             // sixth, elsewhere 1:9 gives it one tenth.
-            double redButtonSize = (Device.Idiom == TargetIdiom.Phone) ? 5 : 9;
+            double nameColumnWeight = (Device.Idiom == TargetIdiom.Phone) ? 5 : 9;
             Grid grid = new Grid
             { 
                 ColumnSpacing = 0,
@@ -25,7 +25,7 @@ namespace WebSigner.View
                 ColumnDefinitions =
                 {
                     new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
-                    new ColumnDefinition { Width = new GridLength(redButtonSize, GridUnitType.Star) }
+                    new ColumnDefinition { Width = new GridLength(nameColumnWeight, GridUnitType.Star) }
                 },
                 RowDefinitions =
                 {

@@ -183,7 +183,7 @@ namespace WebSigner.Screen.CertificateEnroll
                 VerticalOptions = LayoutOptions.Start
             };
             hash_label.SetOnAppTheme(Label.TextColorProperty, AppStyles.CommonTextColor, AppStyles.CommonDarkTextColor);
-            var internalStack = new BoxView
+            var hashBackgroundBox = new BoxView
             {
                 BackgroundColor = AppColors.LightGrayColor,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -218,7 +218,7 @@ namespace WebSigner.Screen.CertificateEnroll
             };
             // Both children share cell 0,0. The label is added second, so it draws on top of the
             // grey box that serves as its background.
-            grid.Children.Add(internalStack, 0, 0);
+            grid.Children.Add(hashBackgroundBox, 0, 0);
             grid.Children.Add(_labelHash, 0, 0);
 
             _hashStack = new ScrollView
@@ -226,7 +226,7 @@ namespace WebSigner.Screen.CertificateEnroll
                 Content = new StackLayout
                 {
                     Padding = commonMargin,
-                    Spacing = +spacingSize,
+                    Spacing = spacingSize,
                     Children = {
                         hash_label,
                         grid
@@ -334,13 +334,13 @@ namespace WebSigner.Screen.CertificateEnroll
             };
             _goodEndStack.SetOnAppTheme(VisualElement.BackgroundColorProperty, AppStyles.CommonBackgroundColor, AppStyles.CommonDarkBackgroundColor);
 
-            var badEndImage = new Label { Text = AppStyles.FaTimesCircle, Margin = new Thickness(top: 10, bottom: 10, left: 10, right: 10), FontSize = sizeLargeLabel * 3, FontFamily = AppStyles.FontAwesome, HorizontalOptions = LayoutOptions.Center, HorizontalTextAlignment = TextAlignment.Center, VerticalOptions = LayoutOptions.StartAndExpand, TextColor = AppColors.WhiteColor };
+            var badEndIcon = new Label { Text = AppStyles.FaTimesCircle, Margin = new Thickness(top: 10, bottom: 10, left: 10, right: 10), FontSize = sizeLargeLabel * 3, FontFamily = AppStyles.FontAwesome, HorizontalOptions = LayoutOptions.Center, HorizontalTextAlignment = TextAlignment.Center, VerticalOptions = LayoutOptions.StartAndExpand, TextColor = AppColors.WhiteColor };
             var backgroundRedBox = new BoxView
             {
                 BackgroundColor = AppColors.RedColor,
                 CornerRadius = radius
             };
-            var BadEndXGrid = new Grid
+            var badEndXGrid = new Grid
             {
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Start,
@@ -361,8 +361,8 @@ namespace WebSigner.Screen.CertificateEnroll
                     }
                 }
             };
-            BadEndXGrid.Children.Add(backgroundRedBox, 0, 0);
-            BadEndXGrid.Children.Add(badEndImage, 0, 0);
+            badEndXGrid.Children.Add(backgroundRedBox, 0, 0);
+            badEndXGrid.Children.Add(badEndIcon, 0, 0);
 
             var badEndMessage_label = new Label
             {
@@ -388,7 +388,7 @@ namespace WebSigner.Screen.CertificateEnroll
 
                 try
                 {
-                    var statText = String.Format(
+                    var mailBody = String.Format(
                             LocalizationResources.HelpReportMailTextTemplate,
                             DeviceInfo.Model,
                             DeviceInfo.Manufacturer,
@@ -403,7 +403,7 @@ namespace WebSigner.Screen.CertificateEnroll
                             LocalizationResources.HelpSupportEmailAddr,
                             String.Format(
                                 LocalizationResources.HelpReportErrorMailSubject, Guid.NewGuid()),
-                            statText,
+                            mailBody,
                             true))
                     {
                         await Dialogs.ShowAlert(
@@ -426,7 +426,7 @@ namespace WebSigner.Screen.CertificateEnroll
                     Padding = commonMargin,
                     Spacing = spacingSize,
                     Children = {
-                        BadEndXGrid,
+                        badEndXGrid,
                         badEndMessage_label,
                         reportErrorButton.View
                     }
@@ -447,10 +447,8 @@ namespace WebSigner.Screen.CertificateEnroll
             {
                 Dialogs.ShowLoading(LocalizationResources.CertEnrollPairLoading);
 
-                var url = qr.Hub;
-
                 Dialogs.ShowLoading(LocalizationResources.CertEnrollPairLoading);
-                var client = new SignalRClient(url, qr.EnrollSessionId);
+                var client = new SignalRClient(qr.Hub, qr.EnrollSessionId);
                 await client.StartAsync();
 
                 // Handlers are attached only after StartAsync succeeds.

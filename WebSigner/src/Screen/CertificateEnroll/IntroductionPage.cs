@@ -160,23 +160,23 @@ namespace WebSigner.Screen.CertificateEnroll
                             //vymazem z navigation stacku predchadzajucu stranku, ak by ju users skusil otvorit pomocou tlacidiel operacneho systemu
                             App.MasterDetailPage.Detail.Navigation.RemovePage(this);
                         }
-                        catch (WebSignerException ex1)
+                        catch (WebSignerException ex)
                         {
-                            Logger.Error("WebSigner Error: " + ex1.Message, ex1);
+                            Logger.Error("WebSigner Error: " + ex.Message, ex);
                             await Dialogs.ShowAlert(
                                 LocalizationResources.ErrorDialogTitle,
-                                ex1.Message);
+                                ex.Message);
                         }
-                        catch (JsonException ex2)
+                        catch (JsonException ex)
                         {
-                            Logger.Error("json reader exception Error: " + ex2.Message, ex2);
+                            Logger.Error("json reader exception Error: " + ex.Message, ex);
                             await Dialogs.ShowAlert(
                                 LocalizationResources.ErrorDialogTitle,
                                 LocalizationResources.CertEnrollErrorBadQrCode);
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            Logger.Error("SignalRClient Error: " + ex3.Message, ex3);
+                            Logger.Error("SignalRClient Error: " + ex.Message, ex);
                             await Dialogs.ShowAlert(
                                 LocalizationResources.ErrorDialogTitle,
                                 LocalizationResources.CertEnrollErrorConnection);
