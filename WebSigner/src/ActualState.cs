@@ -23,8 +23,8 @@ namespace WebSigner
         {
             // Uses the application context rather than an activity, so this object does not hold
             // on to an activity's lifetime.
-            Context _context = Application.Context;
-            _preferences = _context.GetSharedPreferences(_context.PackageName, FileCreationMode.Private);
+            Context context = Application.Context;
+            _preferences = context.GetSharedPreferences(context.PackageName, FileCreationMode.Private);
         }
 
         #endregion

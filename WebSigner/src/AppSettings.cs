@@ -30,8 +30,8 @@ namespace WebSigner
         {
             // Takes its context from MainActivity, so it can only be constructed after that
             // activity has made it available.
-            var _context = WebSigner.Droid.MainActivity.GetApplicationActivity();
-            _preferences = _context.GetSharedPreferences(_context.PackageName, FileCreationMode.Private);
+            var context = WebSigner.Droid.MainActivity.GetApplicationActivity();
+            _preferences = context.GetSharedPreferences(context.PackageName, FileCreationMode.Private);
         }
 
         #endregion
@@ -764,12 +764,11 @@ namespace WebSigner
                 {
                     // Same storage scheme as P12PasswordLockdownInfos: a JSON object, empty when
                     // missing, null when it cannot be parsed.
-                    var roweValueText = _preferences.GetString("P12BiometricsInfos", null);
-                    if (roweValueText == null)
+                    var valueText = _preferences.GetString("P12BiometricsInfos", null);
+                    if (valueText == null)
                     {
                         return new Dictionary<string, BiometricsInfo>();
                     }
-                    var valueText = roweValueText;
                     // The returned dictionary is a copy. Write it back through the setter to
                     // persist any change.
                     return JsonSerializer.Deserialize<Dictionary<string, BiometricsInfo>>(valueText);

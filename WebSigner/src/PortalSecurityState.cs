@@ -21,8 +21,8 @@ namespace WebSigner
         public PortalSecurityState()
         {
             // Depends on MainActivity having provided its context before construction.
-            var _context = WebSigner.Droid.MainActivity.GetApplicationActivity();
-            preferences = _context.GetSharedPreferences(_context.PackageName, FileCreationMode.Private);
+            var context = WebSigner.Droid.MainActivity.GetApplicationActivity();
+            preferences = context.GetSharedPreferences(context.PackageName, FileCreationMode.Private);
         }
 
         #endregion
@@ -123,8 +123,8 @@ namespace WebSigner
                     var certparser = new X509CertificateParser();
                     // The PEM text is converted back to DER bytes before BouncyCastle parses it,
                     // so both conversions must use the same format.
-                    var valuePemData = PortalUtils.PEM2DER(valueText);
-                    return certparser.ReadCertificate(valuePemData);
+                    var derData = PortalUtils.PEM2DER(valueText);
+                    return certparser.ReadCertificate(derData);
                 }
                 catch
                 {

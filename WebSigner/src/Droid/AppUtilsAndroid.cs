@@ -120,12 +120,12 @@ namespace WebSigner.Droid
 
                     if (writeStoragePermission)
                     {
-                        var downloadsDir = System.IO.Path.Combine(MainActivity.GetApplicationActivity().BaseContext.GetExternalFilesDir(Android.OS.Environment.DirectoryDownloads).AbsolutePath, "websigner.log"); 
-                        Logger.Debug("downloads dir = '" + downloadsDir + "'");
+                        var logFilePath = System.IO.Path.Combine(MainActivity.GetApplicationActivity().BaseContext.GetExternalFilesDir(Android.OS.Environment.DirectoryDownloads).AbsolutePath, "websigner.log"); 
+                        Logger.Debug("downloads dir = '" + logFilePath + "'");
 
                         // File.Create truncates the previous merged log, so each mail carries only
                         // the logs present now.
-                        using (Stream destinationFile = System.IO.File.Create(downloadsDir))
+                        using (Stream destinationFile = System.IO.File.Create(logFilePath))
                         {
                             var sourceDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
                             // Files are appended whole, one after another, in reversed GetFiles
@@ -140,9 +140,9 @@ namespace WebSigner.Droid
                             }
                         }
 
-                        var jFile = new Java.IO.File(downloadsDir);
+                        var jFile = new Java.IO.File(logFilePath);
 
-                        if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.N)
+                        if (Build.VERSION.SdkInt >= BuildVersionCodes.N)
                         {
                             Logger.Debug("targetSdkVersion is 24, get uri from fileprovider");
                             mail.PutExtra(Intent.ExtraStream, FileProvider.GetUriForFile(MainActivity.GetApplicationActivity(), "sk.valrotra.WebSignerMobile.provider", jFile));
@@ -199,7 +199,7 @@ namespace WebSigner.Droid
         public bool IsModernDesignDevice()
         {
             // True from API 24 upward.
-            return (int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.N;
+            return Build.VERSION.SdkInt >= BuildVersionCodes.N;
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace WebSigner.Droid
         /// </summary>
         public BiometryStatus CheckAvailabilityOfBiometrics()
         {
-            if ((int)Build.VERSION.SdkInt < (int)BuildVersionCodes.M)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
                 return BiometryStatus.BiometryNotAvailable;
 
             var error = BiometricManager.From(MainActivity.GetApplicationActivity().ApplicationContext).CanAuthenticate(BiometricManager.Authenticators.BiometricStrong);
@@ -257,8 +257,7 @@ namespace WebSigner.Droid
                     // True on success. The cancel button or a user dismissal cancels the task, so
                     // awaiting throws TaskCanceledException. Other errors throw
                     // WebSignerException.
-                    bool result = await biometricsAuthHandler.GetTask();
-                    return result;
+                    return await biometricsAuthHandler.GetTask();
                 }
             }
 
@@ -318,8 +317,7 @@ namespace WebSigner.Droid
                         // CryptoObject. DoFinal runs in BiometricsHandler.
                         dialog.Authenticate(promptInfo, new BiometricPrompt.CryptoObject(cipher));
 
-                        string result = await biometricsHandler.GetTask();
-                        return result;
+                        return await biometricsHandler.GetTask();
                     }
                 }
                 catch (Android.Security.Keystore.KeyPermanentlyInvalidatedException e)
@@ -494,7 +492,7 @@ namespace WebSigner.Droid
         /// </summary>
         private Java.Util.Concurrent.IExecutor GetMainExecutor()
         {
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.P)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
             {
                 return MainActivity.GetApplicationActivity().ApplicationContext.MainExecutor;
             }

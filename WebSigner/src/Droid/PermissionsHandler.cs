@@ -29,7 +29,7 @@ namespace WebSigner.Droid
         /// </summary>
         public static bool NeedsPermissionRequest(Activity activity, string[] permissions)
         {
-            if ((int)Build.VERSION.SdkInt < (int)BuildVersionCodes.M)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
                 return false;
 
             return permissions.Any(p => ContextCompat.CheckSelfPermission(activity, p) != Permission.Granted);
